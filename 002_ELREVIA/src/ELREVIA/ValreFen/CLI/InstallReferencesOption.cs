@@ -1,0 +1,15 @@
+using ValreFen.CLI;
+
+namespace ELREVIA.ValreFen.CLI
+{
+    /// <summary>
+    /// Boolean switch; omitting it yields false, giving it without a value yields true.
+    /// </summary>
+    public sealed class InstallReferencesOption : System.CommandLine.Option<bool>
+    {
+        public InstallReferencesOption()
+            : base(name: "--installReferences", description: Resources.InstallReferencesOptionDescription)
+        {
+        }
+    }
+}

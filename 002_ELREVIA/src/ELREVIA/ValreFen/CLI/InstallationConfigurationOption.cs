@@ -1,0 +1,16 @@
+using ValreFen.CLI;
+using System.IO;
+
+namespace ELREVIA.ValreFen.CLI
+{
+    /// <summary>
+    /// Parsed into a FileInfo; the parser does not require the file to exist.
+    /// </summary>
+    public class InstallationConfigurationOption : System.CommandLine.Option<FileInfo>
+    {
+        public InstallationConfigurationOption()
+            : base(name: "--installationConfiguration", description: Resources.InstallationConfigurationOptionDescription)
+        {
+        }
+    }
+}

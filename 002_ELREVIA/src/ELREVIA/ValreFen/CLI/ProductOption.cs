@@ -1,0 +1,15 @@
+using ValreFen.CLI;
+
+namespace ELREVIA.ValreFen.CLI
+{
+    /// <summary>
+    /// String value; null when the option is left out.
+    /// </summary>
+    public sealed class ProductOption : System.CommandLine.Option<string>
+    {
+        public ProductOption()
+            : base(name: "--product", description: Resources.ProductOptionDescription)
+        {
+        }
+    }
+}

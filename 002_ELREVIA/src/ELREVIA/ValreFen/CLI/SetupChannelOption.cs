@@ -1,0 +1,15 @@
+using ValreFen.CLI;
+
+namespace ELREVIA.ValreFen.CLI
+{
+    /// <summary>
+    /// String value; null when no channel is given.
+    /// </summary>
+    public class SetupChannelOption : System.CommandLine.Option<string>
+    {
+        public SetupChannelOption()
+            : base(name: "--setupChannel", description: Resources.SetupChannelDescription)
+        {
+        }
+    }
+}

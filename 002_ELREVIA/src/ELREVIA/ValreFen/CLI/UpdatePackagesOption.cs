@@ -1,0 +1,14 @@
+using ValreFen.CLI;
+
+namespace ELREVIA.ValreFen.CLI
+{
+    public class UpdatePackagesOption : System.CommandLine.Option<bool>
+    {
+        public UpdatePackagesOption()
+            : base(name: "--updatePackages", description: Resources.UpdatePackagesDescription)
+        {
+            // Explicitly optional; false when omitted.
+            this.IsRequired = false;
+        }
+    }
+}

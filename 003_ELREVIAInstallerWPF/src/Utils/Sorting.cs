@@ -1,0 +1,11 @@
+namespace ELREVIA.Installer.WPF.Utils
+{
+  /// <summary>
+  /// Sort direction.
+  /// </summary>
+  public enum Sorting
+  {
+      Ascending,
+      Descending
+  }
+}

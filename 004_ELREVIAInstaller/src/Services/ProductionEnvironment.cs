@@ -1,0 +1,118 @@
+using Deployment.Common;
+using Deployment.Common.IO;
+using Deployment.UpdateScheduler;
+using Microsoft.Extensions.Logging;
+using System;
+using System.Collections.Generic;
+using System.IO.Abstractions;
+using System.Net;
+using System.Net.Http;
+using System.Reactive.Concurrency;
+
+namespace ELREVIA.Installer.Services
+{
+    /// <summary>
+    /// Hands out one cached HttpClient per base address and rebuilds it when the proxy settings no
+    /// longer match the last proxy used.
+    /// </summary>
+    public sealed class ProductionEnvironment : IEnvironment, IDisposable
+    {
+        private readonly ISettingsProvider _settingsProvider;
+        private readonly Dictionary<Uri, HttpClient> _clients = [];
+        private WebProxy? _proxy;
+        private bool _useSystemProxy;
+
+        public ProductionEnvironment(IFileSystem fileSystem, ILogger<ProductionEnvironment> logger, ISettingsProvider settingsProvider)
+        {
+            _settingsProvider = settingsProvider;
+            FileSystem = fileSystem;
+            Logger = logger;
+        }
+
+        private WebProxy? ConfigureProxy()
+        {
+            WebProxy? proxy = null;
+            _useSystemProxy = false;
+            var settings = _settingsProvider.GetSettings(null);
+            // If the address is not a valid absolute URI, the Uri constructor throws and the error
+            // is swallowed, leaving no explicit proxy. A null address with the system proxy off
+            // also ends with no proxy.
+            if (settings.UseSystemProxy == false && settings.ProxyAddress?.Length > 0)
+            {
+                try
+                {
+                    proxy = new WebProxy(new Uri(settings.ProxyAddress)) { Credentials = settings.ProxyCredentials };
+                }
+                catch { }
+            }
+            else if (settings.UseSystemProxy == false && settings.ProxyAddress?.Length == 0)
+            {
+                proxy = null;
+            }
+            else if (settings.UseSystemProxy == true)
+            {
+                _useSystemProxy = true;
+                proxy = WebRequest.GetSystemWebProxy() as WebProxy;
+            }
+            return proxy;
+        }
+
+
+        public HttpClient GetHttpClient(Uri baseAddress)
+        {
+            // Settings are read again on every call, so proxy changes take effect without a
+            // restart. This also resets _useSystemProxy.
+            var proxy = ConfigureProxy();
+            var proxyCredentials = proxy?.Credentials?.GetCredential(baseAddress, "Basic");
+            var currentProxyCredentials = _proxy?.Credentials?.GetCredential(baseAddress, "Basic");
+            HttpClient client;
+            lock (_clients)
+            {
+                if (!_clients.ContainsKey(baseAddress))
+                {
+                    client = new(new HttpClientHandler { Proxy = proxy }) { BaseAddress = baseAddress };
+                    // _proxy is shared by all base addresses, so it holds the proxy of whichever
+                    // client was built last.
+                    _proxy = proxy;
+                    _clients.Add(baseAddress, client);
+                }
+                else
+                {
+                    client = _clients[baseAddress];
+                }
+            }
+            // The check is against that last stored proxy. A client created just above always
+            // matches it and is kept.
+            if (proxy?.Address != _proxy?.Address
+                || proxyCredentials?.UserName != currentProxyCredentials?.UserName
+                || proxyCredentials?.Password != currentProxyCredentials?.Password
+                || _useSystemProxy != _settingsProvider.GetSettings(null).UseSystemProxy)
+            {
+                lock (_clients)
+                {
+                    client.Dispose();
+                    _clients.Remove(baseAddress);
+                    client = new(new HttpClientHandler { Proxy = proxy }) { BaseAddress = baseAddress };
+                    _proxy = proxy;
+                    _clients.Add(baseAddress, client);
+                }
+            }
+            return client;
+        }
+        public IFileSystem FileSystem { get; }
+        public ILogger Logger { get; }
+
+        public IScheduler Scheduler { get; } = DefaultScheduler.Instance;
+
+        public void ConfigureHttpClient(HttpClient httpClient) { }
+
+        public void Dispose()
+        {
+            foreach (var client in _clients)
+            {
+                client.Value?.Dispose();
+            }
+        }
+    }
+
+}

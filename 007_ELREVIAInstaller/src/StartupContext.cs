@@ -1,0 +1,14 @@
+namespace ELREVIA.Installer
+{
+    /// <summary>
+    /// Tells SelectProfile why a profile is being requested.
+    /// </summary>
+    public enum StartupContext
+    {
+        Start, 
+        PackageInstallation,
+        PackageUninstallation,
+        Migration,
+        SignatureVerification
+    }
+}
