@@ -99,7 +99,7 @@ namespace ELREVIA.Installer.WPF
             _logger.LogError(ex, "Unexpected Error");
             // The dialog is shown from a pool thread so the sender of the exception message is not
             // blocked while it is open.
-            Task.Run(() => _dialogService.ShowMessage(ex.Message, global::ELREVIA.Installer.WPF.Resources.UnexpectedError, focusTitle: false, focusMessage: false, MessageBoxImage.Error));
+            Task.Run(() => _dialogService.ShowMessage(ex.Message, global::ELREVIA.Installer.WPF.Resources.UnexpectedError, isCancellable: false, isYesNo: false, MessageBoxImage.Error));
         }
 
         #region Single Instance Handling

@@ -127,7 +127,7 @@ namespace ELREVIA.Installer.WPF.Services
 						availableUpdates.Add(addOn);
 					}
 				}
-				if (availableUpdates.Any() && _dialogService.ShowMessage(Resources.UpdateFoundAfterInstallation, Resources.Updates, showCancel: false, showYesNo: true, MessageBoxImage.Asterisk) == true)
+				if (availableUpdates.Any() && _dialogService.ShowMessage(Resources.UpdateFoundAfterInstallation, Resources.Updates, isCancellable: false, isYesNo: true, MessageBoxImage.Asterisk) == true)
 				{
 					// Any earlier handler this service registered is dropped first, so repeated
 					// prompts never leave two handlers that would each request the updates

@@ -56,13 +56,13 @@ namespace ELREVIA.Installer.WPF.ViewModels.InstallationCard
 		public bool StartCommandEnabled => !Installation.IsCorrupt;
 		public bool ChangeCommandEnabled => !Installation.IsCorrupt;
 
-		public bool CreateSandBoxButtonVisibility => AdditionalCardButtons.AdditionalButtons[IAdditionalCardButtons.AvailableButtons.CreateSandbox]
+		public bool CreateSandBoxButtonVisibility => AdditionalCardButtons.AdditionalButtons[IAdditionalCardButtons.AvailableButtons.CreateSandBox]
 													 && Installation.Info is not ISandboxInstallationInfo
 													 && !Installation.IsCorrupt
 													 && SandboxEnabled
 													 && _sandBoxServiceUiWrapper.SandBoxService.CanConvert(Installation.Info);
 
-		public bool DuplicateSandBoxButtonVisibility => AdditionalCardButtons.AdditionalButtons[IAdditionalCardButtons.AvailableButtons.DuplicateSandbox]
+		public bool DuplicateSandBoxButtonVisibility => AdditionalCardButtons.AdditionalButtons[IAdditionalCardButtons.AvailableButtons.DuplicateSandBox]
 													 && Installation.Info is ISandboxInstallationInfo
 													 && !Installation.IsCorrupt
 													 && SandboxEnabled;

@@ -1,7 +1,6 @@
 using ELREVIA.Installer.Models;
 using ELREVIA.Installer.Services;
 using ELREVIA.Installer.WPF.ApplicationStates;
-using ELREVIA.Installer.WPF.Resources;
 using ELREVIA.Installer.WPF.Services;
 using ELREVIA.Installer.WPF.ViewModels.AddOnTree;
 using ELREVIA.Installer.WPF.ViewModels.Wizard;
@@ -61,7 +60,7 @@ public partial class AddOnSelectionViewModel : ViewModelBase, IActivatable, IWiz
         _wizardHost = host;
         _newInstallationParameter = (NewInstallationParameter)parameter!;
 
-        _wizardHost.SetButtonText(Resources.Resources.Install);
+        _wizardHost.SetButtonText(Resources.Install);
 
         TreeViewModel = new AddOnTreeViewModel(
             isX64: _newInstallationParameter.Architecture == Architecture.X64,
@@ -160,8 +159,8 @@ public partial class AddOnSelectionViewModel : ViewModelBase, IActivatable, IWiz
         if (addOnsToSelect.Any())
         {
             var stringBuilder = new StringBuilder();
-            stringBuilder.AppendLine(Resources.Resources.MissingReferences);
-            stringBuilder.AppendLine(Resources.Resources.MarkedAddOns);
+            stringBuilder.AppendLine(Resources.MissingReferences);
+            stringBuilder.AppendLine(Resources.MarkedAddOns);
             stringBuilder.AppendLine();
             foreach (var missingReference in addOnsToSelect)
             {

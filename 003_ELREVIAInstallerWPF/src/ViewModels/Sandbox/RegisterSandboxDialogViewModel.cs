@@ -218,7 +218,7 @@ public class RegisterSandboxDialogViewModel : ViewModelBase, INotifyDataErrorInf
         // Shown via Task.Run so the plan callback does not wait for the user to close the message
         // box.
         Task.Run(() => _dialogService.ShowMessage(message.ToString(),
-            Resources.RegisterSandboxesFailed, severity: MessageBoxImage.Warning));
+            Resources.RegisterSandboxesFailed, image: MessageBoxImage.Warning));
     }
     #region IDataErrorInfo
     /// <summary>
