@@ -95,6 +95,42 @@ namespace ELREVIA.Installer.WPF {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Do you want to continue?.
+        /// </summary>
+        public static string BlackListContinue {
+            get {
+                return ResourceManager.GetString("BlackListContinue", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The following packages are blocked for this installation and will be removed:.
+        /// </summary>
+        public static string BlackListPackagesRemoved {
+            get {
+                return ResourceManager.GetString("BlackListPackagesRemoved", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The following newer versions will be installed instead:.
+        /// </summary>
+        public static string BlackListPackagesUpdated {
+            get {
+                return ResourceManager.GetString("BlackListPackagesUpdated", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Blocked packages.
+        /// </summary>
+        public static string BlackListTitle {
+            get {
+                return ResourceManager.GetString("BlackListTitle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Cancel.
         /// </summary>
         public static string Cancel {
@@ -415,6 +451,15 @@ namespace ELREVIA.Installer.WPF {
         public static string DownloadStarted {
             get {
                 return ResourceManager.GetString("DownloadStarted", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Duplicate sandbox.
+        /// </summary>
+        public static string DuplicateSandbox {
+            get {
+                return ResourceManager.GetString("DuplicateSandbox", resourceCulture);
             }
         }
         
@@ -1175,6 +1220,15 @@ namespace ELREVIA.Installer.WPF {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to The package is not signed..
+        /// </summary>
+        public static string NotExistingPackageSignature {
+            get {
+                return ResourceManager.GetString("NotExistingPackageSignature", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Notifications.
         /// </summary>
         public static string NotificationDialog_Title {
@@ -1904,6 +1958,15 @@ namespace ELREVIA.Installer.WPF {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to The package signature could not be fully verified..
+        /// </summary>
+        public static string UnverifiedPackageSignature {
+            get {
+                return ResourceManager.GetString("UnverifiedPackageSignature", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Update available.
         /// </summary>
         public static string UpdateAvailable {
@@ -1963,6 +2026,15 @@ namespace ELREVIA.Installer.WPF {
         public static string VerfiyValidPath {
             get {
                 return ResourceManager.GetString("VerfiyValidPath", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The package signature is verified..
+        /// </summary>
+        public static string VerifiedPackageSignature {
+            get {
+                return ResourceManager.GetString("VerifiedPackageSignature", resourceCulture);
             }
         }
         

@@ -1,7 +1,6 @@
 using System.IO.Abstractions;
 using ELREVIA.Installer.Models;
 using ELREVIA.Installer.WPF.Messages;
-using ELREVIA.Installer.WPF.Models;
 using ELREVIA.Installer.WPF.Services;
 using ELREVIA.Installer.WPF.Utils;
 using ELREVIA.Installer.WPF.Views;

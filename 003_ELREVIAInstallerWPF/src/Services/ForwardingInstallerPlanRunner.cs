@@ -90,7 +90,7 @@ public sealed class ForwardingInstallerPlanRunner : IInstallerPlanRunner
 			observable.CanCancel = false;
 			// Paths are quoted so that spaces in them survive as single arguments.
 			var args = $"exe \"{file}\" --contentRoot \"{_contentRoot}\"";
-			if (_shellService.RunSelfElevated(args, waitForExit: true, out int exitCode))
+			if (_shellService.RunSelfElevated(args, alwaysRun: true, out int exitCode))
 			{
 				// Only exit code 0 counts as success; other codes are shown with a hint to the
 				// event log.

@@ -11,14 +11,14 @@ public interface IBlackListChecker
     /// and add-ons are blocked; NotifySustainable is nullable, so callers must handle a missing
     /// value.
     /// </summary>
-    public Task<(bool Success, bool? NotifySustainable, List<PackageInfo> PackageBlackList, List<AddOn> AddOnBlackList)> CheckPackageBlackList(IProductId update,
+    public Task<(bool blackListUsed, bool? userAccepted, List<PackageInfo> removePackages, List<AddOn> updatePackages)> CheckPackageBlackList(IProductId update,
                                                                                                                     Installation installation);
 
     /// <summary>
     /// Same check, keyed by an installation path and an explicit package list instead of an
     /// installation object.
     /// </summary>
-    public Task<(bool Success, bool? NotifySustainable, List<PackageInfo> PackageBlackList, List<AddOn> AddOnBlackList)> CheckPackageBlackList(
+    public Task<(bool shouldCheckPackages, bool? confirmSelectionResult, List<PackageInfo> addOnsToRemove, List<AddOn> addOnsToInstall)> CheckPackageBlackList(
         string installationPath,
         List<PackageInfo> packages);
 }

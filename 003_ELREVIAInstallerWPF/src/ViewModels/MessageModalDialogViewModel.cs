@@ -45,7 +45,7 @@ public class MessageModalDialogViewModel : ViewModelBase
         CancelCommand = new RelayCommand(() =>
         {
             IsDialogOpen = false;
-            navigation.CloseDialog("modal-message");
+            navigation.CloseDialog("modal-message", false);
         });
     }
 }

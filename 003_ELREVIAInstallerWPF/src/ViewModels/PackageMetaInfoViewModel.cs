@@ -4,7 +4,6 @@ using AP.ComponentModel;
 
 using ELREVIA.Installer.Models;
 using ELREVIA.Installer.WPF.Interfaces;
-using ELREVIA.Installer.WPF.Models;
 
 namespace ELREVIA.Installer.WPF.ViewModels;
 
