@@ -43,7 +43,7 @@ namespace ELREVIA.Installer
                 {
                     using (var fs = new System.IO.FileStream(packagePath, System.IO.FileMode.Open))
                     {
-                        var authZip = new AuthZipArchive(fs, ZipArchiveMode.Read);
+                        var authZip = new AuthZipArchive.AuthZipArchive(fs, ZipArchiveMode.Read);
                         // Verified only when the archive supports verification, its signature
                         // checks out and its certificate bytes exactly match the accepted
                         // certificate.
