@@ -1,0 +1,35 @@
+namespace Deployment.Repository.Internal;
+
+/// <summary>
+/// Progress and cancellation of one framework I/O operation.
+/// </summary>
+public sealed class AsyncContext
+{
+    public AsyncContext(IProgress<RepositoryProgressInfo>? progress, CancellationToken cancellationToken)
+    {
+        Progress = progress;
+        CancellationToken = cancellationToken;
+    }
+
+    public IProgress<RepositoryProgressInfo>? Progress { get; }
+
+    public CancellationToken CancellationToken { get; }
+
+    /// <summary>
+    /// Copies <paramref name="source"/> to its end, reporting the bytes copied (of the source length when it
+    /// is known).
+    /// </summary>
+    public async Task CopyAsync(Stream source, Stream destination)
+    {
+        long? total = source.CanSeek ? source.Length - source.Position : null;
+        var buffer = new byte[81920];
+        long received = 0;
+        int read;
+        while ((read = await source.ReadAsync(buffer, CancellationToken).ConfigureAwait(false)) > 0)
+        {
+            await destination.WriteAsync(buffer.AsMemory(0, read), CancellationToken).ConfigureAwait(false);
+            received += read;
+            Progress?.Report(new RepositoryProgressInfo(received, total, RepositoryProgressUnit.Bytes));
+        }
+    }
+}
