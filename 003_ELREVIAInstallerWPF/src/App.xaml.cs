@@ -44,7 +44,7 @@ public partial class App : Application
         var contentRootAppResult = contentRootAppRootCommand.Parse(args);
         string? optionValue = contentRootAppResult.ValueForOption<string>(contentRootOption);
 
-        _appServices = new AppServices(pluginProvider, isMainApp, _isCalledAsCommand, contentRootPath: optionValue);
+        _appServices = new AppServices(pluginProvider, isMainApp, _isCalledAsCommand, contentRootDir: optionValue);
         IHostEnvironment service = _appServices.GetRequiredService<IHostEnvironment>();
         string? contentPath = service.ContentRootPath;
         string filePath = Path.Combine(contentPath, StartupArgFileName);
@@ -101,7 +101,7 @@ public partial class App : Application
             }
         }
 
-        var rootCommand = new RootCommand(Resources.RootCommandDescription);
+        var rootCommand = new RootCommand(global::ELREVIA.Installer.WPF.Resources.RootCommandDescription);
         rootCommand.AddGlobalOption(new Option<string>("--culture"));
         rootCommand.AddGlobalOption(new Option<string>("--profile"));
         ParseResult parseResult = rootCommand.Parse(args);
@@ -223,15 +223,15 @@ public partial class App : Application
         await _appServices.StartAsync();
         _appServices.GetRequiredService<AppCustomizer>().ApplyCustomization();
 
-        var rootCommand = new RootCommand(Resources.RootCommandDescription);
+        var rootCommand = new RootCommand(global::ELREVIA.Installer.WPF.Resources.RootCommandDescription);
         rootCommand.AddCommand(_appServices.GetRequiredService<InstallPackagesCommand>());
         rootCommand.AddCommand(_appServices.GetRequiredService<ViewInstallationCommand>());
         rootCommand.AddCommand(_appServices.GetRequiredService<InstallPackageFileCommand>());
         rootCommand.AddCommand(_appServices.GetRequiredService<OpenProjectCommand>());
         rootCommand.AddCommand(_appServices.GetRequiredService<ExecuteCommand>());
         rootCommand.AddCommand(_appServices.GetRequiredService<HandleUrlCommand>());
-        rootCommand.AddGlobalOption(new Option<string>("--culture", Resources.CultureOptionDescription));
-        rootCommand.AddGlobalOption(new Option<string>("--profile", Resources.ProfileOptionDescription));
+        rootCommand.AddGlobalOption(new Option<string>("--culture", global::ELREVIA.Installer.WPF.Resources.CultureOptionDescription));
+        rootCommand.AddGlobalOption(new Option<string>("--profile", global::ELREVIA.Installer.WPF.Resources.ProfileOptionDescription));
 
         var commandLineBuilder = new CommandLineBuilder(rootCommand)
                                 .UseDefaults()
@@ -335,7 +335,7 @@ public partial class App : Application
         if (update != null && installationProviders?.Any(p => p.SupportedInstallerVersion < update) == true)
         {
             var provider = installationProviders.First(p => p.SupportedInstallerVersion < update);
-            messenger.Send(new NotificationMessage(string.Format(Resources.SkippingUpdate_0_Provider_1_OnlySupportsV_2, update, provider.Identifier, provider.SupportedInstallerVersion)));
+            messenger.Send(new NotificationMessage(string.Format(global::ELREVIA.Installer.WPF.Resources.SkippingUpdate_0_Provider_1_OnlySupportsV_2, update, provider.Identifier, provider.SupportedInstallerVersion)));
             return;
         }
 
@@ -378,7 +378,7 @@ public partial class App : Application
         {
             using var cancellationTokenSource = new CancellationTokenSource();
 
-            updateTask.OnProgress();
+            updateTask.OnProgress(0);
             updateTask.Description = "Retrieving update...";
             var setupPath = await updater.DownloadUpdateAsync(updateTask, cancellationTokenSource.Token);
 
@@ -389,16 +389,16 @@ public partial class App : Application
                 return false;
             }
 
-            updateTask.Description = Resources.AwaitingConfirmation;
-            if (await navigator.ShowDialogAsync("executable-information", Resources.ConfirmationDialogTitle, executableHandlerProviders.GetExecutableInformation(setupPath)) != true)
+            updateTask.Description = global::ELREVIA.Installer.WPF.Resources.AwaitingConfirmation;
+            if (await navigator.ShowDialogAsync("executable-information", global::ELREVIA.Installer.WPF.Resources.ConfirmationDialogTitle, executableHandlerProviders.GetExecutableInformation(setupPath)) != true)
             {
-                updateTask.Description = string.Format(Resources.UserDeniedStartOf0, setupPath);
+                updateTask.Description = string.Format(global::ELREVIA.Installer.WPF.Resources.UserDeniedStartOf0, setupPath);
 
                 updater.DenyUpdate();
                 return false;
             }
 
-            updateTask.OnProgress();
+            updateTask.OnProgress(0);
             updateTask.Description = "Starting update...";
             // Write out command line args
             WriteStartupArgFile(hostEnvironment.ContentRootPath);
@@ -460,7 +460,7 @@ public partial class App : Application
 
     private static async Task<UserChoice> GetUserChoice(INavigator navigatorService, IUpdater updater)
     {
-        string title = Resources.UpdateAvailable;
+        string title = global::ELREVIA.Installer.WPF.Resources.UpdateAvailable;
 
         return await navigatorService.ShowDialogAsync("self-update", title, updater.GetUpdateVersion()) == true ?
             UserChoice.Yes : UserChoice.No;

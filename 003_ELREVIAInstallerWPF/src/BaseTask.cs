@@ -217,11 +217,11 @@ public class BaseTask : ViewModelBase, IRepositoryProgress, IBaseTask
     {
         switch (stage)
         {
-            case ProgressStage.Downloading:
+            case ProgressStage.Download:
                 return Resources.DownloadingPrefix;
-            case ProgressStage.Extracting:
+            case ProgressStage.Extraction:
                 return Resources.ExtractingPrefix;
-            case ProgressStage.Copying:
+            case ProgressStage.Copy:
                 return Resources.CopyingPrefix;
             default:
                 // None and any stage not listed get no prefix, and the description is shown

@@ -725,6 +725,15 @@ namespace ELREVIA.Installer.WPF {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Runs an installer plan file..
+        /// </summary>
+        public static string ExecuteCommandDescription {
+            get {
+                return ResourceManager.GetString("ExecuteCommandDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Extracting.
         /// </summary>
         public static string ExtractingPrefix {
@@ -1202,6 +1211,15 @@ namespace ELREVIA.Installer.WPF {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to No installation was found that {0} can be installed into..
+        /// </summary>
+        public static string NoSuitableInstallationForPackage_0 {
+            get {
+                return ResourceManager.GetString("NoSuitableInstallationForPackage_0", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to No suitable installation was found for the project '{0}'..
         /// </summary>
         public static string NoSuitableInstallationFoundForProject {
@@ -1319,6 +1337,15 @@ namespace ELREVIA.Installer.WPF {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Opens a project with a suitable installation..
+        /// </summary>
+        public static string OpenProjectCommandDescription {
+            get {
+                return ResourceManager.GetString("OpenProjectCommandDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Path of the package file to install..
         /// </summary>
         public static string PackageFilePathOptionDescription {
@@ -1360,6 +1387,24 @@ namespace ELREVIA.Installer.WPF {
         public static string PerspectiveOptionDescription_PossibleValues_0 {
             get {
                 return ResourceManager.GetString("PerspectiveOptionDescription_PossibleValues_0", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to File to write the process id of the started program to..
+        /// </summary>
+        public static string PidFileOptionDescription {
+            get {
+                return ResourceManager.GetString("PidFileOptionDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The installer plan file to run..
+        /// </summary>
+        public static string PlanFileArgumentDescription {
+            get {
+                return ResourceManager.GetString("PlanFileArgumentDescription", resourceCulture);
             }
         }
         
@@ -1445,6 +1490,15 @@ namespace ELREVIA.Installer.WPF {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to The project file (or workspace) to open..
+        /// </summary>
+        public static string ProjectOptionDescription {
+            get {
+                return ResourceManager.GetString("ProjectOptionDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Register sandbox.
         /// </summary>
         public static string RegisterSandbox {
@@ -1522,6 +1576,15 @@ namespace ELREVIA.Installer.WPF {
         public static string SelectInstallation {
             get {
                 return ResourceManager.GetString("SelectInstallation", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Select the installation to install {0} into..
+        /// </summary>
+        public static string SelectInstallationForPackage_0 {
+            get {
+                return ResourceManager.GetString("SelectInstallationForPackage_0", resourceCulture);
             }
         }
         

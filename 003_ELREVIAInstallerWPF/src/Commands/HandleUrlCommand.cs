@@ -190,7 +190,7 @@ internal class HandleUrlCommand : GUICommand
 
     private Task<bool?> ShowMessageBox(string title, string message, System.Windows.MessageBoxButton button = System.Windows.MessageBoxButton.YesNo)
     {
-        var viewModel = new MessageBoxViewModel(title, message, button);
+        var viewModel = new MessageBoxViewModel(title, message, button, System.Windows.MessageBoxImage.None);
 
         return _navigator.ShowDialogAsync("message-box", title, viewModel);
     }

@@ -8,6 +8,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.CommandLine;
+using System.CommandLine.Invocation;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -33,6 +34,31 @@ namespace ELREVIA.Installer.WPF.Commands
         private string _startArgs = null;
         private string _pidFile = null;
         private readonly List<string> _knownFbsExtensions = new() { ".devicesws", ".projectsws" };
+
+        /// <summary>
+        /// The command-line program that creates a suitable installation ships next to this program.
+        /// </summary>
+        private const string CliFileName = "ELREVIA.ValreFen.CLI.exe";
+
+        public OpenProjectCommand(INavigator navigationService, IInstallationTarget installationTarget, IInstallerService installerService,
+            IDialogService dialogService, IShellService shellService, ICustomization customization, IInstallationImportExport importExport)
+            : base(CommandNames.OpenProject, Resources.OpenProjectCommandDescription)
+        {
+            _navigationService = navigationService;
+            _installationTarget = installationTarget;
+            _installerService = installerService;
+            _dialogService = dialogService;
+            _shellService = shellService;
+            _customization = customization;
+            _importExport = importExport;
+            _cliFile = Path.Combine(AppContext.BaseDirectory, CliFileName);
+            // A workspace relaunches the program with "--open".
+            AddAlias("--" + CommandNames.OpenProject);
+            AddOption(new Option<FileInfo>(OptionNames.Project, Resources.ProjectOptionDescription) { IsRequired = true });
+            AddOption(new Option<string>(OptionNames.StartArgs, Resources.StartArgsOptionDescription));
+            AddOption(new Option<string>(OptionNames.PidFile, Resources.PidFileOptionDescription));
+            Handler = CommandHandler.Create<FileInfo, string, string, IConsole>(OpenProjectAsync);
+        }
 
         public async Task<int> OpenProjectAsync(FileInfo project, string startArgs, string pidFile, IConsole console)
         {
@@ -333,7 +359,6 @@ namespace ELREVIA.Installer.WPF.Commands
                 descriptionText = string.Format(Resources.SelectOpen, fileName ?? "");
             }
             return new SelectInstallationViewValues(suitableInstallations, descriptionText, infoText,
-                                                    showOpenExisting: true,
                                                     createNewButtonProperties: GetCreateNewButtonProperties(projectInspector));
         }
 

@@ -83,7 +83,7 @@ internal sealed class ViewInstallationCommand : GUICommand
 		}
 
 		// show UI
-		await _navigationService.ShowWindowAsync();
+		await _navigationService.ShowWindowAsync("win-main");
 
 		// cache perspective
 		if ((perspective is not null) && _supportedPerspectives.Any(p => p == perspective))

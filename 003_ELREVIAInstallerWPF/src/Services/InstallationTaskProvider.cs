@@ -287,12 +287,12 @@ namespace ELREVIA.Installer.WPF.Services
                 }
                 // Progress is moved out of the copy stage on both success and failure, so the UI
                 // never stays stuck in the copy state.
-                progress?.Report(ProgressStage.Delete);
+                progress?.Report(ProgressStage.None);
                 return destinationFilePath;
             }
             catch
             {
-                progress?.Report(ProgressStage.Delete);
+                progress?.Report(ProgressStage.None);
                 // Any failure, including the sanity check, gives null, and DownloadPackagesTask
                 // then keeps using the package in its current place.
                 return null; //Fallback to user temp directory

@@ -416,7 +416,7 @@ namespace ELREVIA.Installer.WPF.Services
                     // otherwise nothing happens.
                     CloseDialogByWindowKey(windowKey, result, dialog);
                 }
-                else if (dialog is not MainWindow)
+                else if (dialog is not WPF.MainWindow)
                 {
                     // Without a key, the main window is never closed.
                     CloseDialog(dialog, windowKey, result);

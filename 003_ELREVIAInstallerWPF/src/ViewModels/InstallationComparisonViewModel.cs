@@ -215,7 +215,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
             var baseInstallationConfigFiltered = baseInstallationConfiguration.Where(x => _config.HideInUI(x.Package.Key.Id) == false).ToList();
             var compareInstallationConfigFiltered = compareInstallationConfiguration.Where(x => _config.HideInUI(x.Package.Key.Id) == false).ToList();
             
-            var ret = new SimpleAddOnTree.AddOnListComparer().Compare(baseInstallationConfigFiltered, compareInstallationConfigFiltered);
+            var ret = new AddOnTree.SimpleAddOnTree.AddOnListComparer().Compare(baseInstallationConfigFiltered, compareInstallationConfigFiltered);
             TreeViewData = ret.List1;
             TreeViewData2 = ret.List2;
         }

@@ -407,7 +407,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
 
         private void LegalNotes()
         {
-            Customization customization = new Customization("PLC Designer Installer");
+            var customization = new Lanrovel.Engineering.Customization.Lanrovel.Customization("PLC Designer Installer");
             LegalNotesForm legalNotesForm = new LegalNotesForm(customization, Resources.ELREVIA);
             legalNotesForm.ShowDialog();
         }

@@ -23,7 +23,7 @@ using PackageInfo = ELREVIA.Installer.Models.PackageInfo;
 
 namespace ELREVIA.Installer.WPF.ViewModels;
 
-public abstract class NewProductInstallationViewModelBase : ViewModelBase, INewProductInstallationViewModelBase
+public abstract class NewProductInstallationViewModelBase : ViewModelBase, INewProductInstallationViewModelBase, IWizardPage
 {
     private readonly Dictionary<string, List<string>> _errors = new();
     private readonly IDispatcher           _currentDispatcherWrapper;

@@ -31,7 +31,7 @@ public abstract class ProjectInspector
 
     public string? ProfileName { get; protected set; }
 
-    public abstract IEnumerable<Installation> GetMatchingInstallations(IEnumerable<Installation> localInstallations, bool ignoreEssentials, bool considerProfile7);
+    public abstract IEnumerable<Installation> GetMatchingInstallations(IEnumerable<Installation> localInstallations, bool ignoreEssentials, bool considerProfile7 = false);
     public abstract string GetProfile();
     public abstract string GetProfile7();
     

@@ -63,11 +63,9 @@ public partial class AddOnSelectionViewModel : ViewModelBase, IActivatable, IWiz
         _wizardHost.SetButtonText(Resources.Install);
 
         TreeViewModel = new AddOnTreeViewModel(
-            isX64: _newInstallationParameter.Architecture == Architecture.X64,
+            requires64Bit: _newInstallationParameter.Architecture == Architecture.X64,
             new AddOnTreeSelectParameter { SelectAll = true, SelectFromConfiguration = true },
-            settingsProvider: _settingsProvider,
-            disableCheckBoxes: true,
-            isForAddOnSelection: true);
+            settingsProvider: _settingsProvider);
 
         var packagesFromServer = await _packageRepositoryProvider.GetBrowseDataAsync(_newInstallationParameter.AddOnChannel, cancellationToken: cancellationToken);
 

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using ELREVIA.Installer.Services;
 using ELREVIA.Installer.Services.Sandbox;
 using ELREVIA.Installer.Utils;
+using ELREVIA.Installer.WPF.Utils;
 using ELREVIA.Installer.WPF.ViewModels.Wizard;
 using Deployment.Repository.Setup;
 

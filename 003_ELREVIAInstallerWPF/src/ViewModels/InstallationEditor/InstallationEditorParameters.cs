@@ -1,0 +1,30 @@
+using ELREVIA.Installer.Models;
+
+namespace ELREVIA.Installer.WPF.ViewModels.InstallationEditor;
+
+/// <summary>
+/// Opens the installation editor for an installation; the editor adds the add-ons the user keeps
+/// to SelectedAddOns, the caller's own list.
+/// </summary>
+public sealed class InstallationEditorParameters
+{
+    public InstallationEditorParameters(Installation installation, List<AddOn> selectedAddOns)
+    {
+        Installation = installation;
+        SelectedAddOns = selectedAddOns;
+    }
+
+    public Installation Installation { get; }
+
+    public List<AddOn> SelectedAddOns { get; }
+}
+
+/// <summary>
+/// An add-on of the editor and the add-ons it references.
+/// </summary>
+public sealed class PackageDependency
+{
+    public AddOn AddOn { get; set; }
+
+    public List<AddOn> DependsOn { get; set; } = new();
+}
