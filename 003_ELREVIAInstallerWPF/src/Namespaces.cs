@@ -9,3 +9,12 @@ namespace ELREVIA.Installer.WPF.ViewModels.Dialog { }
 namespace ELREVIA.Installer.WPF.Views.SetupConfiguration { }
 namespace AP.Diagnostics { }
 namespace AP.ComponentModel { }
+namespace ELREVIA.Installer.Api.Models { }
+namespace ELREVIA.Installer.Extensions { }
+namespace ELREVIA.Installer.Implementation.Model { }
+namespace ELREVIA.Installer.Interfaces.Packages { }
+namespace ELREVIA.Installer.Models.VersionedDependency { }
+namespace ELREVIA.Installer.Services.IEC { }
+namespace ELREVIA.Installer.Services.InstallationExecution { }
+namespace ELREVIA.Installer.Services.WorkingCopyServices { }
+namespace ELREVIA.Installer.Utilities.Extensions { }

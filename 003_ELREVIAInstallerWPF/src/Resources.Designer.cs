@@ -1544,6 +1544,15 @@ namespace ELREVIA.Installer.WPF {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Sandbox directory:.
+        /// </summary>
+        public static string SandboxDirectory {
+            get {
+                return ResourceManager.GetString("SandboxDirectory", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Relative paths are not supported in a sandbox..
         /// </summary>
         public static string SandboxRelativePathsNotSupported {

@@ -102,7 +102,7 @@ namespace ELREVIA.Installer.WPF.Commands
             var action = new InstallPackagesAction(
                 parsedPackages.Select(PackageInfo.FromId),
                 commandLineArguments.PackageFilePath == null ? null : new[] {commandLineArguments.PackageFilePath.FullName},
-                commandLineArguments.Channel)
+                commandLineArguments.Channel, includeDependencies: true, silent: false)
             {
                 InstallationPath = commandLineArguments.Location.FullName,
                 UserEnvironmentVariableFile = commandLineArguments.UserVariables,

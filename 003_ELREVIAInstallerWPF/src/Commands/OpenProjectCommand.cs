@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using System.CommandLine;
-using System.CommandLine.Invocation;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -57,7 +56,7 @@ namespace ELREVIA.Installer.WPF.Commands
             AddOption(new Option<FileInfo>(OptionNames.Project, Resources.ProjectOptionDescription) { IsRequired = true });
             AddOption(new Option<string>(OptionNames.StartArgs, Resources.StartArgsOptionDescription));
             AddOption(new Option<string>(OptionNames.PidFile, Resources.PidFileOptionDescription));
-            Handler = CommandHandler.Create<FileInfo, string, string, IConsole>(OpenProjectAsync);
+            Handler = System.CommandLine.Invocation.CommandHandler.Create<FileInfo, string, string, IConsole>(OpenProjectAsync);
         }
 
         public async Task<int> OpenProjectAsync(FileInfo project, string startArgs, string pidFile, IConsole console)
@@ -299,7 +298,7 @@ namespace ELREVIA.Installer.WPF.Commands
 
         private SelectInstallationViewValues GetViewValues(string projectFile)
         {
-            var localInstallations = _installationTarget.GetLocalInstallations(force: false).ToList();
+            var localInstallations = _installationTarget.GetLocalInstallations(showWarning: false).ToList();
             Utils.ProjectInspector.ProjectInspector projectInspector = null;
             string descriptionText = null;
             string infoText = null;

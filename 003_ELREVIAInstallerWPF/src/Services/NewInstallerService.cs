@@ -38,7 +38,7 @@ namespace ELREVIA.Installer.WPF.Services
 		{
 			// Add-ons are flagged only when the package list is non-null and non-empty, matching
 			// the condition that adds the install action.
-			CreateInstallationAction item = new CreateInstallationAction(parameter.Version, null, parameter.InstallationName, parameter.SetupChannel, parameter.PackagesToInstall != null && parameter.PackagesToInstall.Any(), subscribeToArtifactServer: false, doNotSetupAdapters: true, parameter.AddOnChannel)
+			CreateInstallationAction item = new CreateInstallationAction(parameter.Version, null, parameter.InstallationName, parameter.SetupChannel, parameter.PackagesToInstall != null && parameter.PackagesToInstall.Any(), silent: false, installServices: true, parameter.AddOnChannel)
 			{
 				SeparateRepositories = parameter.SeparateRepositories
 			};
@@ -46,7 +46,7 @@ namespace ELREVIA.Installer.WPF.Services
 			if (parameter.PackagesToInstall != null && parameter.PackagesToInstall.Count > 0)
 			{
 				IPackageRepository packageRepository = _packageRepositoryProvider[parameter.AddOnChannel];
-				InstallPackagesAction item2 = new InstallPackagesAction(parameter.PackagesToInstall, null, packageRepository.Name, setAsDefaultRepo: false)
+				InstallPackagesAction item2 = new InstallPackagesAction(parameter.PackagesToInstall, null, packageRepository.Name, includeDependencies: true, silent: false)
 				{
 					Requires64Bit = parameter.Architecture == Architecture.Bit64
 				};

@@ -172,7 +172,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
 
         private void TryStartComparison()
         {
-            var baseInstallationConfiguration = BaseInstallation?.AddOns;
+            IEnumerable<AddOn> baseInstallationConfiguration = BaseInstallation?.AddOns;
             // A configuration file is used only when no installation is selected for this side.
             if (BaseInstallation is null && !string.IsNullOrEmpty(BaseInstallationConfiguration))
             {
@@ -189,7 +189,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 }
             }
 
-            var compareInstallationConfiguration = CompareInstallation?.AddOns;
+            IEnumerable<AddOn> compareInstallationConfiguration = CompareInstallation?.AddOns;
             if (CompareInstallation is null && !string.IsNullOrEmpty(CompareInstallationConfiguration))
             {
                 // first try to import complete installation config, otherwise only add-on-config

@@ -14,6 +14,7 @@ using ELREVIA.Installer.WPF.Services;
 using ELREVIA.Installer.WPF.Utils;
 using ELREVIA.Installer.WPF.ViewModels.Wizard;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
 using Deployment.Repository;
 using Deployment.Repository.Package;

@@ -18,13 +18,3 @@ public sealed class InstallationEditorParameters
 
     public List<AddOn> SelectedAddOns { get; }
 }
-
-/// <summary>
-/// An add-on of the editor and the add-ons it references.
-/// </summary>
-public sealed class PackageDependency
-{
-    public AddOn AddOn { get; set; }
-
-    public List<AddOn> DependsOn { get; set; } = new();
-}

@@ -98,7 +98,7 @@ public partial class AddOnSelectionViewModel : ViewModelBase, IActivatable, IWiz
         var allAddOns = packagesFromServer
             .Where(x => !config.HideInUI(x.Key.Id, x.Key.Id2) && !config.NoInstall(x.Key.Id, x.Key.Id2))
             .ToList();
-        TreeViewModel!.CreateAddOnTreeFromInstallationConfig(_newInstallationParameter.PackagesToInstall, allAddOns);
+        TreeViewModel!.CreateAddOnTreeFromInstallationConfig(_newInstallationParameter.PackagesToInstall, allAddOns, areWarningsVisible: true);
         // The handler is attached to the tree instance created in Execute, so a fresh tree gets
         // its own subscription.
         TreeViewModel!.AddOnCheckedUpdated += (_, _, _) => OnNodePropertyChanged();
