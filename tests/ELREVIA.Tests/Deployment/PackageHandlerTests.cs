@@ -52,13 +52,22 @@ public sealed class PackageHandlerTests : IDisposable
     private string WritePackage(params (string Name, string Content)[] entries)
     {
         var path = Path.Combine(_folder, Path.GetRandomFileName() + ".package");
-        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
-        foreach (var (name, content) in entries)
-        {
-            using var writer = new StreamWriter(zip.CreateEntry(name).Open());
-            writer.Write(content);
-        }
+        File.WriteAllBytes(path, Zip(entries));
         return path;
+    }
+
+    internal static byte[] Zip(params (string Name, string Content)[] entries)
+    {
+        var bytes = new MemoryStream();
+        using (var zip = new ZipArchive(bytes, ZipArchiveMode.Create))
+        {
+            foreach (var (name, content) in entries)
+            {
+                using var writer = new StreamWriter(zip.CreateEntry(name).Open());
+                writer.Write(content);
+            }
+        }
+        return bytes.ToArray();
     }
 
     // Reads a .package the way the installer's LocalPackageHandler does: analyzer, else an empty stream.
