@@ -82,7 +82,7 @@ public partial class AddOnSelectionViewModel : ViewModelBase, IActivatable, IWiz
         else
         {
             var packageRepository = _packageRepositoryProvider[_newInstallationParameter.AddOnChannel];
-            var allAddOns = await _packageRepositoryProvider.GetAllAddOns(packageRepository, cancellationToken: cancellationToken);
+            var allAddOns = await _packageRepositoryProvider.GetAllAddOns(packageRepository, null, cancellationToken);
 
             CreateTreeView(allAddOns.Select(x => new PackageInfo(x)));
         }

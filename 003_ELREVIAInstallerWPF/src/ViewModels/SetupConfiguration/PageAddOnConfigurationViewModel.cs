@@ -252,7 +252,7 @@ public class PageAddOnConfigurationViewModel : ViewModelBase, IWizardPage
         IDictionary<PackageKey, ArtifactId<PackageKey, SemanticVersion>?> packages = new Dictionary<PackageKey, ArtifactId<PackageKey, SemanticVersion>?>();
         if (_browseDataList != null)
         {
-            await foreach (var dependency in _packageRepositoryProvider.ResolveDependencies(packageRepository, selectedAddOn, _localPackageHandler, packages))
+            await foreach (var dependency in _packageRepositoryProvider.ResolveDependencies(packageRepository, selectedAddOn, _localPackageHandler, packages, null, CancellationToken.None))
             {
                 // Each dependency is handled on the thread pool and awaited before the next one,
                 // so the two collections are never written concurrently.
