@@ -28,16 +28,17 @@ namespace ELREVIA.Installer.Services
             {
                 new SemanticVersionConverter(), new VersionConverter(),
                 JsonSubtypesConverterBuilder
-                    .Of<IInstallerAction>(typeField: "Type")
-                    .RegisterSubtype<RemoveInstallationAction>(discriminatorValue: InstallerActions.RemoveInstallation)
-                    .RegisterSubtype<CreateInstallationAction>(discriminatorValue: InstallerActions.CreateInstallation)
-                    .RegisterSubtype<InstallPackagesAction>(discriminatorValue: InstallerActions.InstallPackages)
-                    .RegisterSubtype<UninstallPackagesAction>(discriminatorValue: InstallerActions.UninstallPackages)
-                    .RegisterSubtype<SetDefaultGatewayServiceAction>(discriminatorValue: InstallerActions.SetDefaultGatewayService)
-                    .RegisterSubtype<SetControlWinServiceAction>(discriminatorValue: InstallerActions.SetControlWinService)
-                    .RegisterSubtype<CreateSandboxAction>(discriminatorValue: InstallerActions.CreateSandbox)
-                    .RegisterSubtype<InstallPrerequisitesAction>(discriminatorValue: InstallerActions.InstallPrerequisites)
-                    .RegisterSubtype<InstallGatewayAction>(discriminatorValue: InstallerActions.InstallGateway)
+                    .Of<IInstallerAction>("Type")
+                    .RegisterSubtype<RemoveInstallationAction>(InstallerActions.RemoveInstallation)
+                    .RegisterSubtype<CreateInstallationAction>(InstallerActions.CreateInstallation)
+                    .RegisterSubtype<InstallPackagesAction>(InstallerActions.InstallPackages)
+                    .RegisterSubtype<UninstallPackagesAction>(InstallerActions.UninstallPackages)
+                    .RegisterSubtype<SetDefaultGatewayServiceAction>(InstallerActions.SetDefaultGatewayService)
+                    .RegisterSubtype<SetControlWinServiceAction>(InstallerActions.SetControlWinService)
+                    .RegisterSubtype<CreateSandboxAction>(InstallerActions.CreateSandbox)
+                    .RegisterSubtype<InstallPrerequisitesAction>(InstallerActions.InstallPrerequisites)
+                    .RegisterSubtype<InstallGatewayAction>(InstallerActions.InstallGateway)
+                    .RegisterSubtype<UninstallPackSuiteAction>(InstallerActions.UninstallPackSuite)
                     .SerializeDiscriminatorProperty()
                     .Build()
             },
@@ -58,6 +59,7 @@ namespace ELREVIA.Installer.Services
             public const string CreateSandbox = "CreateSandbox";
             public const string InstallPrerequisites = "InstallPrerequisites";
             public const string InstallGateway = "InstallGateway";
+            public const string UninstallPackSuite = "UninstallPackSuite";
         }
 
         public JsonInstallationImportExport(ISettingsProvider settingsProvider)
