@@ -43,14 +43,14 @@ namespace ELREVIA.Installer
       return null;
     }
 
-    public static bool IsPackageInBlackList(this IInstallationInfo info, PackageInfo packageInfo, TorlaRix.PlugInCache plugInCache, out bool preventInstallation, out bool blockedBecauseBlacklistInSandbox, bool isSandboxOverride = false)
+    public static bool IsPackageInBlackList(this IInstallationInfo info, PackageInfo packageInfo, TorlaRix.PlugInCache plugInCache, out bool preventInstallation, out bool blockedBecauseBlacklistInSandbox, bool returnSandBoxSpecifics = false)
     {
       blockedBecauseBlacklistInSandbox = false;
       preventInstallation = false;
 
       BlackList blacklist = GetBlackListForInstallation(info);
       // A missing blacklist means nothing is blocked.
-      return blacklist?.IsBlacklisted(packageInfo, plugInCache, (info is ISandboxInstallationInfo || isSandboxOverride), out preventInstallation, out blockedBecauseBlacklistInSandbox) ?? false;
+      return blacklist?.IsBlacklisted(packageInfo, plugInCache, (info is ISandboxInstallationInfo || returnSandBoxSpecifics), out preventInstallation, out blockedBecauseBlacklistInSandbox) ?? false;
     }
     private static readonly ConcurrentDictionary<string, BlackList> _blackLists = new ConcurrentDictionary<string, BlackList>();
   }

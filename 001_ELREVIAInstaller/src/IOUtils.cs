@@ -71,7 +71,7 @@ namespace ELREVIA.Installer
             return string.Compare(GetFullPath(pathA), GetFullPath(pathB), StringComparison.InvariantCultureIgnoreCase);
         }
 
-        public static string GetFullPath(string path, IFileSystem fs = null)
+        public static string GetFullPath(this string path, IFileSystem fs = null)
         {
             if (string.IsNullOrWhiteSpace(path))
             {
@@ -84,7 +84,7 @@ namespace ELREVIA.Installer
             return fs.Path.GetFullPath(path).TrimEnd(fs.Path.DirectorySeparatorChar, fs.Path.AltDirectorySeparatorChar);
         }
 
-        public static bool DirectoryContains(string directoryPath, string path)
+        public static bool DirectoryContains(this string directoryPath, string path)
         {
             if (string.IsNullOrWhiteSpace(directoryPath) || string.IsNullOrWhiteSpace(path))
             {

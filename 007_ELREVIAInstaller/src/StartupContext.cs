@@ -5,10 +5,10 @@ namespace ELREVIA.Installer
     /// </summary>
     public enum StartupContext
     {
-        Start, 
-        PackageInstallation,
-        PackageUninstallation,
-        Migration,
-        SignatureVerification
+        None,
+        Install,
+        Uninstall,
+        MigrateToAdditionalFolder,
+        GetSignatureVerifications
     }
 }

@@ -18,7 +18,8 @@ namespace ELREVIA.Installer.Services
     public enum PackageManagerFeature
     {
         None,
-        InstallAll,
+        Install,
+        InstallPackages,
         GetSignatureVerifications,
         UninstallAll
     }
@@ -50,8 +51,8 @@ namespace ELREVIA.Installer.Services
         /// Installs several packages in one call, which is the InstallAll feature; check Supports
         /// first.
         /// </summary>
-        Task<bool> InstallPackages(IInstallationInfo installation, IEnumerable<PackageInfo> packages, IEnumerable<string> profiles, bool silent,
-            IProgress<IPackageInstallProgress> progress, string userEnvironmentVariablesFile, CancellationToken cancellationToken);
+        Task<bool> InstallPackages(IInstallationInfo installation, IEnumerable<PackageInfo> packages, IEnumerable<string> profiles = null, bool silent = false,
+            IProgress<IPackageInstallProgress> progress = null, string userEnvironmentVariablePath = null, CancellationToken cancellationToken = default);
 
         Task<bool> UninstallPackage(Installation installation, ArtifactId<PackageKey, SemanticVersion> packageId, bool silent);
 

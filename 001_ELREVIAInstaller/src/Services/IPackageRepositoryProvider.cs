@@ -31,14 +31,14 @@ namespace ELREVIA.Installer.Services
         /// Loads the add-on description for one package version from the repository.
         /// </summary>
         Task<AddOn> GetAddOn(IPackageRepository repository, PackageKey key, SemanticVersion version,
-            IRepositoryProgress progress, CancellationToken cancellationToken);
+            IRepositoryProgress progress = null, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Get a package (coming from a repository)
         /// </summary>
         /// <param name="packageId">id</param>
         /// <returns>filepath of the package if found, "" otherwise</returns>
-        Task<string> GetPackage(IPackageRepository repository, ArtifactId<PackageKey, SemanticVersion> packageId, IRepositoryProgress progress, CancellationToken cancellationToken, string targetFolder = null);
+        Task<string> GetPackage(IPackageRepository repository, ArtifactId<PackageKey, SemanticVersion> packageId, IRepositoryProgress progress = null, CancellationToken cancellationToken = default, string targetFolder = null);
 
         /// <summary>
         /// Get a package (coming from a repository)
@@ -68,11 +68,11 @@ namespace ELREVIA.Installer.Services
         /// <param name="exclude">key-value pair of packages that should not be included in the resolution</param>
         /// <param name="progress">status updates can be put here</param>
         /// <param name="cancellationToken">stops the resolving operation</param>
-        /// <param name="hideReferencesInUI">true if referenced packages should not be displayed in the list of packages</param>
+        /// <param name="hideInUI">true if referenced packages should not be displayed in the list of packages</param>
         /// <returns>true iff the resolving process was not aborted</returns>
         Task<bool> ResolveAllDependenciesAsync(IPackageRepository repository, ILocalPackageHandler packageHandler,
             IList<PackageInfo> packages, IDictionary<PackageKey, ArtifactId<PackageKey, SemanticVersion>> exclude,
-            IRepositoryProgress progress, CancellationToken cancellationToken, bool hideReferencesInUI);
+            IRepositoryProgress progress = null, CancellationToken cancellationToken = default, bool hideInUI = false);
 
         /// <summary>
         /// Returns all dependencies of a package
@@ -131,8 +131,8 @@ namespace ELREVIA.Installer.Services
     /// </summary>
     public enum ProcessProgressFileResult
     {
-        ImplicitContinue,
-        ExplicitContinue,
-        Cancel
+        None,
+        ContinueWaitingForResponse,
+        CancelWaitingForResponse
     }
 }

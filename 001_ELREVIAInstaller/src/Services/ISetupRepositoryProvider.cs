@@ -18,7 +18,7 @@ namespace ELREVIA.Installer.Services
         /// <summary>
         /// Downloads the setup and returns the path of the file; targetDir chooses the folder.
         /// </summary>
-        Task<string> GetSetup(ISetupRepository repository, ArtifactId<SetupKey, SetupVersion> setup, IRepositoryProgress progress, CancellationToken cancellationToken, string targetDir = null);
+        Task<string> GetSetup(ISetupRepository repository, ArtifactId<SetupKey, SetupVersion> setup, IRepositoryProgress progress = null, CancellationToken cancellationToken = default, string targetDir = null);
 
         /// <summary>
         /// Browse data for the channel, with all versions of one setup key grouped together.

@@ -20,7 +20,7 @@ namespace ELREVIA.Installer.Services
             AddOnChannel = addOnChannel ?? throw new ArgumentNullException("addOnChannel");
             SetupChannel = setupChannel ?? throw new ArgumentNullException("setupChannel");
             Architecture = Architecture.x64;
-            UpdateMode = UpdateMode.Mode.All;
+            UpdateMode = Models.UpdateMode.Mode.All;
             UseNewestCompatibleVersions = false;
         }
 

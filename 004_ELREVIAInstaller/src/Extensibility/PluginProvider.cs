@@ -77,7 +77,7 @@ namespace ELREVIA.Installer.Extensibility
         {
             if (this.Customization.TryGetValue("Services", "Identifier", out string brand))
             {
-                var normalized = ELREVIA.Utilities.IO.IOUtils.MakeValidFileName(brand)?.Trim().Trim('-');
+                var normalized = IOUtils.MakeValidFileName(brand)?.Trim().Trim('-');
                 if (!String.IsNullOrWhiteSpace(normalized))
                 {
                     return normalized;
@@ -86,7 +86,7 @@ namespace ELREVIA.Installer.Extensibility
 
             if (InstallationProviders.Any())
             {
-                var normalized = ELREVIA.Utilities.IO.IOUtils.MakeValidFileName(InstallationProviders.First().Identifier)?.Trim()?.Trim('-');
+                var normalized = IOUtils.MakeValidFileName(InstallationProviders.First().Identifier)?.Trim()?.Trim('-');
                 if (!String.IsNullOrWhiteSpace(normalized))
                 {
                     return normalized;

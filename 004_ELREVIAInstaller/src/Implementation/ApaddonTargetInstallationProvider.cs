@@ -49,7 +49,7 @@ namespace ELREVIA.Installer.Implementation
         {
             // An unparsable generation gives a null Version, which is passed on without a check.
             Version.TryParse(generation, out var generationVersion);
-            return new ApaddonProductId(generationVersion, null, bit);
+            return new ApaddonProductId(generationVersion, null, bit, null);
         }
 
         /// <inheritdoc />

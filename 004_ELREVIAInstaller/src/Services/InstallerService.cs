@@ -634,7 +634,7 @@ namespace ELREVIA.Installer.Services
                 // cancels with the product, bit and generation in the message.
                 if (setupFile == null ||
                     !await _installationTarget.InstallAsync(setupFile, productId, productId.IsModular,
-                        destinationFolder, installationName, silent, noPackages, optionalPackages: false, withPlugInSysRequirement: true))
+                        destinationFolder, installationName, silent, noPackages, separateRepositories: false, installServices: true))
                 {
                     throw new OperationCanceledException($"The installation of '{setupId.Key.Product} {setupId.Key.Bit} {setupId.Key.Generation}' failed.");
                 }

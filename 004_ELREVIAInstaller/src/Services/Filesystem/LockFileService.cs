@@ -15,7 +15,7 @@ namespace ELREVIA.Installer.Services.Filesystem
         public void Lock(string path)
         {
             //Lowercase the path to be sure that it is not using different casing (although windows should be case insensitive)
-            path = path.ToLower();
+            var key = path.ToLower();
             if (!File.Exists(path))
             {
                 throw new System.ArgumentException("File not found: " + path);
@@ -25,14 +25,14 @@ namespace ELREVIA.Installer.Services.Filesystem
             // which would drop one stream without closing it.
             lock (_sync)
             {
-                if (_lockedFiles.ContainsKey(path))
+                if (_lockedFiles.ContainsKey(key))
                 {
                     //Is already locked - no need to lock again
                     return;
                 }
                 // While this handle stays open, FileShare.Read lets others read but not write or
                 // delete the file.
-                _lockedFiles[path] = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+                _lockedFiles[key] = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             }
         }
 
