@@ -8,8 +8,8 @@ namespace ELREVIA.Tests.Installer;
 
 public sealed class CompatibilityChecksTests : IDisposable
 {
-    private const string Bounded = "1b0e5a4c-2d3f-4e5a-8b6c-7d8e9f0a1b2c";
-    private const string Always = "2c1f6b5d-3e4a-4f6b-9c7d-8e9fa0b1c2d3";
+    private const string Prevented = "1b0e5a4c-2d3f-4e5a-8b6c-7d8e9f0a1b2c";
+    private const string Listed = "2c1f6b5d-3e4a-4f6b-9c7d-8e9fa0b1c2d3";
     private const string Other = "3d2a7c6e-4f5b-4a7c-8d8e-9fa0b1c2d3e4";
     private readonly string _root = Directory.CreateTempSubdirectory("compat").FullName;
 
@@ -20,8 +20,15 @@ public sealed class CompatibilityChecksTests : IDisposable
         File.WriteAllText(Path.Combine(pm, "PackageManagement.plugin.dll"), "");
         File.WriteAllText(Path.Combine(pm, "BlackList", "BlackList.xml"), $"""
             <BlackList>
-              <BlackListEntry><PackageGuid>{Bounded}</PackageGuid><VersionOlderThan>2.0.0.0</VersionOlderThan><PreventInstallation>true</PreventInstallation></BlackListEntry>
-              <BlackListEntry><PackageGuid>{Always}</PackageGuid><VersionOlderThan>*</VersionOlderThan></BlackListEntry>
+              <BlackListEntry>
+                <PackageGuid>{Prevented}</PackageGuid>
+                <VersionOlderThan>2.0.0.0</VersionOlderThan>
+                <PreventInstallation>true</PreventInstallation>
+              </BlackListEntry>
+              <BlackListEntry>
+                <PackageGuid>{Listed}</PackageGuid>
+                <VersionOlderThan>2.0.0.0</VersionOlderThan>
+              </BlackListEntry>
             </BlackList>
             """);
     }
@@ -29,9 +36,9 @@ public sealed class CompatibilityChecksTests : IDisposable
     public void Dispose() => Directory.Delete(_root, true);
 
     [Theory]
-    [InlineData(Bounded, "1.5.0.0", 32, false, false)]
-    [InlineData(Bounded, "2.0.0.0", 32, false, true)]
-    [InlineData(Always, "9.0.0.0", 32, false, false)]
+    [InlineData(Prevented, "1.5.0.0", 32, false, false)]
+    [InlineData(Prevented, "2.0.0.0", 32, false, true)]
+    [InlineData(Listed, "1.5.0.0", 32, false, true)]
     [InlineData(Other, "1.0.0.0", 64, false, false)]
     [InlineData(Other, "1.0.0.0", 64, true, true)]
     public async Task BlacklistedAndNot64BitPackagesCannotBeInstalled(string id, string version, int bit, bool isDependency, bool expected)
