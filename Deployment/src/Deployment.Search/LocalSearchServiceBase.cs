@@ -29,9 +29,11 @@ public abstract class LocalSearchServiceBase<TKey, TVersion, TSearchCriteria, TP
     public IObservable<ArtifactId<TKey, TVersion>> Search(params TSearchCriteria[] searchCriteria) =>
         Observable.FromAsync(async cancellationToken =>
         {
+            // The first search starts the first crawl if nothing else has.
+            var initialization = _crawler.WaitForInitializationAsync(cancellationToken);
             if (WaitForInitialization)
             {
-                await _crawler.WaitForInitializationAsync(cancellationToken).ConfigureAwait(false);
+                await initialization.ConfigureAwait(false);
             }
             using var dbProxy = _crawler.CreateSearchDbProxy();
             return searchCriteria
