@@ -216,10 +216,15 @@ namespace ELREVIA.Installer.Services
         }
 
         /// <summary>
-        /// No package search service yet: Search finds nothing in any channel.
+        /// Each channel is searched by reading the manifests in its repository.
         /// </summary>
         protected override Task InitializeSearchServices(IDictionary<string, ISearchService<PackageKey, SemanticVersion, PackageSearchCriteria>> searchServices)
         {
+            foreach (var (channel, repository) in _repositories.Where(entry => entry.Key.Length > 0))
+            {
+                searchServices[channel] = new ManifestSearchService(repository);
+            }
+
             return Task.CompletedTask;
         }
 
@@ -259,6 +264,29 @@ namespace ELREVIA.Installer.Services
             }
 
             return result;
+        }
+    
+        /// <summary>
+        /// Finds the packages whose manifest matches one of the criteria, newest first per key.
+        /// </summary>
+        private sealed class ManifestSearchService(IPackageRepository repository) : ISearchService<PackageKey, SemanticVersion, PackageSearchCriteria>
+        {
+            public bool WaitForInitialization { get; set; }
+
+            public bool? IsSearchDatabaseInitialized => true;
+
+            public IObservable<ArtifactId<PackageKey, SemanticVersion>> Search(params PackageSearchCriteria[] searchCriteria) =>
+                repository.EnumerateKeys()
+                    .SelectMany(key => repository.EnumerateVersions(key).ToList().SelectMany(ids => ids.AsEnumerable().Reverse()))
+                    .Select(id => Observable.FromAsync(async cancellationToken =>
+                    {
+                        using var metadata = await repository.GetMetadataAsync(id.Key, id.Version, null, null, cancellationToken);
+                        var manifest = PackageHandler.Bare.GetPackageManifest(metadata);
+                        var xml = PackageHandler.Bare.GetPackageManifestXml(metadata);
+                        return searchCriteria.Any(criteria => criteria.IsMatch(manifest, xml)) ? id : null;
+                    }))
+                    .Concat()
+                    .Where(id => id != null);
         }
     }
 }

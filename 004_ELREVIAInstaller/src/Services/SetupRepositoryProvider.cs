@@ -14,9 +14,12 @@ using Deployment.Search.Setup;
 using Deployment.Search.Setup.SearchCriteria;
 using Deployment.UpdateScheduler;
 using Deployment.UpdateScheduler.Services.UpdateScheduler;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 
 namespace ELREVIA.Installer.Services
 {
@@ -27,9 +30,13 @@ namespace ELREVIA.Installer.Services
     /// </summary>
     public sealed class SetupRepositoryProvider : AbstractRepositoryProvider<ISetupRepository, SetupKey, SetupVersion, SetupSearchCriteria>, ISetupRepositoryProvider
     {
+        private readonly IUpdateScheduler _updateScheduler;
+        private SqliteConnection _database;
+
         public SetupRepositoryProvider(IHostEnvironment host, ILogger<SetupRepositoryProvider> logger, IEnvironment environment, IUpdateScheduler updateScheduler = null)
             : base(host, logger, environment)
         {
+            _updateScheduler = updateScheduler;
             if (updateScheduler != null)
                 _updateService = new UpdateService<SetupKey, SetupVersion>(environment, updateScheduler, _updateServiceInterval);
         }
@@ -112,16 +119,32 @@ namespace ELREVIA.Installer.Services
         }
 
         /// <summary>
-        /// Each channel is searched in its repository itself.
+        /// Each channel is searched in a local index of all repositories (in memory, crawled on the
+        /// first search and on the update schedule).
         /// </summary>
         protected override Task InitializeSearchServices(IDictionary<string, ISearchService<SetupKey, SetupVersion, SetupSearchCriteria>> searchServices)
         {
-            foreach (var (channel, repository) in _repositories.Where(entry => entry.Key.Length > 0))
+            _database = new SqliteConnection("Data Source=:memory:");
+            _database.Open();
+            var crawler = new LocalSetupSearchCrawler(new Repositories(_repositories.Values), Options.Create(new LocalSearchCrawlerOptions()),
+                new SetupSearchDbContextProvider(new DbContextOptionsBuilder().UseSqlite(_database).Options), _environment, _updateScheduler);
+            foreach (var channel in _repositories.Keys.Where(channel => channel.Length > 0))
             {
-                searchServices[channel] = new RemoteSetupSearchService([repository]);
+                searchServices[channel] = new LocalSetupSearchService(channel, crawler) { WaitForInitialization = true };
             }
 
             return Task.CompletedTask;
+        }
+
+        public override async Task StopAsync(CancellationToken cancellationToken)
+        {
+            await base.StopAsync(cancellationToken);
+            _database?.Dispose();
+            _database = null;
+        }
+
+        private sealed class Repositories(IEnumerable<ISetupRepository> repositories) : List<ISetupRepository>(repositories), ISetupRepositoryCollection
+        {
         }
     }
 }

@@ -3,6 +3,9 @@ using Deployment.Repository;
 using Deployment.Repository.Package;
 using Deployment.Repository.Setup;
 using Deployment.Repository.Versioning;
+using Deployment.Search.Package.SearchCriteria;
+using Deployment.Search.Setup.SearchCriteria;
+using System.Reactive.Linq;
 using ELREVIA.Installer.Models;
 using ELREVIA.Installer.Services;
 using ELREVIA.Tests.Deployment;
@@ -59,6 +62,7 @@ public sealed class RepositoryProviderTests : IDisposable
         Assert.Equal(("1.1.0.0", PackageAvailability.Downloadable), (library.Version.ToString(), library.Status.Availability));
         Assert.True(File.Exists(await provider.GetPackage(releases, library)));
         Assert.True(File.Exists(Path.Combine(_host.ContentRootPath, "repositories_package.json")));
+        Assert.Equal(["2.0.0.0", "1.1.0.0"], provider.Search("Releases", new PackageSearchCriteria { Id = Library }).ToEnumerable().Select(id => id.Version.ToString()));
     }
 
     [Fact]
@@ -84,5 +88,6 @@ public sealed class RepositoryProviderTests : IDisposable
         Assert.Equal(Path.Combine(_root, "ELREVIA 64 3.5.19.60.exe"), file);
         Assert.True(await provider.SetupExists(provider["Releases"], setup));
         Assert.False(await provider.SetupExists(provider["Releases"], new SetupId(setup.Key, new SetupVersion { Patch = 7 })));
+        Assert.Single(provider.Search("Releases", new SetupSearchCriteria { Product = "ELREVIA", Bit = 64 }).ToEnumerable());
     }
 }
