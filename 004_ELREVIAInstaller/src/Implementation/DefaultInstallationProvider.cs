@@ -108,8 +108,10 @@ namespace ELREVIA.Installer.Implementation
                     return false;
 
                 var view = installationInfo.ProductId.Bit == 64 ? RegistryView.Registry64 : RegistryView.Registry32;
-                string command;
-                using (var key = _registry.ReadKey(RegistryHive.LocalMachine, $@"{KeyUninstall}\{installationInfo.InstallationId:B}", view))
+                var subkey = _registry.GetSubKeyNames(RegistryHive.LocalMachine, KeyUninstall, view)?
+                    .FirstOrDefault(name => Guid.TryParse(name, out var id) && id == installationInfo.InstallationId);
+                string command = null;
+                using (var key = subkey == null ? null : _registry.ReadKey(RegistryHive.LocalMachine, $@"{KeyUninstall}\{subkey}", view))
                 {
                     command = key?["UninstallString"]?.Trim();
                 }
