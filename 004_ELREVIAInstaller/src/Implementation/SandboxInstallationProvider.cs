@@ -149,7 +149,7 @@ namespace ELREVIA.Installer.Implementation
                 return [];
             if (File.Exists(Path.Combine(directory, ".addon")))
                 return [directory];
-            return Directory.EnumerateFiles(directory, ".addon", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true })
+            return Directory.EnumerateFiles(directory, ".addon", new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })
                 .Select(Path.GetDirectoryName);
         }
     }
