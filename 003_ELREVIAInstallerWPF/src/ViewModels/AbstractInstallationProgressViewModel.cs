@@ -1,0 +1,25 @@
+using System.Threading.Tasks;
+using ELREVIA.Installer.WPF.Interfaces;
+using CommunityToolkit.Mvvm.Messaging;
+
+namespace ELREVIA.Installer.WPF.ViewModels;
+
+/// <summary>
+/// Progress page of the installation wizard.
+/// </summary>
+public abstract class AbstractInstallationProgressViewModel : ViewModelBase, IInstallationProgressViewModel
+{
+    protected AbstractInstallationProgressViewModel()
+    {
+    }
+
+    protected AbstractInstallationProgressViewModel(IMessenger messenger) : base(messenger)
+    {
+    }
+
+    public abstract IInstallationWizardMainViewModel? MainModel { get; set; }
+
+    public abstract Task ActivateAsync(object? parameter);
+
+    public abstract void Standby();
+}
