@@ -2190,5 +2190,41 @@ namespace ELREVIA.Installer.WPF {
                 return ResourceManager.GetString("Yes", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Packages (*.package)|*.package|All files (*.*)|*.*.
+        /// </summary>
+        public static string FileFilter_Package {
+            get {
+                return ResourceManager.GetString("FileFilter_Package", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The settings have been saved..
+        /// </summary>
+        public static string SettingsSaved {
+            get {
+                return ResourceManager.GetString("SettingsSaved", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to The settings have been saved. The language changes when the installer is started again..
+        /// </summary>
+        public static string SettingsSavedRestart {
+            get {
+                return ResourceManager.GetString("SettingsSavedRestart", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Language of the system.
+        /// </summary>
+        public static string SystemLanguage {
+            get {
+                return ResourceManager.GetString("SystemLanguage", resourceCulture);
+            }
+        }
     }
 }

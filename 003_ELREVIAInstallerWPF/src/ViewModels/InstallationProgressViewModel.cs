@@ -3,6 +3,7 @@ using System.IO;
 using System.Windows.Input;
 using ELREVIA.Installer.Services;
 using ELREVIA.Installer.WPF.Interfaces;
+using ELREVIA.Installer.WPF.Services;
 using ELREVIA.Installer.WPF.Messages;
 using ELREVIA.Installer.WPF.Utils;
 using CommunityToolkit.Mvvm.Input;

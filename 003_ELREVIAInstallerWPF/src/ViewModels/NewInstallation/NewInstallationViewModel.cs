@@ -1,3 +1,4 @@
+using ELREVIA.Installer.Customization;
 using ELREVIA.Installer.Models;
 using ELREVIA.Installer.Services;
 using ELREVIA.Installer.WPF.Services;
