@@ -1,4 +1,5 @@
 using System.CommandLine;
+using System.CommandLine.IO;
 using System.Text;
 using ELREVIA.Installer;
 using ELREVIA.Installer.Services;
@@ -484,7 +485,7 @@ namespace ELREVIA.ValreFen.CLI
                 if (packageDbContext.GetFileStorageLocation(installation.Info, originalAddOn.LocalKey) is { } fileStorageLocation)
                 {
                     var loadedPackageFilepath = Path.Combine(installation.Info.PackageFileStorageDirectory(), fileStorageLocation);
-                    originalAddOn.LanguageModelVersion = localPackageHandler.GetLocalPackageLanguageModelVersion(new PackageInfo(originalAddOn.Package.Key, originalAddOn.Package.Version) { Path = loadedPackageFilepath });
+                    originalAddOn.LanguageModelVersion = localPackageHandler.GetLocalPackageLanguageModelVersion(new PackageInfo(originalAddOn.Package.Key, originalAddOn.Package.Version, null) { Path = loadedPackageFilepath });
                 }
             });
 

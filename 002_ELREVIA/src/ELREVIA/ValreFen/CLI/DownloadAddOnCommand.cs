@@ -180,7 +180,7 @@ namespace ELREVIA.ValreFen.CLI
         private void StageHandler(ProgressStage stage)
         {
             // Unknown stages are not printed, so only meaningful progress steps reach the console.
-            if (stage != ProgressStage.Unknown)
+            if (stage != ProgressStage.None)
             {
                 _console?.Out.WriteLine($"{stage} of {_currentAddOn.Guid}.");
             }

@@ -8,7 +8,7 @@ namespace ELREVIA.ValreFen.CLI
     public sealed class HideInUIOption : System.CommandLine.Option<bool>
     {
         public HideInUIOption()
-            : base(name: "--hideInUI", description: Resources.HideInUIOptionDescription)
+            : base(alias: "--hideInUI", description: Resources.HideInUIOptionDescription)
         {
         }
     }

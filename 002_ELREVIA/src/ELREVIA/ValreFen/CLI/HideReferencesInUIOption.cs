@@ -8,7 +8,7 @@ namespace ELREVIA.ValreFen.CLI
     public sealed class HideReferencesInUIOption : System.CommandLine.Option<bool>
     {
         public HideReferencesInUIOption()
-            : base(name: "--hideReferencesInUI", description: Resources.HideReferencesInUIDescription)
+            : base(alias: "--hideReferencesInUI", description: Resources.HideReferencesInUIDescription)
         {
         }
     }

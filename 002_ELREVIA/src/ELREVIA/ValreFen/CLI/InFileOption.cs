@@ -6,7 +6,7 @@ namespace ELREVIA.ValreFen.CLI
     public class InFileOption : System.CommandLine.Option<string>
     {
         public InFileOption(string description)
-            : base(name: "--file", description: description)
+            : base(alias: "--file", description: description)
         {
         }
     }

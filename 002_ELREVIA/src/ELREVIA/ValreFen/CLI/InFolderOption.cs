@@ -6,7 +6,7 @@ namespace ELREVIA.ValreFen.CLI
     public class InFolderOption : System.CommandLine.Option<string>
     {
         public InFolderOption(string description)
-            : base(name: "--folder", description: description)
+            : base(alias: "--folder", description: description)
         {
         }
     }

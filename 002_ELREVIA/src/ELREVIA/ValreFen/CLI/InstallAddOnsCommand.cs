@@ -296,7 +296,7 @@ namespace ELREVIA.ValreFen.CLI
             bool result = await _packageManagerService.InstallPackages(
                 installation.Info,
                 packageInfos,
-                elevated: true,
+                silent: true,
                 progress: progress);
 
             return result ? 0 : -1;

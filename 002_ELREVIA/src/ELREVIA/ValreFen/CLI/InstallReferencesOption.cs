@@ -8,7 +8,7 @@ namespace ELREVIA.ValreFen.CLI
     public sealed class InstallReferencesOption : System.CommandLine.Option<bool>
     {
         public InstallReferencesOption()
-            : base(name: "--installReferences", description: Resources.InstallReferencesOptionDescription)
+            : base(alias: "--installReferences", description: Resources.InstallReferencesOptionDescription)
         {
         }
     }

@@ -9,7 +9,7 @@ namespace ELREVIA.ValreFen.CLI
     public class InstallationConfigurationOption : System.CommandLine.Option<FileInfo>
     {
         public InstallationConfigurationOption()
-            : base(name: "--installationConfiguration", description: Resources.InstallationConfigurationOptionDescription)
+            : base(alias: "--installationConfiguration", description: Resources.InstallationConfigurationOptionDescription)
         {
         }
     }

@@ -8,7 +8,7 @@ namespace ELREVIA.ValreFen.CLI
     public sealed class InstallationNameOption : System.CommandLine.Option<string>
     {
         public InstallationNameOption()
-            : base(name: "--installationName", description: Resources.InstallationNameOptionDescription)
+            : base(alias: "--installationName", description: Resources.InstallationNameOptionDescription)
         {
         }
     }

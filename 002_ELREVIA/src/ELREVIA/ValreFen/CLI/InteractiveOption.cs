@@ -8,7 +8,7 @@ namespace ELREVIA.ValreFen.CLI
     public sealed class InteractiveOption : System.CommandLine.Option<bool>
     {
         public InteractiveOption()
-            : base(name: "--interactive", description: Resources.InteractiveOptionDescription)
+            : base(alias: "--interactive", description: Resources.InteractiveOptionDescription)
         {
         }
     }

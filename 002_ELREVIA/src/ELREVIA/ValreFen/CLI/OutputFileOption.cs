@@ -6,7 +6,7 @@ namespace ELREVIA.ValreFen.CLI
     public sealed class OutputFileOption : System.CommandLine.Option<FileInfo>
     {
         public OutputFileOption()
-            : base(name: "--outputfile", description: Resources.OutputFileOptionDescription)
+            : base(alias: "--outputfile", description: Resources.OutputFileOptionDescription)
         {
             // Explicitly optional, so commands must handle a null FileInfo when omitted.
             this.IsRequired = false;

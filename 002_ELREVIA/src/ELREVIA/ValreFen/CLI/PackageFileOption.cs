@@ -6,7 +6,7 @@ namespace ELREVIA.ValreFen.CLI
     public class PackageFileOption : System.CommandLine.Option<FileInfo>
     {
         public PackageFileOption()
-            : base(name: "--packageFile", description: Resources.PackageFileOptionDescription)
+            : base(alias: "--packageFile", description: Resources.PackageFileOptionDescription)
         {
             // Explicitly optional; a command must cope with a null FileInfo when it is not given.
             this.IsRequired = false;

@@ -5,7 +5,7 @@ namespace ELREVIA.ValreFen.CLI
     public class PackagesOption : System.CommandLine.Option<string>
     {
         public PackagesOption()
-            : base(name: "--packages", description: Resources.PackagesOptionDescription)
+            : base(alias: "--packages", description: Resources.PackagesOptionDescription)
         {
             // Explicitly optional; the raw string is null when not supplied.
             this.IsRequired = false;

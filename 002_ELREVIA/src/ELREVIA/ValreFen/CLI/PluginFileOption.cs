@@ -12,7 +12,7 @@ namespace ELREVIA.ValreFen.CLI
         /// Parsed into a FileInfo; existence of the file is not checked by the option itself.
         /// </summary>
         public PluginFileOption()
-            : base(name: "--pluginFile", description: Resources.PluginFileOptionDescription)
+            : base(alias: "--pluginFile", description: Resources.PluginFileOptionDescription)
         {
         }
     }

@@ -8,7 +8,7 @@ namespace ELREVIA.ValreFen.CLI
     public sealed class PluginsOption : System.CommandLine.Option<string>
     {
         public PluginsOption()
-            : base(name: "--plugins", description: Resources.PluginsOptionDescription)
+            : base(alias: "--plugins", description: Resources.PluginsOptionDescription)
         {
         }
     }

@@ -8,7 +8,7 @@ namespace ELREVIA.ValreFen.CLI
     public sealed class ProductIdOption : System.CommandLine.Option<string>
     {
         public ProductIdOption()
-            : base(name: "--productId", description: Resources.ProductIdOptionDescription)
+            : base(alias: "--productId", description: Resources.ProductIdOptionDescription)
         {
         }
     }

@@ -8,7 +8,7 @@ namespace ELREVIA.ValreFen.CLI
     public sealed class ProductOption : System.CommandLine.Option<string>
     {
         public ProductOption()
-            : base(name: "--product", description: Resources.ProductOptionDescription)
+            : base(alias: "--product", description: Resources.ProductOptionDescription)
         {
         }
     }

@@ -8,7 +8,7 @@ namespace ELREVIA.ValreFen.CLI
     public class SetupChannelOption : System.CommandLine.Option<string>
     {
         public SetupChannelOption()
-            : base(name: "--setupChannel", description: Resources.SetupChannelDescription)
+            : base(alias: "--setupChannel", description: Resources.SetupChannelDescription)
         {
         }
     }

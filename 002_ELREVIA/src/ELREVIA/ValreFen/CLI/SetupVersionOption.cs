@@ -9,7 +9,7 @@ namespace ELREVIA.ValreFen.CLI
     public sealed class SetupVersionOption : System.CommandLine.Option<string>
     {
         public SetupVersionOption()
-            : base(name: "--version", description: Resources.SetupVersionOptionDescription)
+            : base(alias: "--version", description: Resources.SetupVersionOptionDescription)
         {
         }
     }

@@ -8,7 +8,7 @@ namespace ELREVIA.ValreFen.CLI
     public sealed class StartArgsOption : System.CommandLine.Option<string>
     {
         public StartArgsOption()
-            : base(name: "--startArgs", description: Resources.StartArgsOptionDescription)
+            : base(alias: "--startArgs", description: Resources.StartArgsOptionDescription)
         {
         }
     }

@@ -8,7 +8,7 @@ namespace ELREVIA.ValreFen.CLI
     public class TargetDirectoryOption : System.CommandLine.Option<string>
     {
         public TargetDirectoryOption()
-            : base(name: "--targetDirectory", description: Resources.TargetDirectoryOptionDescription)
+            : base(alias: "--targetDirectory", description: Resources.TargetDirectoryOptionDescription)
         {
         }
     }

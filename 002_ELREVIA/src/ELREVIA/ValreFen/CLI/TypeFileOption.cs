@@ -12,7 +12,7 @@ namespace ELREVIA.ValreFen.CLI
         /// Parsed into a FileInfo; the parser does not check that the file exists.
         /// </summary>
         public TypeFileOption()
-            : base(name: "--typeFile", description: Resources.TypeFileOptionDescription)
+            : base(alias: "--typeFile", description: Resources.TypeFileOptionDescription)
         {
         }
     }

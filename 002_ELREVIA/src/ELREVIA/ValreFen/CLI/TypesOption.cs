@@ -8,7 +8,7 @@ namespace ELREVIA.ValreFen.CLI
     public sealed class TypesOption : System.CommandLine.Option<string>
     {
         public TypesOption()
-            : base(name: "--types", description: Resources.TypesOptionDescription)
+            : base(alias: "--types", description: Resources.TypesOptionDescription)
         {
         }
     }

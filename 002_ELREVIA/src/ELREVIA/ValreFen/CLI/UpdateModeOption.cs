@@ -9,7 +9,7 @@ namespace ELREVIA.ValreFen.CLI
     public class UpdateModeOption : System.CommandLine.Option<UpdateMode.Mode>
     {
         public UpdateModeOption()
-            : base(name: Constants.UpdateModeOption, description: Resources.UpdateModeDescription)
+            : base(alias: Constants.UpdateModeOption, description: Resources.UpdateModeDescription)
         {
             // Explicitly optional; when omitted the enum default value is used.
             this.IsRequired = false;

@@ -5,7 +5,7 @@ namespace ELREVIA.ValreFen.CLI
     public class UpdatePackagesOption : System.CommandLine.Option<bool>
     {
         public UpdatePackagesOption()
-            : base(name: "--updatePackages", description: Resources.UpdatePackagesDescription)
+            : base(alias: "--updatePackages", description: Resources.UpdatePackagesDescription)
         {
             // Explicitly optional; false when omitted.
             this.IsRequired = false;
