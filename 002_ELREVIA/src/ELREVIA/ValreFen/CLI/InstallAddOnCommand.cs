@@ -110,7 +110,7 @@ namespace ELREVIA.ValreFen.CLI
             if (args.InstallReferences)
             {
                 await _packageRepositoryProvider.ResolveAllDependenciesAsync(repository, _localPackageHandler, packages, installation.CreatePackageDictionary());
-                foreach (var reference in packages.Where(p => p.Status.Availability != PackageAvailability.Available).ToList())
+                foreach (var reference in packages.Where(p => p.Status.Availability != PackageAvailability.Local).ToList())
                 {
                     if (!await Download(repository, reference, console))
                     {
@@ -160,7 +160,8 @@ namespace ELREVIA.ValreFen.CLI
                 return false;
             }
 
-            package.Status.Availability = PackageAvailability.Available;
+            // IPackageManagerService.InstallPackages takes only packages whose file is marked Local.
+            package.Status.Availability = PackageAvailability.Local;
             return true;
         }
     }
