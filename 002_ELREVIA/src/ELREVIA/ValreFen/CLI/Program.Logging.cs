@@ -1,6 +1,8 @@
 using System;
+using System.Runtime.Versioning;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.EventLog;
 
 namespace ELREVIA.ValreFen.CLI
 {
@@ -17,12 +19,12 @@ namespace ELREVIA.ValreFen.CLI
 
             if (OperatingSystem.IsWindows())
             {
-                logging.AddEventLog(settings =>
-                {
-                    settings.SourceName = "AP Installer";
-                    settings.LogName = "Application";
-                });
+                AddEventLog(logging);
             }
         }
+
+        [SupportedOSPlatform("windows")]
+        private static void AddEventLog(ILoggingBuilder logging) =>
+            logging.AddEventLog(new EventLogSettings { SourceName = "AP Installer", LogName = "Application" });
     }
 }
