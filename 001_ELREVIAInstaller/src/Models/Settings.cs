@@ -35,6 +35,7 @@ namespace ELREVIA.Installer.Models
             MostRecentUpdate = other.MostRecentUpdate;
             SkippedUpdateVersion = other.SkippedUpdateVersion;
             FilterTags = other.FilterTags == null ? null : new Dictionary<string, string>(other.FilterTags);
+            AutoUpdateAfterInstallation = other.AutoUpdateAfterInstallation;
         }
 
         public string SetupChannel { get; set; } = "Releases";
@@ -80,5 +81,10 @@ namespace ELREVIA.Installer.Models
         /// Tag filters of the add-on view; null until the first filter is set.
         /// </summary>
         public Dictionary<string, string> FilterTags { get; set; }
+
+        /// <summary>
+        /// Whether a new installation's add-ons are updated right after it is installed.
+        /// </summary>
+        public bool AutoUpdateAfterInstallation { get; set; }
     }
 }
