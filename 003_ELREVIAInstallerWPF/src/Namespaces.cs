@@ -18,3 +18,5 @@ namespace ELREVIA.Installer.Services.IEC { }
 namespace ELREVIA.Installer.Services.InstallationExecution { }
 namespace ELREVIA.Installer.Services.WorkingCopyServices { }
 namespace ELREVIA.Installer.Utilities.Extensions { }
+namespace ValreFen.Utilities.Json.Converter { }
+namespace ValreFen.Utilities.Util { }

@@ -1,4 +1,4 @@
-using Deployment.Repository.Package.PackageHandler.Bare;
+using Deployment.Repository.Package;
 using Deployment.Repository.Versioning;
 using System;
 using System.Collections;
@@ -23,7 +23,7 @@ public class AddOnTreeNodeComparer : IComparer<AddOnTreeNode>, IComparer
         if (y is null) return 1;
         if (x is null) return -1;
 
-        var result = KeyComparer.Compare(x.Key, y.Key);
+        var result = PackageHandler.Bare.KeyComparer.Compare(x.Key, y.Key);
         if (result != 0)
         {
             return result;
