@@ -14,6 +14,7 @@ using ELREVIA.Installer.WPF.Services;
 using ELREVIA.Installer.WPF.Utils;
 using ELREVIA.Installer.WPF.ViewModels.Wizard;
 using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
 using CommunityToolkit.Mvvm.Messaging.Messages;
 using Deployment.Repository;
 using Deployment.Repository.Package;
@@ -23,7 +24,7 @@ using PackageInfo = ELREVIA.Installer.Models.PackageInfo;
 
 namespace ELREVIA.Installer.WPF.ViewModels;
 
-public abstract class NewProductInstallationViewModelBase : ViewModelBase, INewProductInstallationViewModelBase
+public abstract class NewProductInstallationViewModelBase : ViewModelBase, INewProductInstallationViewModelBase, IWizardPage
 {
     private readonly Dictionary<string, List<string>> _errors = new();
     private readonly IDispatcher           _currentDispatcherWrapper;
