@@ -172,7 +172,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
 
         private void TryStartComparison()
         {
-            var baseInstallationConfiguration = BaseInstallation?.AddOns;
+            IEnumerable<AddOn> baseInstallationConfiguration = BaseInstallation?.AddOns;
             // A configuration file is used only when no installation is selected for this side.
             if (BaseInstallation is null && !string.IsNullOrEmpty(BaseInstallationConfiguration))
             {
@@ -189,7 +189,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 }
             }
 
-            var compareInstallationConfiguration = CompareInstallation?.AddOns;
+            IEnumerable<AddOn> compareInstallationConfiguration = CompareInstallation?.AddOns;
             if (CompareInstallation is null && !string.IsNullOrEmpty(CompareInstallationConfiguration))
             {
                 // first try to import complete installation config, otherwise only add-on-config
@@ -215,7 +215,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
             var baseInstallationConfigFiltered = baseInstallationConfiguration.Where(x => _config.HideInUI(x.Package.Key.Id) == false).ToList();
             var compareInstallationConfigFiltered = compareInstallationConfiguration.Where(x => _config.HideInUI(x.Package.Key.Id) == false).ToList();
             
-            var ret = new SimpleAddOnTree.AddOnListComparer().Compare(baseInstallationConfigFiltered, compareInstallationConfigFiltered);
+            var ret = new AddOnTree.SimpleAddOnTree.AddOnListComparer().Compare(baseInstallationConfigFiltered, compareInstallationConfigFiltered);
             TreeViewData = ret.List1;
             TreeViewData2 = ret.List2;
         }

@@ -1,7 +1,6 @@
 using ELREVIA.Installer.Models;
 using ELREVIA.Installer.Services;
 using ELREVIA.Installer.WPF.ApplicationStates;
-using ELREVIA.Installer.WPF.Resources;
 using ELREVIA.Installer.WPF.Services;
 using ELREVIA.Installer.WPF.ViewModels.AddOnTree;
 using ELREVIA.Installer.WPF.ViewModels.Wizard;
@@ -61,14 +60,12 @@ public partial class AddOnSelectionViewModel : ViewModelBase, IActivatable, IWiz
         _wizardHost = host;
         _newInstallationParameter = (NewInstallationParameter)parameter!;
 
-        _wizardHost.SetButtonText(Resources.Resources.Install);
+        _wizardHost.SetButtonText(Resources.Install);
 
         TreeViewModel = new AddOnTreeViewModel(
-            isX64: _newInstallationParameter.Architecture == Architecture.X64,
+            requires64Bit: _newInstallationParameter.Architecture == Architecture.X64,
             new AddOnTreeSelectParameter { SelectAll = true, SelectFromConfiguration = true },
-            settingsProvider: _settingsProvider,
-            disableCheckBoxes: true,
-            isForAddOnSelection: true);
+            settingsProvider: _settingsProvider);
 
         var packagesFromServer = await _packageRepositoryProvider.GetBrowseDataAsync(_newInstallationParameter.AddOnChannel, cancellationToken: cancellationToken);
 
@@ -85,7 +82,7 @@ public partial class AddOnSelectionViewModel : ViewModelBase, IActivatable, IWiz
         else
         {
             var packageRepository = _packageRepositoryProvider[_newInstallationParameter.AddOnChannel];
-            var allAddOns = await _packageRepositoryProvider.GetAllAddOns(packageRepository, cancellationToken: cancellationToken);
+            var allAddOns = await _packageRepositoryProvider.GetAllAddOns(packageRepository, null, cancellationToken);
 
             CreateTreeView(allAddOns.Select(x => new PackageInfo(x)));
         }
@@ -101,7 +98,7 @@ public partial class AddOnSelectionViewModel : ViewModelBase, IActivatable, IWiz
         var allAddOns = packagesFromServer
             .Where(x => !config.HideInUI(x.Key.Id, x.Key.Id2) && !config.NoInstall(x.Key.Id, x.Key.Id2))
             .ToList();
-        TreeViewModel!.CreateAddOnTreeFromInstallationConfig(_newInstallationParameter.PackagesToInstall, allAddOns);
+        TreeViewModel!.CreateAddOnTreeFromInstallationConfig(_newInstallationParameter.PackagesToInstall, allAddOns, areWarningsVisible: true);
         // The handler is attached to the tree instance created in Execute, so a fresh tree gets
         // its own subscription.
         TreeViewModel!.AddOnCheckedUpdated += (_, _, _) => OnNodePropertyChanged();
@@ -160,8 +157,8 @@ public partial class AddOnSelectionViewModel : ViewModelBase, IActivatable, IWiz
         if (addOnsToSelect.Any())
         {
             var stringBuilder = new StringBuilder();
-            stringBuilder.AppendLine(Resources.Resources.MissingReferences);
-            stringBuilder.AppendLine(Resources.Resources.MarkedAddOns);
+            stringBuilder.AppendLine(Resources.MissingReferences);
+            stringBuilder.AppendLine(Resources.MarkedAddOns);
             stringBuilder.AppendLine();
             foreach (var missingReference in addOnsToSelect)
             {
