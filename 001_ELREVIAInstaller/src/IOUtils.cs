@@ -228,7 +228,7 @@ namespace ELREVIA.Installer
         public static string GetContentRootDirectory(string customIdentifier, bool isMainApp)
         {
             string contentRootDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "AP", "ValreFen");
-            string defaultCacheDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "AP", "ValreFen");
+            string defaultCacheDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "AP", "ValreFen");
 
             if (!string.IsNullOrWhiteSpace(customIdentifier))
             {

@@ -10,10 +10,10 @@ namespace ELREVIA.Installer.Models
         Repository,
         /// <summary>Can be downloaded from the repository.</summary>
         Downloadable,
-        /// <summary>The package file is at hand.</summary>
-        Available,
         /// <summary>The package file is on this machine.</summary>
         Local,
+        /// <summary>The package file is at hand: the same as <see cref="Local"/>.</summary>
+        Available = Local,
         /// <summary>Needed but found nowhere.</summary>
         Missing,
         /// <summary>Not offered for this installation.</summary>

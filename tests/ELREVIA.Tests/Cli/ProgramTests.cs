@@ -11,7 +11,6 @@ public sealed class CliProgram
     public static async Task<(int Code, string Out, string Error)> RunAsync(params string[] args)
     {
         var home = Directory.CreateTempSubdirectory("cli-home").FullName;
-        Directory.CreateDirectory(Path.Combine(home, ".config"));
         var (oldHome, oldXdg) = (Environment.GetEnvironmentVariable("HOME"), Environment.GetEnvironmentVariable("XDG_CONFIG_HOME"));
         var (oldOut, oldError) = (Console.Out, Console.Error);
         var (output, error) = (new StringWriter(), new StringWriter());
