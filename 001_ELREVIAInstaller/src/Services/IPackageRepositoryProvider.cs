@@ -81,7 +81,7 @@ namespace ELREVIA.Installer.Services
         /// <param name="exclude">Packages with versions that are already installed</param>
         IAsyncEnumerable<AddOn> ResolveDependencies(IPackageRepository repository, ArtifactId<PackageKey, SemanticVersion> packageId,
             ILocalPackageHandler localPackageHandler, IDictionary<PackageKey, ArtifactId<PackageKey, SemanticVersion>> exclude,
-            IRepositoryProgress progress = null, CancellationToken cancellationToken = default);
+            IRepositoryProgress progress, CancellationToken cancellationToken);
 
         /// <summary>
         /// Returns all versions of the specified package that are greater than, greater or equal to or equal to the current version of the package, dependant on the chosen updateMode.
@@ -99,7 +99,7 @@ namespace ELREVIA.Installer.Services
         /// Loads the descriptions of all add-ons in the repository; the progress shows the current
         /// stage.
         /// </summary>
-        Task<IEnumerable<AddOn>> GetAllAddOns(IPackageRepository repository, IRepositoryProgress progress = null, CancellationToken cancellationToken = default);
+        Task<IEnumerable<AddOn>> GetAllAddOns(IPackageRepository repository, IRepositoryProgress progress, CancellationToken cancellationToken);
     }
 
     /// <summary>

@@ -124,7 +124,7 @@ namespace ELREVIA.Installer.Services
             return download == null ? null : PackageHandler.Bare.GetBrowseData(download);
         }
 
-        public async Task<IEnumerable<AddOn>> GetAllAddOns(IPackageRepository repository, IRepositoryProgress progress = null, CancellationToken cancellationToken = default)
+        public async Task<IEnumerable<AddOn>> GetAllAddOns(IPackageRepository repository, IRepositoryProgress progress, CancellationToken cancellationToken)
         {
             var (download, _) = await GetCurrentBrowseDataAsync(repository, progress, cancellationToken);
             return download == null
@@ -176,7 +176,7 @@ namespace ELREVIA.Installer.Services
         /// </summary>
         public async IAsyncEnumerable<AddOn> ResolveDependencies(IPackageRepository repository, ArtifactId<PackageKey, SemanticVersion> packageId,
             ILocalPackageHandler localPackageHandler, IDictionary<PackageKey, ArtifactId<PackageKey, SemanticVersion>> exclude,
-            IRepositoryProgress progress = null, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+            IRepositoryProgress progress, [EnumeratorCancellation] CancellationToken cancellationToken)
         {
             exclude ??= new Dictionary<PackageKey, ArtifactId<PackageKey, SemanticVersion>>();
             foreach (var (reference, addOn) in await ResolveReferencesAsync(repository, [packageId], localPackageHandler, exclude, progress, cancellationToken))
