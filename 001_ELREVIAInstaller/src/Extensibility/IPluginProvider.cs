@@ -22,7 +22,7 @@ namespace ELREVIA.Installer.Extensibility
         /// <summary>
         /// Whether any plug-in assembly was loaded.
         /// </summary>
-        bool HasOemPlugin { get; init; }
+        bool HasOemPlugin { get; }
 
         string GetCustomIdentifier();
     }

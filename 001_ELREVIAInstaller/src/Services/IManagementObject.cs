@@ -7,6 +7,6 @@ namespace ELREVIA.Installer.Services
     /// </summary>
     public interface IManagementObject
     {
-        Dictionary<string, object> Property { get; set; }
+        Dictionary<string, object> Property { get; }
     }
 }

@@ -26,7 +26,5 @@ namespace ELREVIA.Installer.Services
         KeyValuePair<PackageInfo, bool>[] GetReferencingAddOns(Installation installation, Guid id, string id2);
 
         string GetFileStorageLocation(IInstallationInfo info, long localKey);
-
-        void GetLocalization(Installation installation);
     }
 }

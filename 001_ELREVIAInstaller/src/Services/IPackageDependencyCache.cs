@@ -1,7 +1,3 @@
-using ELREVIA.Installer.Models.Repository;
-using Deployment.Repository.Package;
-using Deployment.Repository.Versioning;
-
 namespace ELREVIA.Installer.Services
 {
     /// <summary>
@@ -9,8 +5,5 @@ namespace ELREVIA.Installer.Services
     /// </summary>
     public interface IPackageDependencyCache
     {
-        AddOnInstallationCache GetAddOnInstallationCache(string? additionalRooFolder, PackageKey key);
-
-        AddOnVersionInstallationCache? GetAddOnVersionInstallationCache(string? additionalRooFolder, PackageKey key, SemanticVersion? version);
     }
 }

@@ -11,11 +11,6 @@ namespace ELREVIA.Installer.Services
     /// </summary>
     public interface IPackageEngineService
     {
-        /// <summary>
-        /// Whether errors reported by the package manager are thrown instead of returned as false.
-        /// </summary>
-        bool Throw { get; set; }
-
         Task<bool> ObservePackageManagerProcess(Process process, IProgress<IPackageInstallProgress> progress, string progressFile, string cancelFile, bool silent, CancellationToken cancellationToken);
     }
 }

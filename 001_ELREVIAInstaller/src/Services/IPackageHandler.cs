@@ -50,17 +50,11 @@ namespace ELREVIA.Installer.Services
     /// </summary>
     public interface ILocalPackageHandler : IPackageHandler
     {
-        void Reset();
-
-        Task ScanLocalPackage(string packagePath, CancellationToken cancellationToken = default);
-
         Task ScanLocalPackages(string path, CancellationToken cancellationToken = default);
 
         PackageManifest? GetLocalPackageManifest(ArtifactId<PackageKey, SemanticVersion> id);
 
         PackageManifest? GetLocalPackageManifest(string path);
-
-        XDocument? GetLocalPackageManifestXml(ArtifactId<PackageKey, SemanticVersion> id);
 
         XDocument? GetLocalPackageManifestXml(string packagePath);
 

@@ -1,9 +1,6 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using ELREVIA.Installer.Models;
-using Deployment.Repository;
-using Deployment.Repository.Package;
-using Deployment.Repository.Versioning;
 
 namespace ELREVIA.Installer.Services
 {
@@ -13,7 +10,5 @@ namespace ELREVIA.Installer.Services
     public interface IPackageManagerSelfUpdater
     {
         IAsyncEnumerable<(Installation installation, Task<bool> whenFinished)> UpdatePackageManager(params Installation[] installations);
-
-        Task<(ArtifactId<PackageKey, SemanticVersion> packageId, string channel)> GetNewestPackageManagerPackage(IInstallationInfo installation);
     }
 }
