@@ -105,16 +105,7 @@ namespace ELREVIA.ValreFen.CLI
                 return -1;
             }
 
-            _settingsProvider.UpdateSettings(s =>
-            {
-                var key = installation.Info.Key();
-                if (!s.Installations.TryGetValue(key, out var entry))
-                {
-                    s.Installations[key] = entry = new InstallationSettings(installation.Settings);
-                }
-                entry.LastCliPackageUpdateCheck = now;
-                return true;
-            }, installation.Info);
+            RecordCheck(_settingsProvider, installation, entry => entry.LastCliPackageUpdateCheck = now);
 
             await Common.WriteOutput(result, args.OutputFile, args.Console);
             if (args.OutputFile != null)
@@ -122,6 +113,23 @@ namespace ELREVIA.ValreFen.CLI
                 args.Console.Out.Write(result.Count > 0 ? Resources.AddOnUpdatesAvailaible : Resources.NoAddOnUpdatesAvailable);
             }
             return 0;
+        }
+
+        /// <summary>
+        /// Stores the time of a check in the installation's settings.
+        /// </summary>
+        internal static void RecordCheck(ISettingsProvider settingsProvider, Installation installation, Action<InstallationSettings> record)
+        {
+            settingsProvider.UpdateSettings(s =>
+            {
+                var key = installation.Info.Key();
+                if (!s.Installations.TryGetValue(key, out var entry))
+                {
+                    s.Installations[key] = entry = new InstallationSettings(installation.Settings);
+                }
+                record(entry);
+                return true;
+            }, installation.Info);
         }
     }
 }

@@ -98,16 +98,7 @@ namespace ELREVIA.ValreFen.CLI
                 }
             }
 
-            _settingsProvider.UpdateSettings(s =>
-            {
-                var key = installation.Info.Key();
-                if (!s.Installations.TryGetValue(key, out var entry))
-                {
-                    s.Installations[key] = entry = new InstallationSettings(installation.Settings);
-                }
-                entry.LastCliPatchCheck = now;
-                return true;
-            }, installation.Info);
+            DiscoverAddOnUpdatesCommand.RecordCheck(_settingsProvider, installation, entry => entry.LastCliPatchCheck = now);
 
             await Common.WriteOutput(result, args.OutputFile, args.Console);
             if (args.OutputFile != null)
