@@ -84,7 +84,7 @@ namespace ELREVIA.ValreFen.CLI
             {
                 try
                 {
-                    var found = _packageRepositoryProvider.Search(channel, criteria).ToEnumerable().Select(id => new PackageIdData(id)).ToList();
+                    var found = (await _packageRepositoryProvider.Search(channel, criteria).ToList()).Select(id => new PackageIdData(id)).ToList();
                     result.AddRange(args.Complete ? new[] { found.FirstOrDefault() ?? new PackageIdData() } : found);
                 }
                 catch (Exception exception)

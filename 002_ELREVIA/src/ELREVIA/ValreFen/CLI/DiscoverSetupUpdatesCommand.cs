@@ -85,7 +85,7 @@ namespace ELREVIA.ValreFen.CLI
                 var comparer = repository.ArtifactHandler.VersionComparer;
                 try
                 {
-                    result.AddRange(repository.EnumerateVersions(setupId.Key).ToEnumerable()
+                    result.AddRange((await repository.EnumerateVersions(setupId.Key).ToList())
                         .Where(id => comparer.Compare(id.Version, setupId.Version) > 0)
                         .OrderByDescending(id => id.Version, comparer)
                         .Select(id => new SetupIdData(id)));

@@ -79,7 +79,7 @@ namespace ELREVIA.ValreFen.CLI
                 return -1;
             }
 
-            version ??= repository.EnumerateVersions(key).ToEnumerable()
+            version ??= (await repository.EnumerateVersions(key).ToList())
                 .Select(id => id.Version)
                 .OrderByDescending(v => v, repository.ArtifactHandler.VersionComparer)
                 .FirstOrDefault();
