@@ -127,7 +127,8 @@ namespace ELREVIA.Installer.Implementation
                 var startInfo = new ProcessStartInfo(command[..split].Trim('"'), arguments.Trim()) { UseShellExecute = false };
                 try
                 {
-                    return _shellService.RunProcess(new Process { StartInfo = startInfo }) == 0;
+                    using var process = new Process { StartInfo = startInfo };
+                    return _shellService.RunProcess(process) == 0;
                 }
                 catch (Exception e)
                 {
