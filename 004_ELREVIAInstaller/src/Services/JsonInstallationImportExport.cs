@@ -38,6 +38,7 @@ namespace ELREVIA.Installer.Services
                     .RegisterSubtype<CreateSandboxAction>(InstallerActions.CreateSandbox)
                     .RegisterSubtype<InstallPrerequisitesAction>(InstallerActions.InstallPrerequisites)
                     .RegisterSubtype<InstallGatewayAction>(InstallerActions.InstallGateway)
+                    .RegisterSubtype<UninstallPackSuiteAction>(InstallerActions.UninstallPackSuite)
                     .SerializeDiscriminatorProperty()
                     .Build()
             },
@@ -58,6 +59,7 @@ namespace ELREVIA.Installer.Services
             public const string CreateSandbox = "CreateSandbox";
             public const string InstallPrerequisites = "InstallPrerequisites";
             public const string InstallGateway = "InstallGateway";
+            public const string UninstallPackSuite = "UninstallPackSuite";
         }
 
         public JsonInstallationImportExport(ISettingsProvider settingsProvider)

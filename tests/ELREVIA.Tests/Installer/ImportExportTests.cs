@@ -38,14 +38,14 @@ public sealed class ImportExportTests : IDisposable
     public void InstallerPlanKeepsItsActionTypes()
     {
         var file = Path.Combine(_root, "plan.json");
-        var uninstall = new UninstallPackagesAction([Package(Guid.NewGuid(), null, "1.0.0.0", "A")], true) { InstallationPath = "/installation" };
+        var suite = new UninstallPackSuiteAction("/installation", [Package(Guid.NewGuid(), null, "1.0.0.0", "A")], []);
 
-        _importExport.ExportInstallerPlan(new InstallerPlan("plan", uninstall, new InstallGatewayAction("/sandbox")), file);
+        _importExport.ExportInstallerPlan(new InstallerPlan("plan", suite, new InstallGatewayAction("/sandbox")), file);
         var plan = _importExport.ImportInstallerPlan(file);
 
-        Assert.Contains("\"Type\": \"UninstallPackages\"", File.ReadAllText(file));
+        Assert.Contains("\"Type\": \"UninstallPackSuite\"", File.ReadAllText(file));
         Assert.Collection(plan.Actions,
-            a => Assert.Equal("/installation", Assert.IsType<UninstallPackagesAction>(a).InstallationPath),
+            a => Assert.Equal("/installation", Assert.IsType<UninstallPackSuiteAction>(a).DirPath),
             a => Assert.Equal(["/sandbox"], Assert.IsType<InstallGatewayAction>(a).SandboxDirectories));
     }
 
