@@ -5,6 +5,4 @@ namespace Deployment.Repository.ErrorHandling { internal static class NamespaceA
 namespace Deployment.Repository.Factory.Local { internal static class NamespaceAnchor { } }
 namespace Deployment.Repository.Package.Layout { internal static class NamespaceAnchor { } }
 namespace Deployment.Repository.Setup.Layout { internal static class NamespaceAnchor { } }
-namespace Deployment.Search.Package { internal static class NamespaceAnchor { } }
 namespace Deployment.Search.Setup.Model { internal static class NamespaceAnchor { } }
-namespace ELREVIA.AuthZipArchive.Verification { internal static class NamespaceAnchor { } }
