@@ -1,6 +1,5 @@
 using System.IO.Abstractions;
 using System.IO.Compression;
-using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Text;
 using System.Text.Json;
@@ -162,8 +161,6 @@ public sealed class RepositoryTests : IDisposable
     {
         public IFileSystem FileSystem { get; } = new FileSystem();
         public ILogger Logger => NullLogger.Instance;
-        public IScheduler Scheduler => System.Reactive.Concurrency.Scheduler.Default;
         public HttpClient GetHttpClient(Uri baseAddress) => throw new NotSupportedException();
-        public void ConfigureHttpClient(HttpClient httpClient) => throw new NotSupportedException();
     }
 }

@@ -1,6 +1,5 @@
 using System.IO.Abstractions;
 using System.IO.Abstractions.TestingHelpers;
-using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using Deployment.Common;
 using Deployment.Repository.Setup;
@@ -94,8 +93,6 @@ public sealed class SetupSearchTests : IDisposable
         public MockFileSystem FileSystem { get; } = new();
         IFileSystem IEnvironment.FileSystem => FileSystem;
         public ILogger Logger => NullLogger.Instance;
-        public IScheduler Scheduler => System.Reactive.Concurrency.Scheduler.Default;
         public HttpClient GetHttpClient(Uri baseAddress) => throw new NotSupportedException();
-        public void ConfigureHttpClient(HttpClient httpClient) => throw new NotSupportedException();
     }
 }
