@@ -20,8 +20,8 @@ public class PackageRepository : StorageRepository<PackageKey, SemanticVersion>,
     public const string Extension = ".package";
     private const string NotSet = "_";
 
-    public PackageRepository(string name, IEnvironment environment, IStorage storage, bool isPublic = true)
-        : base(name, environment, storage, isPublic)
+    public PackageRepository(string name, IEnvironment environment, IStorage storage)
+        : base(name, environment, storage)
     {
         PackageHandler = new PackageHandler(environment);
     }
@@ -87,6 +87,6 @@ public class PackageRepositoryBuilder : RepositoryBuilderBase<PackageKey, Semant
     {
     }
 
-    protected override IPackageRepository CreateRepository(string name, IStorage storage, bool isPublic) =>
-        new PackageRepository(name, Environment, storage, isPublic);
+    protected override IPackageRepository CreateRepository(string name, IStorage storage) =>
+        new PackageRepository(name, Environment, storage);
 }

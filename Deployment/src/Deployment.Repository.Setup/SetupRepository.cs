@@ -19,8 +19,8 @@ public class SetupRepository : StorageRepository<SetupKey, SetupVersion>, ISetup
 
     private static readonly Regex VersionFolder = new(@"^(\d+)\.(\d+)\.(\d+)(?: (.+))?$");
 
-    public SetupRepository(string name, IEnvironment environment, IStorage storage, bool isPublic = true)
-        : base(name, environment, storage, isPublic)
+    public SetupRepository(string name, IEnvironment environment, IStorage storage)
+        : base(name, environment, storage)
     {
         SetupHandler = new SetupHandler(environment);
     }
@@ -72,8 +72,8 @@ public class SetupRepositoryBuilder : RepositoryBuilderBase<SetupKey, SetupVersi
     {
     }
 
-    protected override ISetupRepository CreateRepository(string name, IStorage storage, bool isPublic) =>
-        new SetupRepository(name, Environment, storage, isPublic);
+    protected override ISetupRepository CreateRepository(string name, IStorage storage) =>
+        new SetupRepository(name, Environment, storage);
 }
 
 public static class SetupHandlerExtensions

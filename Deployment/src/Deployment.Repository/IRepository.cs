@@ -1,5 +1,4 @@
 using Deployment.Common;
-using Deployment.Storage;
 
 namespace Deployment.Repository;
 
@@ -12,8 +11,6 @@ public interface IRepository<TKey, TVersion> : IAsyncDisposable
     string Name { get; }
 
     IEnvironment Environment { get; }
-
-    bool IsPublic { get; }
 
     IArtifactHandler<TKey, TVersion> ArtifactHandler { get; }
 
@@ -45,10 +42,4 @@ public interface IRepository<TKey, TVersion> : IAsyncDisposable
     /// </summary>
     Task<RepositoryBrowseDataDownload> GetBrowseDataAsync(string? etag = null, IProgress<RepositoryProgressInfo>? progress = null,
         CancellationToken cancellationToken = default, bool allowRedirection = false);
-
-    IEnumerable<IStorage> GetAssociatedStorages();
-
-    IEnumerable<IRepository<TKey, TVersion>> GetAssociatedRepositories();
-
-    bool IsInitialized(ICollection<IRepository<TKey, TVersion>>? waitingFor = null, bool combined = true);
 }

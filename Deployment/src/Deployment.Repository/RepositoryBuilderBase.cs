@@ -6,7 +6,7 @@ namespace Deployment.Repository;
 
 /// <summary>
 /// Builds one repository per child of the configuration's "Repositories" section; the child's name is the
-/// repository name, its "Storage" section configures the storage and "IsPublic" (default true) is passed on.
+/// repository name and its "Storage" section configures the storage.
 /// </summary>
 public abstract class RepositoryBuilderBase<TKey, TVersion, TRepository> where TRepository : IRepository<TKey, TVersion>
 {
@@ -35,10 +35,10 @@ public abstract class RepositoryBuilderBase<TKey, TVersion, TRepository> where T
         foreach (var section in _configuration.GetSection("Repositories").GetChildren())
         {
             var storage = _storages.Build(section.GetSection("Storage"));
-            repositories.Add(CreateRepository(section.Key, storage, section.GetValue("IsPublic", true)));
+            repositories.Add(CreateRepository(section.Key, storage));
         }
         return Task.FromResult(repositories);
     }
 
-    protected abstract TRepository CreateRepository(string name, IStorage storage, bool isPublic);
+    protected abstract TRepository CreateRepository(string name, IStorage storage);
 }

@@ -19,19 +19,16 @@ public abstract class StorageRepository<TKey, TVersion> : IRepository<TKey, TVer
     private readonly object _browseDataLock = new();
     private RepositoryBrowseDataDownload? _browseData;
 
-    protected StorageRepository(string name, IEnvironment environment, IStorage storage, bool isPublic)
+    protected StorageRepository(string name, IEnvironment environment, IStorage storage)
     {
         Name = name;
         Environment = environment;
         _storage = storage;
-        IsPublic = isPublic;
     }
 
     public string Name { get; }
 
     public IEnvironment Environment { get; }
-
-    public bool IsPublic { get; }
 
     public abstract IArtifactHandler<TKey, TVersion> ArtifactHandler { get; }
 
@@ -136,15 +133,6 @@ public abstract class StorageRepository<TKey, TVersion> : IRepository<TKey, TVer
         }
         return download;
     }
-
-    public IEnumerable<IStorage> GetAssociatedStorages() => [_storage];
-
-    public IEnumerable<IRepository<TKey, TVersion>> GetAssociatedRepositories() => [];
-
-    /// <summary>
-    /// A storage repository has nothing to wait for.
-    /// </summary>
-    public bool IsInitialized(ICollection<IRepository<TKey, TVersion>>? waitingFor = null, bool combined = true) => true;
 
     public ValueTask DisposeAsync()
     {
