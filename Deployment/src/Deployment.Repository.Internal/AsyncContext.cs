@@ -1,3 +1,5 @@
+using System.IO.Abstractions;
+
 namespace Deployment.Repository.Internal;
 
 /// <summary>
@@ -31,5 +33,27 @@ public sealed class AsyncContext
             received += read;
             Progress?.Report(new RepositoryProgressInfo(received, total, RepositoryProgressUnit.Bytes));
         }
+    }
+
+    /// <summary>
+    /// Copies <paramref name="source"/> into a new temporary stream positioned at 0 and disposes the source.
+    /// </summary>
+    internal async Task<TemporaryStream> CopyToTemporaryStreamAsync(Stream source, IFileSystem fileSystem)
+    {
+        var buffer = new TemporaryStream([], fileSystem, TemporaryStream.MemoryThreshold);
+        try
+        {
+            using (source)
+            {
+                await CopyAsync(source, buffer).ConfigureAwait(false);
+            }
+        }
+        catch
+        {
+            buffer.Dispose();
+            throw;
+        }
+        buffer.Position = 0;
+        return buffer;
     }
 }

@@ -8,6 +8,7 @@ namespace Deployment.Repository.Internal;
 /// </summary>
 public sealed class TemporaryStream : Stream
 {
+    internal const int MemoryThreshold = 1024 * 1024;
     private readonly IFileSystem _fileSystem;
     private readonly int _threshold;
     private Stream _inner;

@@ -9,8 +9,6 @@ namespace Deployment.Repository.Package.Source;
 /// </summary>
 public static class FullPackageAnalyzer
 {
-    private const int MemoryThreshold = 1024 * 1024;
-
     /// <summary>
     /// Returns the names of the content entries and a zip of the metadata entries, positioned at its end.
     /// Throws <see cref="InvalidDataException"/> when the stream is not a zip archive.
@@ -18,7 +16,7 @@ public static class FullPackageAnalyzer
     public static async Task<(IReadOnlyList<string> ContentEntries, TemporaryStream MetadataStream)> AnalyzeAsync(
         Stream packageStream, IFileSystem fileSystem, CancellationToken cancellationToken)
     {
-        var metadata = new TemporaryStream(Array.Empty<byte>(), fileSystem, MemoryThreshold);
+        var metadata = new TemporaryStream(Array.Empty<byte>(), fileSystem, TemporaryStream.MemoryThreshold);
         var content = new List<string>();
         try
         {

@@ -47,8 +47,6 @@ public abstract class RepositoryDownload : IDisposable
 /// </summary>
 public sealed class RepositoryMetadataDownload : RepositoryDownload
 {
-    private const int MemoryThreshold = 1024 * 1024;
-
     private RepositoryMetadataDownload(Stream stream, string? etag) : base(stream, etag)
     {
     }
@@ -60,25 +58,11 @@ public sealed class RepositoryMetadataDownload : RepositoryDownload
     public static async Task<RepositoryMetadataDownload> CreateFromStreamAsync(Stream stream, string? etag,
         IFileSystem fileSystem, AsyncContext context)
     {
-        if (stream is TemporaryStream temporaryStream)
+        if (stream is not TemporaryStream temporaryStream)
         {
-            return new RepositoryMetadataDownload(temporaryStream, etag);
+            temporaryStream = await context.CopyToTemporaryStreamAsync(stream, fileSystem).ConfigureAwait(false);
         }
-
-        using (stream)
-        {
-            var buffer = new TemporaryStream(Array.Empty<byte>(), fileSystem, MemoryThreshold);
-            try
-            {
-                await context.CopyAsync(stream, buffer).ConfigureAwait(false);
-            }
-            catch
-            {
-                buffer.Dispose();
-                throw;
-            }
-            return new RepositoryMetadataDownload(buffer, etag);
-        }
+        return new RepositoryMetadataDownload(temporaryStream, etag);
     }
 }
 

@@ -14,7 +14,6 @@ namespace Deployment.Repository;
 /// </summary>
 public abstract class StorageRepository<TKey, TVersion> : IRepository<TKey, TVersion>
 {
-    private const int MemoryThreshold = 1024 * 1024;
     private readonly IStorage _storage;
     private readonly object _browseDataLock = new();
     private RepositoryBrowseDataDownload? _browseData;
@@ -153,21 +152,7 @@ public abstract class StorageRepository<TKey, TVersion> : IRepository<TKey, TVer
             context.Progress?.Report(new RepositoryProgressInfo(stream.Length, stream.Length, RepositoryProgressUnit.Bytes));
             return stream;
         }
-        var buffer = new TemporaryStream([], Environment.FileSystem, MemoryThreshold);
-        try
-        {
-            using (stream)
-            {
-                await context.CopyAsync(stream, buffer).ConfigureAwait(false);
-            }
-        }
-        catch
-        {
-            buffer.Dispose();
-            throw;
-        }
-        buffer.Position = 0;
-        return buffer;
+        return await context.CopyToTemporaryStreamAsync(stream, Environment.FileSystem).ConfigureAwait(false);
     }
 
     private Task<List<(ArtifactId<TKey, TVersion> Id, StorageItem Item)>> ListVersionsAsync(TKey key, CancellationToken cancellationToken)

@@ -9,7 +9,6 @@ namespace Deployment.Storage.ZipArchive;
 /// </summary>
 public sealed class ZipArchiveStorage : IStorage
 {
-    private const int MemoryThreshold = 1024 * 1024;
     private readonly IFileSystem _fileSystem;
     private readonly string _path;
 
@@ -37,23 +36,9 @@ public sealed class ZipArchiveStorage : IStorage
     {
         using var zip = Open();
         var entry = zip.Entries.FirstOrDefault(e => e.FullName.Replace('\\', '/') == path);
-        if (entry == null)
-        {
-            return null;
-        }
-        var buffer = new TemporaryStream([], _fileSystem, MemoryThreshold);
-        try
-        {
-            await using var source = entry.Open();
-            await source.CopyToAsync(buffer, cancellationToken).ConfigureAwait(false);
-        }
-        catch
-        {
-            buffer.Dispose();
-            throw;
-        }
-        buffer.Position = 0;
-        return buffer;
+        return entry == null
+            ? null
+            : await new AsyncContext(null, cancellationToken).CopyToTemporaryStreamAsync(entry.Open(), _fileSystem).ConfigureAwait(false);
     }
 
     private System.IO.Compression.ZipArchive Open() =>
