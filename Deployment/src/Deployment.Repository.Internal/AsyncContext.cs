@@ -18,12 +18,12 @@ public sealed class AsyncContext
     public CancellationToken CancellationToken { get; }
 
     /// <summary>
-    /// Copies <paramref name="source"/> to its end, reporting the bytes copied (of the source length when it
-    /// is known).
+    /// Copies <paramref name="source"/> to its end, reporting the bytes copied of the source length, or of
+    /// <paramref name="length"/> for a stream that cannot seek.
     /// </summary>
-    public async Task CopyAsync(Stream source, Stream destination)
+    public async Task CopyAsync(Stream source, Stream destination, long? length = null)
     {
-        long? total = source.CanSeek ? source.Length - source.Position : null;
+        long? total = source.CanSeek ? source.Length - source.Position : length;
         var buffer = new byte[81920];
         long received = 0;
         int read;
@@ -38,14 +38,14 @@ public sealed class AsyncContext
     /// <summary>
     /// Copies <paramref name="source"/> into a new temporary stream positioned at 0 and disposes the source.
     /// </summary>
-    internal async Task<TemporaryStream> CopyToTemporaryStreamAsync(Stream source, IFileSystem fileSystem)
+    internal async Task<TemporaryStream> CopyToTemporaryStreamAsync(Stream source, IFileSystem fileSystem, long? length = null)
     {
         var buffer = new TemporaryStream([], fileSystem, TemporaryStream.MemoryThreshold);
         try
         {
             using (source)
             {
-                await CopyAsync(source, buffer).ConfigureAwait(false);
+                await CopyAsync(source, buffer, length).ConfigureAwait(false);
             }
         }
         catch

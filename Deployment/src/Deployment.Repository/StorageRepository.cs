@@ -140,8 +140,8 @@ public abstract class StorageRepository<TKey, TVersion> : IRepository<TKey, TVer
     }
 
     /// <summary>
-    /// Opens a stored file as a seekable stream; other streams are copied into a temporary stream, reporting
-    /// progress in bytes.
+    /// Opens a stored file as a seekable stream; other streams (S3) are copied into a temporary stream, reporting
+    /// progress in bytes of the stored length.
     /// </summary>
     protected async Task<Stream> OpenAsync(StorageItem item, AsyncContext context)
     {
@@ -152,7 +152,7 @@ public abstract class StorageRepository<TKey, TVersion> : IRepository<TKey, TVer
             context.Progress?.Report(new RepositoryProgressInfo(stream.Length, stream.Length, RepositoryProgressUnit.Bytes));
             return stream;
         }
-        return await context.CopyToTemporaryStreamAsync(stream, Environment.FileSystem).ConfigureAwait(false);
+        return await context.CopyToTemporaryStreamAsync(stream, Environment.FileSystem, item.Length).ConfigureAwait(false);
     }
 
     private Task<List<(ArtifactId<TKey, TVersion> Id, StorageItem Item)>> ListVersionsAsync(TKey key, CancellationToken cancellationToken)
