@@ -147,15 +147,7 @@ public class PackageHandler : IArtifactHandler<PackageKey, SemanticVersion>
                 _environment?.Logger.LogWarning(e, "Skipped an unreadable package in the browse data.");
             }
         }
-        return entries
-            .GroupBy(entry => entry.Key, new KeyEqualityComparer<PackageKey, SemanticVersion>(this))
-            .OrderBy(group => group.Key, KeyComparer)
-            .Select(group => new ArtifactBrowseDataCollectionWithSameKey<PackageKey, SemanticVersion, PackageBrowseData>
-            {
-                Key = group.Key,
-                Collection = group.OrderBy(entry => entry.Version, VersionComparer).ToList(),
-            })
-            .ToList();
+        return ArtifactBrowseDataCollectionWithSameKey<PackageKey, SemanticVersion, PackageBrowseData>.Group(entries, this);
     }
 
     private static int CompareKeys(PackageKey? x, PackageKey? y)

@@ -85,8 +85,8 @@ public static class SetupHandlerExtensions
         this SetupHandler handler, RepositoryBrowseDataDownload download)
     {
         var document = download.Read(stream => XDocument.Load(stream));
-        return (document.Root?.Elements("Setup") ?? [])
-            .Select(setup => new ArtifactBrowseData<SetupKey, SetupVersion>(
+        return ArtifactBrowseDataCollectionWithSameKey<SetupKey, SetupVersion, ArtifactBrowseData<SetupKey, SetupVersion>>.Group(
+            (document.Root?.Elements("Setup") ?? []).Select(setup => new ArtifactBrowseData<SetupKey, SetupVersion>(
                 new SetupKey { Product = (string)setup.Element("Product")!, Bit = (int)setup.Element("Bit")!, Generation = (string)setup.Element("Generation")! },
                 new SetupVersion
                 {
@@ -94,14 +94,7 @@ public static class SetupHandlerExtensions
                     Hotfix = (int)setup.Element("Hotfix")!,
                     Build = (int)setup.Element("Build")!,
                     Annotation = (string?)setup.Element("Annotation"),
-                }))
-            .GroupBy(entry => entry.Key, new KeyEqualityComparer<SetupKey, SetupVersion>(handler))
-            .OrderBy(group => group.Key, handler.KeyComparer)
-            .Select(group => new ArtifactBrowseDataCollectionWithSameKey<SetupKey, SetupVersion, ArtifactBrowseData<SetupKey, SetupVersion>>
-            {
-                Key = group.Key,
-                Collection = group.OrderBy(entry => entry.Version, handler.VersionComparer).ToList(),
-            })
-            .ToList();
+                })),
+            handler);
     }
 }

@@ -29,4 +29,19 @@ public class ArtifactBrowseDataCollectionWithSameKey<TKey, TVersion, TBrowseData
     public TKey Key { get; set; }
 
     public List<TBrowseData> Collection { get; set; } = new();
+
+    /// <summary>
+    /// Groups the entries by key, keys and versions in the handler's ascending order.
+    /// </summary>
+    internal static List<ArtifactBrowseDataCollectionWithSameKey<TKey, TVersion, TBrowseData>> Group(
+        IEnumerable<TBrowseData> entries, IArtifactHandler<TKey, TVersion> handler) =>
+        entries
+            .GroupBy(entry => entry.Key, new KeyEqualityComparer<TKey, TVersion>(handler))
+            .OrderBy(group => group.Key, handler.KeyComparer)
+            .Select(group => new ArtifactBrowseDataCollectionWithSameKey<TKey, TVersion, TBrowseData>
+            {
+                Key = group.Key,
+                Collection = group.OrderBy(entry => entry.Version, handler.VersionComparer).ToList(),
+            })
+            .ToList();
 }
