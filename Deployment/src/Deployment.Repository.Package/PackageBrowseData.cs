@@ -9,10 +9,6 @@ namespace Deployment.Repository.Package;
 /// </summary>
 public class PackageBrowseData : ArtifactBrowseData<PackageKey, SemanticVersion>
 {
-    public PackageBrowseData()
-    {
-    }
-
     public PackageBrowseData(PackageKey key, SemanticVersion version) : base(key, version)
     {
     }

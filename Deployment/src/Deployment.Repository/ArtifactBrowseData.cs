@@ -5,10 +5,6 @@ namespace Deployment.Repository;
 /// </summary>
 public class ArtifactBrowseData<TKey, TVersion>
 {
-    public ArtifactBrowseData()
-    {
-    }
-
     public ArtifactBrowseData(TKey key, TVersion version)
     {
         Key = key;
