@@ -45,9 +45,7 @@ namespace TorlaRix.Components.Internal
 
         private Type BindToType(string typeName)
         {
-            // Framework types (Guid, Version, Hashtable, ArrayList) keep their names.
-            return (typeName.StartsWith("System.", StringComparison.Ordinal) ? Type.GetType(typeName) : null)
-                ?? Binder.BindToType(LEGACY_ASSEMBLY_NAME, typeName);
+            return DeserializedObjectBuilder.FrameworkType(typeName) ?? Binder.BindToType(LEGACY_ASSEMBLY_NAME, typeName);
         }
     }
 }

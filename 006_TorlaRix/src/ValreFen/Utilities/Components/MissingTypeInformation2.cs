@@ -41,7 +41,7 @@ namespace ValreFen.Utilities.Components
             var items = root.ObjectArray ?? root.Object["_items"].ObjectArray;
             var count = root.ObjectArray?.Length ?? (int)root.Object["_size"].Value;
 
-            var builder = new DeserializedObjectBuilder(typeName => typeName.StartsWith("System.", StringComparison.Ordinal) ? Type.GetType(typeName) : null);
+            var builder = new DeserializedObjectBuilder(DeserializedObjectBuilder.FrameworkType);
             var result = new List<MissingTypeInformation2>(count);
             for (var i = 0; i < count; i++)
             {

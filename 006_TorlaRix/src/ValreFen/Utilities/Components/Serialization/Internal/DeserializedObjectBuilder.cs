@@ -24,6 +24,14 @@ namespace ValreFen.Utilities.Components.Serialization.Internal
             _bindToType = bindToType ?? throw new ArgumentNullException(nameof(bindToType));
         }
 
+        /// <summary>
+        /// The framework type of that name (Guid, Version, Hashtable, ArrayList keep their names), else null.
+        /// </summary>
+        public static Type FrameworkType(string typeName)
+        {
+            return typeName.StartsWith("System.", StringComparison.Ordinal) ? Type.GetType(typeName) : null;
+        }
+
         public object Build(DeserializedObject source)
         {
             if (source.IsNull)
