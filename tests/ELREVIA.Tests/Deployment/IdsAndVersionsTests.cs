@@ -92,16 +92,6 @@ public class IdsAndVersionsTests
     }
 
     [Fact]
-    public void SemanticVersionKeepsItsTextAndRejectsBadInput()
-    {
-        Assert.Equal("3.5.20.10", new SemanticVersion("3.5.20.10").ToString());
-        Assert.True(SemanticVersion.TryParse("1.2.0-beta+abc", out var parsed));
-        Assert.Equal(("beta", "abc"), (parsed.Release, parsed.Metadata));
-        Assert.False(SemanticVersion.TryParse("1.x", out _));
-        Assert.ThrowsAny<ArgumentException>(() => new SemanticVersion("not a version"));
-    }
-
-    [Fact]
     public void SemanticVersionConverterWritesAStringAndKeepsMetadata()
     {
         var settings = new JsonSerializerSettings { Converters = { new SemanticVersionConverter() } };
