@@ -19,8 +19,8 @@ public class SetupRepository : StorageRepository<SetupKey, SetupVersion>, ISetup
 
     private static readonly Regex VersionFolder = new(@"^(\d+)\.(\d+)\.(\d+)(?: (.+))?$");
 
-    public SetupRepository(string name, IEnvironment environment, IStorage storage, bool isPublic = true)
-        : base(name, environment, storage, isPublic)
+    public SetupRepository(string name, IEnvironment environment, IStorage storage)
+        : base(name, environment, storage)
     {
         SetupHandler = new SetupHandler(environment);
     }
@@ -72,8 +72,8 @@ public class SetupRepositoryBuilder : RepositoryBuilderBase<SetupKey, SetupVersi
     {
     }
 
-    protected override ISetupRepository CreateRepository(string name, IStorage storage, bool isPublic) =>
-        new SetupRepository(name, Environment, storage, isPublic);
+    protected override ISetupRepository CreateRepository(string name, IStorage storage) =>
+        new SetupRepository(name, Environment, storage);
 }
 
 public static class SetupHandlerExtensions
@@ -85,8 +85,8 @@ public static class SetupHandlerExtensions
         this SetupHandler handler, RepositoryBrowseDataDownload download)
     {
         var document = download.Read(stream => XDocument.Load(stream));
-        return (document.Root?.Elements("Setup") ?? [])
-            .Select(setup => new ArtifactBrowseData<SetupKey, SetupVersion>(
+        return ArtifactBrowseDataCollectionWithSameKey<SetupKey, SetupVersion, ArtifactBrowseData<SetupKey, SetupVersion>>.Group(
+            (document.Root?.Elements("Setup") ?? []).Select(setup => new ArtifactBrowseData<SetupKey, SetupVersion>(
                 new SetupKey { Product = (string)setup.Element("Product")!, Bit = (int)setup.Element("Bit")!, Generation = (string)setup.Element("Generation")! },
                 new SetupVersion
                 {
@@ -94,14 +94,7 @@ public static class SetupHandlerExtensions
                     Hotfix = (int)setup.Element("Hotfix")!,
                     Build = (int)setup.Element("Build")!,
                     Annotation = (string?)setup.Element("Annotation"),
-                }))
-            .GroupBy(entry => entry.Key, new KeyEqualityComparer<SetupKey, SetupVersion>(handler))
-            .OrderBy(group => group.Key, handler.KeyComparer)
-            .Select(group => new ArtifactBrowseDataCollectionWithSameKey<SetupKey, SetupVersion, ArtifactBrowseData<SetupKey, SetupVersion>>
-            {
-                Key = group.Key,
-                Collection = group.OrderBy(entry => entry.Version, handler.VersionComparer).ToList(),
-            })
-            .ToList();
+                })),
+            handler);
     }
 }

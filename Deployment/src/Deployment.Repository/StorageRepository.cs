@@ -14,24 +14,20 @@ namespace Deployment.Repository;
 /// </summary>
 public abstract class StorageRepository<TKey, TVersion> : IRepository<TKey, TVersion>
 {
-    private const int MemoryThreshold = 1024 * 1024;
     private readonly IStorage _storage;
     private readonly object _browseDataLock = new();
     private RepositoryBrowseDataDownload? _browseData;
 
-    protected StorageRepository(string name, IEnvironment environment, IStorage storage, bool isPublic)
+    protected StorageRepository(string name, IEnvironment environment, IStorage storage)
     {
         Name = name;
         Environment = environment;
         _storage = storage;
-        IsPublic = isPublic;
     }
 
     public string Name { get; }
 
     public IEnvironment Environment { get; }
-
-    public bool IsPublic { get; }
 
     public abstract IArtifactHandler<TKey, TVersion> ArtifactHandler { get; }
 
@@ -137,15 +133,6 @@ public abstract class StorageRepository<TKey, TVersion> : IRepository<TKey, TVer
         return download;
     }
 
-    public IEnumerable<IStorage> GetAssociatedStorages() => [_storage];
-
-    public IEnumerable<IRepository<TKey, TVersion>> GetAssociatedRepositories() => [];
-
-    /// <summary>
-    /// A storage repository has nothing to wait for.
-    /// </summary>
-    public bool IsInitialized(ICollection<IRepository<TKey, TVersion>>? waitingFor = null, bool combined = true) => true;
-
     public ValueTask DisposeAsync()
     {
         _storage.Dispose();
@@ -153,8 +140,8 @@ public abstract class StorageRepository<TKey, TVersion> : IRepository<TKey, TVer
     }
 
     /// <summary>
-    /// Opens a stored file as a seekable stream; other streams are copied into a temporary stream, reporting
-    /// progress in bytes.
+    /// Opens a stored file as a seekable stream; other streams (S3) are copied into a temporary stream, reporting
+    /// progress in bytes of the stored length.
     /// </summary>
     protected async Task<Stream> OpenAsync(StorageItem item, AsyncContext context)
     {
@@ -165,21 +152,7 @@ public abstract class StorageRepository<TKey, TVersion> : IRepository<TKey, TVer
             context.Progress?.Report(new RepositoryProgressInfo(stream.Length, stream.Length, RepositoryProgressUnit.Bytes));
             return stream;
         }
-        var buffer = new TemporaryStream([], Environment.FileSystem, MemoryThreshold);
-        try
-        {
-            using (stream)
-            {
-                await context.CopyAsync(stream, buffer).ConfigureAwait(false);
-            }
-        }
-        catch
-        {
-            buffer.Dispose();
-            throw;
-        }
-        buffer.Position = 0;
-        return buffer;
+        return await context.CopyToTemporaryStreamAsync(stream, Environment.FileSystem, item.Length).ConfigureAwait(false);
     }
 
     private Task<List<(ArtifactId<TKey, TVersion> Id, StorageItem Item)>> ListVersionsAsync(TKey key, CancellationToken cancellationToken)
