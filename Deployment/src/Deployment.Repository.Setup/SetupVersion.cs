@@ -28,6 +28,11 @@ public class SetupVersion : IComparable<SetupVersion>, IComparable
 
     public override int GetHashCode() => HashCode.Combine(Patch, Hotfix, Build, Annotation ?? "");
 
+    /// <summary>
+    /// "patch.hotfix.build annotation", the form of a setup's version folder (a trailing blank without annotation).
+    /// </summary>
+    public override string ToString() => $"{Patch}.{Hotfix}.{Build} {Annotation}";
+
     public static bool operator <(SetupVersion? left, SetupVersion? right) => Comparer<SetupVersion>.Default.Compare(left, right) < 0;
 
     public static bool operator >(SetupVersion? left, SetupVersion? right) => Comparer<SetupVersion>.Default.Compare(left, right) > 0;
