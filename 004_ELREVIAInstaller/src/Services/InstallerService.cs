@@ -577,6 +577,7 @@ namespace ELREVIA.Installer.Services
             }
             else if (existingInstallation.ProductId.IsModular)
             {
+                productId = existingInstallation.ProductId;
                 installationName = await CreateNewInstallationFolder(existingInstallation, installationName);
             }
             else
