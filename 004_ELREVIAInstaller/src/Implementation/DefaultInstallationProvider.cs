@@ -107,6 +107,13 @@ namespace ELREVIA.Installer.Implementation
                 if (installationInfo is not DefaultInstallationInfo)
                     return false;
 
+                // An additional folder goes on its own while others remain; the last one uninstalls the product.
+                if (installationInfo.IsAdditionalFolder() && installationInfo.GetAdditionalFolders().Skip(1).Any())
+                {
+                    Directory.Delete(installationInfo.AdditionalRootDirectory, true);
+                    return true;
+                }
+
                 var view = installationInfo.ProductId.Bit == 64 ? RegistryView.Registry64 : RegistryView.Registry32;
                 var subkey = _registry.GetSubKeyNames(RegistryHive.LocalMachine, KeyUninstall, view)?
                     .FirstOrDefault(name => Guid.TryParse(name, out var id) && id == installationInfo.InstallationId);
