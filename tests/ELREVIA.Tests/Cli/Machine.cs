@@ -1,0 +1,112 @@
+using System.Text.Json.Nodes;
+using ELREVIA.ValreFen.CLI;
+
+namespace ELREVIA.Tests.Cli;
+
+/// <summary>
+/// A machine for the command-line program: a home folder (content root under ~/.config), the registry and event log
+/// stand-ins' folders, and a local repository ("Releases") whose setups are the product programs' stand-in.
+/// </summary>
+public sealed class Machine : IDisposable
+{
+    public static readonly string StandIn = Path.Combine(AppContext.BaseDirectory, "standin.py");
+
+    public Machine()
+    {
+        Directory.CreateDirectory(ContentRoot);
+        foreach (var setup in new[] { "ELREVIA/64/2024/1.0.100", "ELREVIA/64/2024/2.0.200", "ELREVIA/64/2023/1.0.50" })
+        {
+            AddSetup(setup);
+        }
+        var configuration = new JsonObject
+        {
+            ["Repositories"] = new JsonObject { ["Releases"] = new JsonObject { ["Storage"] = new JsonObject { ["Type"] = "FileSystem", ["Path"] = Repository } } }
+        }.ToJsonString();
+        File.WriteAllText(Path.Combine(ContentRoot, "repositories_setup.custom.json"), configuration);
+        File.WriteAllText(Path.Combine(ContentRoot, "repositories_package.custom.json"), configuration);
+    }
+
+    public string Root { get; } = Directory.CreateTempSubdirectory("machine").FullName;
+
+    public string Home => Path.Combine(Root, "home");
+
+    public string ContentRoot => Path.Combine(Home, ".config", "AP", "ValreFen");
+
+    public string Registry => Path.Combine(Root, "registry");
+
+    public string Repository => Path.Combine(Root, "repository");
+
+    public string Uninstall(int bit = 64) =>
+        Path.Combine(Registry, "HKEY_LOCAL_MACHINE", bit == 64 ? "Registry64" : "Registry32", "SOFTWARE", "Microsoft", "Windows", "CurrentVersion", "Uninstall");
+
+    /// <summary>
+    /// The values of every Uninstall entry of the view.
+    /// </summary>
+    public List<JsonNode> UninstallEntries(int bit = 64) => Directory.Exists(Uninstall(bit))
+        ? Directory.GetDirectories(Uninstall(bit)).Select(key => JsonNode.Parse(File.ReadAllText(Path.Combine(key, "values.json")))!).ToList()
+        : [];
+
+    public JsonNode Settings => JsonNode.Parse(File.ReadAllText(Path.Combine(ContentRoot, "settings.json")))!;
+
+    /// <summary>
+    /// The stand-in as setups/&lt;product&gt;/&lt;bit&gt;/&lt;generation&gt;/&lt;version&gt;/setup.exe.
+    /// </summary>
+    public void AddSetup(string path) => Copy(StandIn, Path.Combine(Repository, "setups", path, "setup.exe"));
+
+    public static string Copy(string source, string target)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+        File.Copy(source, target, true);
+        File.SetUnixFileMode(target, File.GetUnixFileMode(target) | UnixFileMode.UserExecute);
+        return target;
+    }
+
+    /// <summary>
+    /// Runs the program as a user of this machine does.
+    /// </summary>
+    public async Task<(int Code, string Out, string Error)> RunAsync(params string[] args)
+    {
+        var variables = new Dictionary<string, string?>
+        {
+            ["HOME"] = Home, ["XDG_CONFIG_HOME"] = null, ["ELREVIA_REGISTRY"] = Registry, ["ELREVIA_EVENTLOG"] = Path.Combine(Root, "eventlog")
+        };
+        var old = variables.Keys.ToDictionary(name => name, Environment.GetEnvironmentVariable);
+        var (oldOut, oldError) = (Console.Out, Console.Error);
+        var (output, error) = (new StringWriter(), new StringWriter());
+        foreach (var (name, value) in variables)
+        {
+            Environment.SetEnvironmentVariable(name, value);
+        }
+        Console.SetOut(output);
+        Console.SetError(error);
+        try
+        {
+            var code = await Program.Main(args);
+            return (code, output.ToString(), error.ToString());
+        }
+        finally
+        {
+            Console.SetOut(oldOut);
+            Console.SetError(oldError);
+            foreach (var (name, value) in old)
+            {
+                Environment.SetEnvironmentVariable(name, value);
+            }
+        }
+    }
+
+    /// <summary>
+    /// createInstallation of a 2024 setup into &lt;root&gt;/&lt;folder&gt;; the installation's additional root.
+    /// </summary>
+    public async Task<string> CreateInstallationAsync(string name = "Main", string version = "2024.1 Build 100", string folder = "product")
+    {
+        var (code, _, error) = await RunAsync("--createInstallation", "--productId", $"ELREVIA 64 {version}",
+            "--destinationFolder", Path.Combine(Root, folder), "--installationName", name);
+        Assert.True(code == 0, error);
+        return AdditionalFolder(name, folder);
+    }
+
+    public string AdditionalFolder(string name, string folder = "product") => Path.Combine(Root, folder, "ELREVIA", "AdditionalFolders", name);
+
+    public void Dispose() => Directory.Delete(Root, true);
+}
