@@ -1,7 +1,6 @@
 using ELREVIA.Installer.Models;
 using ELREVIA.Installer.Services;
 using ELREVIA.Installer.WPF.ViewModels;
-using Deployment.Repository.Versioning;
 using Microsoft.Extensions.Logging;
 
 namespace ELREVIA.Installer.WPF.Commands;
@@ -53,7 +52,7 @@ internal sealed class InstallPackageFileHelper
             try
             {
                 if (await _packageManagerService.CanPackagesBeInstalled(installation, [package], messages,
-                        _ => Task.FromResult<SemanticVersion>(null)))
+                        _ => Task.FromResult(installation.GetPackageManagerVersion())))
                 {
                     suitable.Add(installation);
                 }
