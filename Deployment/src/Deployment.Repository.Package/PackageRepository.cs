@@ -34,7 +34,14 @@ public class PackageRepository : StorageRepository<PackageKey, SemanticVersion>,
 
     protected override string BrowseDataRoot => "Packages";
 
-    protected override string KeyFolder(PackageKey key) => $"{Root}{key.Id?.ToString() ?? NotSet}/{key.Id2 ?? NotSet}/";
+    /// <summary>
+    /// A key of a GUID without Id2 (as the installer's callers pass an add-on) names the package of that GUID.
+    /// </summary>
+    protected override string KeyFolder(PackageKey key) =>
+        key is { Id: not null, Id2: null } ? $"{Root}{key.Id}/" : $"{Root}{key.Id?.ToString() ?? NotSet}/{key.Id2 ?? NotSet}/";
+
+    protected override bool Matches(PackageKey requested, PackageKey stored) =>
+        requested is { Id: not null, Id2: null } ? stored.Id == requested.Id : base.Matches(requested, stored);
 
     protected override ArtifactId<PackageKey, SemanticVersion>? ParsePath(string path)
     {

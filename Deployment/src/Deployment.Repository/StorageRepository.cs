@@ -47,6 +47,11 @@ public abstract class StorageRepository<TKey, TVersion> : IRepository<TKey, TVer
     protected abstract string KeyFolder(TKey key);
 
     /// <summary>
+    /// Whether a stored key answers for the requested one: by default, the same key.
+    /// </summary>
+    protected virtual bool Matches(TKey requested, TKey stored) => new KeyEqualityComparer<TKey, TVersion>(ArtifactHandler).Equals(stored, requested);
+
+    /// <summary>
     /// The id of the artifact a stored file holds; null for any other file.
     /// </summary>
     protected abstract ArtifactId<TKey, TVersion>? ParsePath(string path);
@@ -157,8 +162,7 @@ public abstract class StorageRepository<TKey, TVersion> : IRepository<TKey, TVer
 
     private Task<List<(ArtifactId<TKey, TVersion> Id, StorageItem Item)>> ListVersionsAsync(TKey key, CancellationToken cancellationToken)
     {
-        var keys = new KeyEqualityComparer<TKey, TVersion>(ArtifactHandler);
-        return ListAsync(KeyFolder(key), cancellationToken, id => keys.Equals(id.Key, key));
+        return ListAsync(KeyFolder(key), cancellationToken, id => Matches(key, id.Key));
     }
 
     /// <summary>
