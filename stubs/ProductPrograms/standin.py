@@ -173,6 +173,7 @@ def setup_product(setup, properties, log):
     write_plugin_cache(root, setup["bit"])
     if additional:
         lay_out_folder(os.path.join(root, "AdditionalFolders", additional))
+        write_plugin_cache(os.path.join(root, "AdditionalFolders", additional), setup["bit"])
 
     values.update({"DisplayName": setup["name"], "DisplayVersion": setup["version"],
                    "UninstallString": f'"{os.path.join(location, "uninstall.exe")}" /x {os.path.basename(folder)}'})
@@ -232,6 +233,21 @@ def read_package(path):
     return manifest, content
 
 
+def move_out(folder, entry, target=None):
+    """Removes a package's file from the folder (or moves it to the same place in target), and folders left empty."""
+    path = os.path.join(folder, *entry.split("/"))
+    if os.path.exists(path):
+        if target:
+            os.makedirs(os.path.dirname(os.path.join(target, *entry.split("/"))), exist_ok=True)
+            shutil.move(path, os.path.join(target, *entry.split("/")))
+        else:
+            os.remove(path)
+    parent = os.path.dirname(path)
+    while parent != folder and os.path.isdir(parent) and not os.listdir(parent):
+        os.rmdir(parent)
+        parent = os.path.dirname(parent)
+
+
 def text(manifest, element):
     """A manifest text; "$x" is the neutral text of String x."""
     value = (element.text or "").strip() if element is not None else ""
@@ -286,19 +302,19 @@ class PackageManager:
         profile.write(file, encoding="utf-8")
 
     def plugin_installed(self, guid):
-        return any((p.get("GUID") or "").lower() == guid for _, manifest in self.installed_manifests()
+        return any((p.get("GUID") or "").lower() == guid for manifest, _ in self.installed_packages()
                    for p in manifest.findall(PLUGINS))
 
-    def installed_manifests(self, folder=None):
+    def installed_packages(self, folder=None):
         folder = folder or self.folder
         db = open_db(folder)
         rows = db.execute("SELECT key, package_file FROM PACKAGE_INSTALLATIONS").fetchall()
         db.close()
         storage = os.path.join(folder, "PackageDB", "FileStorage")
-        return [(key, read_package(os.path.join(storage, file))[0]) for key, file in rows
-                if os.path.exists(os.path.join(storage, file))]
+        return [read_package(os.path.join(storage, file)) for _, file in rows if os.path.exists(os.path.join(storage, file))]
 
-    def install(self, path):
+    def install(self, path, report_path=False):
+        """report_path: the start line names the file (--installAll; with --install the installer names it itself)."""
         if self.cancelled():
             fail("Cancelled.")
         manifest, content = read_package(path)
@@ -306,7 +322,7 @@ class PackageManager:
         package_id, id2, version = (general.findtext("Id") or "").strip().lower(), (general.findtext("Id2") or "").strip(), \
             general.findtext("Version").strip()
         name = text(manifest, general.find("Name")) or id2 or package_id
-        self.report(f"I{name} {version}")
+        self.report(f"I{path if report_path else name}")
         db = open_db(self.folder)
         for key, in db.execute("SELECT key FROM PACKAGE_INSTALLATIONS WHERE lower(cached_id) = ? OR "
                                "(cached_string_id = ? AND ? <> '')", (package_id, id2, id2)).fetchall():
@@ -361,9 +377,7 @@ class PackageManager:
         if os.path.exists(stored):
             manifest, content = read_package(stored)
             for entry in content:
-                target = os.path.join(self.folder, *entry.split("/"))
-                if os.path.exists(target):
-                    os.remove(target)
+                move_out(self.folder, entry)
             os.remove(stored)
         log = os.path.join(self.folder, "PackageDB", "FileStorage", file[:-len(".package")] + ".log")
         if os.path.exists(log):
@@ -408,7 +422,7 @@ class PackageManager:
             if file.lower().endswith(".package"):
                 manifest, _ = read_package(os.path.join(directory, file))
                 general = manifest.find("General")
-                packages[file] = ({(general.findtext("Id") or "").strip().lower(), (general.findtext("Id2") or "").strip()},
+                packages[file] = ({(general.findtext("Id") or "").strip().lower(), (general.findtext("Id2") or "").strip().lower()} - {""},
                                   {(r.findtext("Id2") or r.findtext("Id") or "").strip().lower() for r in manifest.iter("Reference")})
         done = set()
 
@@ -416,10 +430,10 @@ class PackageManager:
             if file in done or file in path:
                 return
             for other, (keys, _) in packages.items():
-                if {k.lower() for k in keys} & packages[file][1]:
+                if keys & packages[file][1]:
                     visit(other, path | {file})
             done.add(file)
-            self.install(os.path.join(directory, file))
+            self.install(os.path.join(directory, file), True)
         for file in packages:
             visit(file, set())
 
@@ -433,10 +447,7 @@ class PackageManager:
         for file, in db.execute("SELECT package_file FROM PACKAGE_INSTALLATIONS").fetchall():
             if os.path.exists(os.path.join(storage, file)):
                 for entry in read_package(os.path.join(storage, file))[1]:
-                    source = os.path.join(self.root, *entry.split("/"))
-                    if os.path.exists(source):
-                        os.makedirs(os.path.dirname(os.path.join(target, *entry.split("/"))), exist_ok=True)
-                        shutil.move(source, os.path.join(target, *entry.split("/")))
+                    move_out(self.root, entry, target)
         db.close()
         shutil.rmtree(os.path.join(target, "PackageDB"))
         shutil.move(os.path.join(self.root, "PackageDB"), os.path.join(target, "PackageDB"))
@@ -465,6 +476,11 @@ def package_manager(args):
     except Failure as e:
         manager.report(f"E{e}")
         raise
+    finally:
+        # The plug-ins changed: the caches of the root and of the folder worked on are rebuilt.
+        for folder in {manager.root, manager.folder, options.get("migrateToAdditionalFolder") or manager.root}:
+            if os.path.isdir(os.path.join(folder, "PlugIns")):
+                write_plugin_cache(folder, product_bit(manager.root))
 
 
 # ---- plug-in cache ---------------------------------------------------------------------------------------------
@@ -510,24 +526,32 @@ def write_plugin_cache(folder, bit):
     name = f"{os.path.basename(folder)}-{legacy_hash(os.path.dirname(folder).lower().replace('/', chr(92)), bit) & 0xFFFFFFFF:X}.cache"
     cache = ET.Element("PlugInCache")
     manager = PackageManager({})
-    for _, manifest in manager.installed_manifests(folder):
+    for manifest, content in manager.installed_packages(folder):
         title = text(manifest, manifest.find("General/Name"))
         for plugin in manifest.findall(PLUGINS):
             if plugin.get("GUID") and plugin.get("Version"):
-                element = ET.SubElement(cache, "PlugIn", {"Title": title, **plugin.attrib})
+                # The plug-in's assembly: its file in PlugIns/<guid>/<version>/ of the package.
+                files = [e for e in content if e.lower().startswith(f"plugins/{plugin.get('GUID').lower()}/{plugin.get('Version')}/")]
+                code_base = os.path.join(folder, *files[0].split("/")) if files else os.path.join(folder, "PlugIns", plugin.get("GUID"))
+                element = ET.SubElement(cache, "PlugIn", {"Title": title, "CodeBase": code_base,
+                                                          "AssemblyName": os.path.splitext(os.path.basename(code_base))[0], **plugin.attrib})
                 element.extend(plugin.findall("Type"))
     ET.ElementTree(cache).write(os.path.join(folder, "PlugIns", name), encoding="utf-8")
+
+
+def product_bit(root):
+    """The bitness of the installed product whose root this is (its Uninstall entry's id)."""
+    return next((parse_setup_name(v.get("DisplayName", "")) or {"bit": 32} for _, v in entries()
+                 if os.path.join(v.get("InstallLocation", ""), "ELREVIA") == root), {"bit": 32})["bit"]
 
 
 def plugin_cache(args):
     """IPMCLI.exe -rebuild, or -af:"<additional folder>": rebuilds the cache and ends with 1, as the installer expects."""
     root = os.path.dirname(os.path.dirname(os.path.abspath(SELF)))
-    bit = next((parse_setup_name(v.get("DisplayName", "")) or {"bit": 32} for _, v in entries()
-                if os.path.join(v.get("InstallLocation", ""), "ELREVIA") == root), {"bit": 32})["bit"]
-    write_plugin_cache(root, bit)
+    write_plugin_cache(root, product_bit(root))
     for arg in args:
         if arg.startswith("-af:"):
-            write_plugin_cache(arg[4:].strip('"'), bit)
+            write_plugin_cache(arg[4:].strip('"'), product_bit(root))
     return 1
 
 
