@@ -1,5 +1,7 @@
 using System.Text.Json.Nodes;
+using ELREVIA.Tests.Deployment;
 using ELREVIA.ValreFen.CLI;
+using Microsoft.Data.Sqlite;
 
 namespace ELREVIA.Tests.Cli;
 
@@ -52,6 +54,41 @@ public sealed class Machine : IDisposable
     /// The stand-in as setups/&lt;product&gt;/&lt;bit&gt;/&lt;generation&gt;/&lt;version&gt;/setup.exe.
     /// </summary>
     public void AddSetup(string path) => Copy(StandIn, Path.Combine(Repository, "setups", path, "setup.exe"));
+
+    /// <summary>
+    /// packages/&lt;id&gt;/&lt;id2&gt;/&lt;version&gt;.package: a manifest whose component holds one plug-in with one type,
+    /// and the plug-in's file.
+    /// </summary>
+    public string AddPackage(Package package, string version, string references = "", string general = "")
+    {
+        var path = Path.Combine(Repository, "packages", package.Id.ToString(), package.Id2, version + ".package");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path, PackageHandlerTests.Zip(
+            ("manifest.xml", $"<Package><General><Id>{package.Id}</Id><Id2>{package.Id2}</Id2><Version>{version}</Version>" +
+                $"<Name>{package.Id2} add-on</Name><Is64BitCompatible>true</Is64BitCompatible><Vendor>Demo</Vendor><Copyright>-</Copyright><Description>-</Description>{general}</General>" +
+                $"<References>{references}</References><Components><Component><Items><PlugIn GUID=\"{package.PlugIn}\" Version=\"{version}\">" +
+                $"<Type GUID=\"{package.Type}\" /></PlugIn></Items></Component></Components></Package>"),
+            ($"PlugIns/{package.PlugIn}/{version}/{package.Id2}.plugin.dll", $"{package.Id2} {version}")));
+        return path;
+    }
+
+    /// <summary>
+    /// The add-ons of an installation's PackageDB: "Id2 version", ordered.
+    /// </summary>
+    public static List<string> AddOns(string additionalRoot)
+    {
+        using var connection = new SqliteConnection($"Data Source={Path.Combine(additionalRoot, "PackageDB", "PackageDB")};Pooling=False");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT cached_string_id || ' ' || cached_version FROM PACKAGE_INSTALLATIONS ORDER BY 1";
+        using var reader = command.ExecuteReader();
+        var result = new List<string>();
+        while (reader.Read())
+        {
+            result.Add(reader.GetString(0));
+        }
+        return result;
+    }
 
     public static string Copy(string source, string target)
     {
@@ -109,4 +146,18 @@ public sealed class Machine : IDisposable
     public string AdditionalFolder(string name, string folder = "product") => Path.Combine(Root, folder, "ELREVIA", "AdditionalFolders", name);
 
     public void Dispose() => Directory.Delete(Root, true);
+}
+
+/// <summary>
+/// A package of the tests' repositories, with its one plug-in and type.
+/// </summary>
+public sealed record Package(Guid Id, string Id2, Guid PlugIn, Guid Type)
+{
+    public static readonly Package Base = Create(1, "Demo.Base");
+    public static readonly Package Addon = Create(2, "Demo.Addon");
+    public static readonly Package Tools = Create(3, "Demo.Tools");
+
+    private static Package Create(int number, string id2) =>
+        new(new Guid($"aaaaaaaa-0000-0000-0000-00000000000{number}"), id2, new Guid($"bbbbbbbb-0000-0000-0000-00000000000{number}"),
+            new Guid($"cccccccc-0000-0000-0000-00000000000{number}"));
 }
