@@ -22,6 +22,7 @@ UNINSTALL = ["SOFTWARE", "Microsoft", "Windows", "CurrentVersion", "Uninstall"]
 PUBLISHER = "ELREVIA GmbH"
 INSTALLER = "Lanrovel PLC Designer Installer"
 PACKAGE_MANAGER_PLUGIN = "90d7f9d2-27c9-4789-8250-6c18262b4a0e"
+ENGINE_PLUGIN = "d4407f2e-9379-4c1b-8884-bba7a5e8185f"
 PLUGINS = "Components/Component/Items/PlugIn"
 METADATA_STEMS = {"manifest", "certificate", "tsa", "timestamp", "license", "info", "thirdpartylicenses",
                   "releasenotes", "teasernotes"}
@@ -152,6 +153,8 @@ def setup_product(setup, properties, log):
                            and (parse_setup_name(v.get("DisplayName", "")) or {}).get("key") == setup["key"]), (None, None))
     if folder is None or not modular:
         folder, values = new_entry(setup["bit"]), {"Publisher": PUBLISHER, "InstallLocation": os.path.abspath(location)}
+    elif values["DisplayName"] != setup["name"]:
+        fail(f"{values['DisplayName']} is installed in {values['InstallLocation']}: another version of its generation is not set up beside it.")
     elif not additional:
         fail(f"{setup['key']} is installed in {values['InstallLocation']}: name an ADDITIONALFOLDER to add.")
     location = values["InstallLocation"]
@@ -163,10 +166,18 @@ def setup_product(setup, properties, log):
         copy_self(os.path.join(root, "Common", program))
     copy_self(os.path.join(location, "uninstall.exe"))
     lay_out_folder(root)
-    # The package manager's version is the version of its plug-in's folder.
-    plugin = os.path.join(root, "PlugIns", PACKAGE_MANAGER_PLUGIN, setup["version"])
-    os.makedirs(plugin, exist_ok=True)
-    open(os.path.join(plugin, "PackageManagement.plugin.dll"), "w").close()
+    # The package manager's version is the version of its plug-in's folder; the engine plug-in sits beside it.
+    for guid, file in ((PACKAGE_MANAGER_PLUGIN, "PackageManagement.plugin.dll"), (ENGINE_PLUGIN, "Engine.plugin.dll")):
+        os.makedirs(os.path.join(root, "PlugIns", guid, setup["version"]), exist_ok=True)
+        open(os.path.join(root, "PlugIns", guid, setup["version"], file), "w").close()
+    # The product's library repository, outside the root, and where the product finds it.
+    repositories = os.path.join(location, "Repositories")
+    os.makedirs(os.path.join(repositories, "System"), exist_ok=True)
+    with open(os.path.join(repositories, "System", "Standard.library"), "w", encoding="utf-8") as f:
+        f.write(setup["name"] + "\n")
+    os.makedirs(os.path.join(root, "Settings"), exist_ok=True)
+    with open(os.path.join(root, "Settings", "RepositoryLocations.ini"), "w", encoding="utf-8") as f:
+        f.write(f"[Configuration]\nRepositoryRoot={repositories}{os.sep}\n[Locations]\nSystem={os.path.join(repositories, 'System')}\n")
     profile = os.path.join(root, "Profiles", setup["name"] + ".profile.xml")
     if not os.path.exists(profile):
         ET.ElementTree(ET.Element("Profile")).write(profile, encoding="utf-8")
@@ -540,7 +551,10 @@ def write_plugin_cache(folder, bit):
 
 
 def product_bit(root):
-    """The bitness of the installed product whose root this is (its Uninstall entry's id)."""
+    """The bitness of the product whose root this is: its Uninstall entry's id, or a sandbox's .addon platform."""
+    if os.path.exists(os.path.join(root, ".addon")):
+        with open(os.path.join(root, ".addon"), encoding="utf-8") as f:
+            return 64 if json.load(f)["sdk"]["platform"] == "x64" else 32
     return next((parse_setup_name(v.get("DisplayName", "")) or {"bit": 32} for _, v in entries()
                  if os.path.join(v.get("InstallLocation", ""), "ELREVIA") == root), {"bit": 32})["bit"]
 
