@@ -105,7 +105,8 @@ public sealed class Machine : IDisposable
     {
         var variables = new Dictionary<string, string?>
         {
-            ["HOME"] = Home, ["XDG_CONFIG_HOME"] = null, ["ELREVIA_REGISTRY"] = Registry, ["ELREVIA_EVENTLOG"] = Path.Combine(Root, "eventlog")
+            ["HOME"] = Home, ["XDG_CONFIG_HOME"] = null, ["ELREVIA_REGISTRY"] = Registry, ["ELREVIA_EVENTLOG"] = Path.Combine(Root, "eventlog"),
+            ["ProgramW6432"] = Path.Combine(Root, "programs")
         };
         var old = variables.Keys.ToDictionary(name => name, Environment.GetEnvironmentVariable);
         var (oldOut, oldError) = (Console.Out, Console.Error);
