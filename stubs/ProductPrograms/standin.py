@@ -244,6 +244,15 @@ def read_package(path):
     return manifest, content
 
 
+def installed_packages(folder):
+    """(manifest, content) of each package installed in the root or additional folder."""
+    db = open_db(folder)
+    rows = db.execute("SELECT package_file FROM PACKAGE_INSTALLATIONS").fetchall()
+    db.close()
+    storage = os.path.join(folder, "PackageDB", "FileStorage")
+    return [read_package(os.path.join(storage, file)) for file, in rows if os.path.exists(os.path.join(storage, file))]
+
+
 def move_out(folder, entry, target=None):
     """Removes a package's file from the folder (or moves it to the same place in target), and folders left empty."""
     path = os.path.join(folder, *entry.split("/"))
@@ -313,16 +322,8 @@ class PackageManager:
         profile.write(file, encoding="utf-8")
 
     def plugin_installed(self, guid):
-        return any((p.get("GUID") or "").lower() == guid for manifest, _ in self.installed_packages()
+        return any((p.get("GUID") or "").lower() == guid for manifest, _ in installed_packages(self.folder)
                    for p in manifest.findall(PLUGINS))
-
-    def installed_packages(self, folder=None):
-        folder = folder or self.folder
-        db = open_db(folder)
-        rows = db.execute("SELECT key, package_file FROM PACKAGE_INSTALLATIONS").fetchall()
-        db.close()
-        storage = os.path.join(folder, "PackageDB", "FileStorage")
-        return [read_package(os.path.join(storage, file)) for _, file in rows if os.path.exists(os.path.join(storage, file))]
 
     def install(self, path, report_path=False):
         """report_path: the start line names the file (--installAll; with --install the installer names it itself)."""
@@ -536,8 +537,7 @@ def write_plugin_cache(folder, bit):
     """The plug-in cache of a root or additional folder, in its PlugIns folder: the plug-ins of its packages."""
     name = f"{os.path.basename(folder)}-{legacy_hash(os.path.dirname(folder).lower().replace('/', chr(92)), bit) & 0xFFFFFFFF:X}.cache"
     cache = ET.Element("PlugInCache")
-    manager = PackageManager({})
-    for manifest, content in manager.installed_packages(folder):
+    for manifest, content in installed_packages(folder):
         title = text(manifest, manifest.find("General/Name"))
         for plugin in manifest.findall(PLUGINS):
             if plugin.get("GUID") and plugin.get("Version"):

@@ -25,8 +25,6 @@ public sealed class AddOnCommandsTests : IDisposable
 
     public void Dispose() => _machine.Dispose();
 
-    private static JsonArray Json(string output) => JsonNode.Parse(output)!.AsArray();
-
     private async Task<string> InstallationWithAsync(params string[] ids)
     {
         var location = await _machine.CreateInstallationAsync();
@@ -43,11 +41,11 @@ public sealed class AddOnCommandsTests : IDisposable
     {
         var (code, output, _) = await _machine.RunAsync("--discoverAddOns", "--searchCriteria", $$"""[{"id":"{{Base}}"},{"id":"Demo.Tools"}]""");
         Assert.Equal(0, code);
-        Assert.Equal(3, Json(output).Count);
+        Assert.Equal(3, Machine.Json(output).Count);
 
         (_, output, _) = await _machine.RunAsync("--discoverAddOns", "--complete", "--searchCriteria",
             """[{"plugIns":"[{\"Guid\":\"bbbbbbbb-0000-0000-0000-000000000001\"}]"},{"id":"Demo.None"}]""");
-        var found = Json(output);
+        var found = Machine.Json(output);
         Assert.Equal((1, 1), ((int)found[0]!["Version"]!["Major"]!, (int)found[0]!["Version"]!["Minor"]!));
         Assert.Null(found[1]!["Key"]);
 
@@ -164,7 +162,7 @@ public sealed class AddOnCommandsTests : IDisposable
 
         var (code, output, _) = await _machine.RunAsync("--getAddOns", "--location", location);
         Assert.Equal(0, code);
-        var addon = Json(output).Single(a => (string?)a!["Package"]!["Key"]!["Id2"] == "Demo.Addon")!;
+        var addon = Machine.Json(output).Single(a => (string?)a!["Package"]!["Key"]!["Id2"] == "Demo.Addon")!;
         Assert.Equal("Demo.Addon add-on", (string?)addon["Name"]);
         Assert.Equal("Demo.Base", (string?)Assert.Single(addon["References"]!.AsArray())!["Key"]!["Id2"]);
 
@@ -189,7 +187,7 @@ public sealed class AddOnCommandsTests : IDisposable
         var (code, output, _) = await _machine.RunAsync("--discoverAddOnUpdates", "--location", location, "--force");
 
         Assert.Equal(0, code);
-        var update = Assert.Single(Json(output))!;
+        var update = Assert.Single(Machine.Json(output))!;
         Assert.Equal(("Demo.Base", 1), ((string?)update["Key"]!["Id2"], (int)update["Version"]!["Minor"]!));
     }
 
@@ -245,12 +243,12 @@ public sealed class AddOnCommandsTests : IDisposable
 
         var (code, output, _) = await _machine.RunAsync("--searchInstallation", "--types", $$"""[{"Guid":"{{Package.Tools.Type}}"}]""");
         Assert.Equal(0, code);
-        Assert.Equal(withTools, (string?)Assert.Single(Json(output))!["Location"]);
+        Assert.Equal(withTools, (string?)Assert.Single(Machine.Json(output))!["Location"]);
 
         (_, output, _) = await _machine.RunAsync("--searchInstallation", "--plugins", $$"""[{"Guid":"{{Package.Base.PlugIn}}","Version":"1.1.0.0"}]""");
-        Assert.Equal(withBase, (string?)Assert.Single(Json(output))!["Location"]);
+        Assert.Equal(withBase, (string?)Assert.Single(Machine.Json(output))!["Location"]);
 
         (_, output, _) = await _machine.RunAsync("--searchInstallation", "--plugins", $$"""[{"Guid":"{{Package.Base.PlugIn}}","Version":"1.2.0.0"}]""");
-        Assert.Empty(Json(output));
+        Assert.Empty(Machine.Json(output));
     }
 }

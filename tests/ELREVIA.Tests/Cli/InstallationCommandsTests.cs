@@ -12,19 +12,17 @@ public sealed class InstallationCommandsTests : IDisposable
 
     public void Dispose() => _machine.Dispose();
 
-    private static JsonArray Json(string output) => JsonNode.Parse(output)!.AsArray();
-
     [Fact]
     public async Task DiscoverSetupsListsEveryMatchOrTheNewestPerCriterion()
     {
         var (code, output, _) = await _machine.RunAsync("--discoverSetups", "--searchCriteria", """[{"product":"ELREVIA"}]""");
         Assert.Equal(0, code);
-        Assert.Equal(3, Json(output).Count);
+        Assert.Equal(3, Machine.Json(output).Count);
 
         (code, output, _) = await _machine.RunAsync("--discoverSetups", "--complete", "--searchCriteria",
             """[{"product":"ELREVIA","generation":"2024"},{"product":"Other"}]""");
         Assert.Equal(0, code);
-        var found = Json(output);
+        var found = Machine.Json(output);
         Assert.Equal(200, (int)found[0]!["Version"]!["Build"]!);
         Assert.Null(found[1]!["Key"]!["Product"]);
 
@@ -92,7 +90,7 @@ public sealed class InstallationCommandsTests : IDisposable
         Assert.Equal("ELREVIA 64 2023.1 Build 50", (string?)Assert.Single(_machine.UninstallEntries())["DisplayName"]);
         Assert.Equal("", (string?)_machine.Settings["Installations"]!["ELREVIA 64 2023.1 Build 50-Fixed"]!["AddOnChannel"]);
         Assert.Contains("--additionalfolder=" + _machine.AdditionalFolder("Fixed", "fixed"),
-            await StartsAsync(Path.Combine(_machine.Root, "fixed")));
+            await Machine.LastStartAsync(Path.Combine(_machine.Root, "fixed", "ELREVIA")));
 
         (code, _, error) = await _machine.RunAsync("--createFixedInstallation", "--version", "ELREVIA 64 2023.1 Build 50");
         Assert.NotEqual(0, code);
@@ -108,7 +106,7 @@ public sealed class InstallationCommandsTests : IDisposable
         Assert.True(code == 0, error);
         Assert.Equal("ELREVIA 64 2024.2 Build 200", (string?)Assert.Single(_machine.UninstallEntries())["DisplayName"]);
         Assert.Empty(Directory.GetFiles(Path.Combine(_machine.AdditionalFolder("Suitable", "suitable"), "PackageDB", "FileStorage")));
-        Assert.Contains("--profile=ELREVIA 64 2024.2 Build 200", await StartsAsync(Path.Combine(_machine.Root, "suitable")));
+        Assert.Contains("--profile=ELREVIA 64 2024.2 Build 200", await Machine.LastStartAsync(Path.Combine(_machine.Root, "suitable", "ELREVIA")));
     }
 
     [Fact]
@@ -136,7 +134,7 @@ public sealed class InstallationCommandsTests : IDisposable
 
         var (code, output, _) = await _machine.RunAsync("--getInstallations");
         Assert.Equal(0, code);
-        Assert.Equal(new[] { main, other }.Order(), Json(output).Select(i => (string)i!["Location"]!).Order());
+        Assert.Equal(new[] { main, other }.Order(), Machine.Json(output).Select(i => (string)i!["Location"]!).Order());
 
         (code, output, _) = await _machine.RunAsync("--getInstallation", "--location", other);
         Assert.Equal(0, code);
@@ -154,11 +152,11 @@ public sealed class InstallationCommandsTests : IDisposable
 
         var (code, output, _) = await _machine.RunAsync("--searchInstallation", "--plugins", "[]");
         Assert.Equal(0, code);
-        var found = Assert.Single(Json(output));
+        var found = Assert.Single(Machine.Json(output));
         Assert.Equal((main, "ELREVIA 64 2024.1 Build 100"), ((string)found!["Location"]!, (string)found["Profile"]!));
 
         (code, output, _) = await _machine.RunAsync("--searchInstallation", "--plugins", """[{"Guid":"5f1a6a52-8a4e-4a6e-9a8e-1d2c3b4a5f60"}]""");
-        Assert.Empty(Json(output));
+        Assert.Empty(Machine.Json(output));
 
         (_, _, var error) = await _machine.RunAsync("--searchInstallation", "--plugins", "[]", "--types", "[]");
         Assert.Contains("--types", error);
@@ -172,7 +170,7 @@ public sealed class InstallationCommandsTests : IDisposable
         var (code, _, _) = await _machine.RunAsync("--startInstallation", "--location", main, "--startArgs", " --project=/p.project");
 
         Assert.Equal(0, code);
-        var start = JsonNode.Parse(await StartsAsync(Path.Combine(_machine.Root, "product")))!;
+        var start = JsonNode.Parse(await Machine.LastStartAsync(Path.Combine(_machine.Root, "product", "ELREVIA")))!;
         Assert.Equal(Path.Combine(_machine.Root, "product", "ELREVIA", "Common"), (string?)start["cwd"]);
         Assert.Equal("--project=/p.project", (string?)start["args"]!.AsArray()[^1]);
     }
@@ -185,10 +183,10 @@ public sealed class InstallationCommandsTests : IDisposable
 
         var (code, output, _) = await _machine.RunAsync("--discoverSetupUpdates", "--location", main);
         Assert.Equal(0, code);
-        Assert.Equal(200, (int)Assert.Single(Json(output))!["Version"]!["Build"]!);
+        Assert.Equal(200, (int)Assert.Single(Machine.Json(output))!["Version"]!["Build"]!);
 
         (_, output, _) = await _machine.RunAsync("--discoverSetupUpdates", "--location", older);
-        Assert.Empty(Json(output));
+        Assert.Empty(Machine.Json(output));
     }
 
     [Fact]
@@ -255,18 +253,5 @@ public sealed class InstallationCommandsTests : IDisposable
 
         Assert.Equal(0, code);
         Assert.Single(Directory.GetDirectories(Path.Combine(_machine.Root, "eventlog", "Application")));
-    }
-
-    /// <summary>
-    /// The last start the product's stand-in recorded in &lt;installation&gt;/ELREVIA/Common/starts.log.
-    /// </summary>
-    private static async Task<string> StartsAsync(string location)
-    {
-        var log = Path.Combine(location, "ELREVIA", "Common", "starts.log");
-        for (var i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).EndsWith('\n')); i++)
-        {
-            await Task.Delay(100);
-        }
-        return (await File.ReadAllLinesAsync(log))[^1];
     }
 }

@@ -90,6 +90,22 @@ public sealed class Machine : IDisposable
         return result;
     }
 
+    public static JsonArray Json(string output) => JsonNode.Parse(output)!.AsArray();
+
+    /// <summary>
+    /// The last start the product's stand-in recorded in &lt;root&gt;/Common/starts.log (waits for it, as the product runs on
+    /// its own).
+    /// </summary>
+    public static async Task<string> LastStartAsync(string root)
+    {
+        var log = Path.Combine(root, "Common", "starts.log");
+        for (var i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).EndsWith('\n')); i++)
+        {
+            await Task.Delay(100);
+        }
+        return (await File.ReadAllLinesAsync(log))[^1];
+    }
+
     public static string Copy(string source, string target)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);

@@ -160,12 +160,7 @@ public sealed class SandboxCommandsTests : IDisposable
 
         Assert.Equal(0, (await _machine.RunAsync("--startInstallation", "--location", SandboxFolder)).Code);
 
-        var log = Path.Combine(_sandbox, "Common", "starts.log");
-        for (var i = 0; i < 100 && !(File.Exists(log) && File.ReadAllText(log).EndsWith('\n')); i++)
-        {
-            await Task.Delay(100);
-        }
-        var start = JsonNode.Parse(File.ReadAllLines(log)[^1])!;
+        var start = JsonNode.Parse(await Machine.LastStartAsync(_sandbox))!;
         Assert.Equal(Path.Combine(_sandbox, "Common"), (string?)start["cwd"]);
         Assert.Contains("--additionalfolder=" + SandboxFolder, start["args"]!.AsArray().Select(a => (string?)a));
     }
