@@ -85,10 +85,11 @@ namespace ELREVIA.Installer
 
       // Step 1: a) If it does not exist in the list, only check the list of ids blacklisted for any version,
       //         b) but when it exists, also check if the version of this PackageInfo is actually below the specified maxVersion to prevent installing it
-      if (_blacklist.Count == 0 ||
-          !_blacklist.Any(p => (p.Item1 == pkgId) && (pkgVersion < p.Item2)))
+      if ((_blacklist.Count == 0 ||
+          !_blacklist.Any(p => (p.Item1 == pkgId) && (pkgVersion < p.Item2))) &&
+          !_listGuidAndVersion.Any(p => p.Key == pkgId && p.VersionOlderThan == null && p.Conditions != null && p.Conditions.OfType<BlackListEntry<Guid>.PlugInCondition>().Any()))
       {
-        // No bounded entry applies, so only the any-version list can still block the package.
+        // No bounded or plugin-conditioned entry applies, so only the any-version list can still block the package.
         return this.BlackListContains(pkgId);
       }
 
@@ -153,12 +154,17 @@ namespace ELREVIA.Installer
       Version versionEntry = defaultVersion;
       List<BlackListEntry<Guid>.Condition> conditions = new List<BlackListEntry<Guid>.Condition>();
       bool bPreventInstallationLocal = false;
-      while (reader.Read())
+      bool advanced = false;
+      while (advanced || reader.Read())
       {
+        advanced = false;
         switch (reader.NodeType)
         {
           case XmlNodeType.Element:
+            int line = reader.LineNumber;
+            int position = reader.LinePosition;
             HandleElement(reader, ref idEntry, ref versionEntry, ref bPreventInstallationLocal, conditions);
+            advanced = reader.LineNumber != line || reader.LinePosition != position;
 
             break;
 
@@ -225,7 +231,10 @@ namespace ELREVIA.Installer
       else if (versionEntry == null)
       {
         // empty version entry means any version
-        _anyBlackList.Add(idEntry);
+        if (!conditions.OfType<BlackListEntry<Guid>.PlugInCondition>().Any())
+        {
+          _anyBlackList.Add(idEntry);
+        }
         var blackListEntry = new BlackListEntry<Guid>(idEntry, versionEntry, bPreventInstallationLocal);
         if (conditions.Count > 0)
         {
@@ -346,12 +355,17 @@ namespace ELREVIA.Installer
       bool? sandboxCondition = null;
 
       // Reads forward until the closing Condition element; the outer loop continues after it.
-      while (reader.Read())
+      bool advanced = false;
+      while (advanced || reader.Read())
       {
+        advanced = false;
         switch (reader.NodeType)
         {
           case XmlNodeType.Element:
+            int line = reader.LineNumber;
+            int position = reader.LinePosition;
             ReadBlackListConditionIfElement(reader, ref condPlugInGuid, ref condVersion, ref condVersionCompare, ref sandboxCondition);
+            advanced = reader.LineNumber != line || reader.LinePosition != position;
 
             break;
 

@@ -11,6 +11,7 @@ public sealed class CompatibilityChecksTests : IDisposable
     private const string Prevented = "1b0e5a4c-2d3f-4e5a-8b6c-7d8e9f0a1b2c";
     private const string Listed = "2c1f6b5d-3e4a-4f6b-9c7d-8e9fa0b1c2d3";
     private const string Other = "3d2a7c6e-4f5b-4a7c-8d8e-9fa0b1c2d3e4";
+    private const string Compact = "4e3b8d7f-5a6c-4b8d-9e9f-a0b1c2d3e4f5";
     private readonly string _root = Directory.CreateTempSubdirectory("compat").FullName;
 
     public CompatibilityChecksTests()
@@ -29,6 +30,7 @@ public sealed class CompatibilityChecksTests : IDisposable
                 <PackageGuid>{Listed}</PackageGuid>
                 <VersionOlderThan>2.0.0.0</VersionOlderThan>
               </BlackListEntry>
+              <BlackListEntry><PackageGuid>{Compact}</PackageGuid><VersionOlderThan>2.0.0.0</VersionOlderThan><PreventInstallation>true</PreventInstallation></BlackListEntry>
             </BlackList>
             """);
     }
@@ -39,6 +41,7 @@ public sealed class CompatibilityChecksTests : IDisposable
     [InlineData(Prevented, "1.5.0.0", 32, false, false)]
     [InlineData(Prevented, "2.0.0.0", 32, false, true)]
     [InlineData(Listed, "1.5.0.0", 32, false, true)]
+    [InlineData(Compact, "1.5.0.0", 32, false, false)]
     [InlineData(Other, "1.0.0.0", 64, false, false)]
     [InlineData(Other, "1.0.0.0", 64, true, true)]
     public async Task BlacklistedAndNot64BitPackagesCannotBeInstalled(string id, string version, int bit, bool isDependency, bool expected)
