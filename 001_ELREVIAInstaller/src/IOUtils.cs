@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.IO.Abstractions;
@@ -280,15 +281,18 @@ namespace ELREVIA.Installer
             if (Directory.Exists(oldContentRoot))
             {
                 // Move all files from old cache root folder to default cache root folder
+                List<string> copiedFiles = new List<string>();
                 try
                 {
-                    foreach (string pathToFile in Directory.EnumerateFiles(oldContentRoot))
+                    foreach (string pathToFile in Directory.EnumerateFiles(oldContentRoot, "*", SearchOption.AllDirectories))
                     {
-                        string newPathToFile = Path.Combine(newContentRoot, Path.GetFileName(pathToFile));
+                        string newPathToFile = Path.Combine(newContentRoot, Path.GetRelativePath(oldContentRoot, pathToFile));
 
                         // Only move file if target file does not exist
                         if (!File.Exists(newPathToFile))
                         {
+                            Directory.CreateDirectory(Path.GetDirectoryName(newPathToFile));
+                            copiedFiles.Add(newPathToFile);
                             File.Copy(pathToFile, newPathToFile);
                         }
                     }
@@ -296,7 +300,14 @@ namespace ELREVIA.Installer
                 catch
                 {
                     // Abort and use old cache root folder
-                    Directory.Delete(newContentRoot, true);
+                    foreach (string copiedFile in copiedFiles)
+                    {
+                        try
+                        {
+                            File.Delete(copiedFile);
+                        }
+                        catch { }
+                    }
                     return oldContentRoot;
                 }
                 try
