@@ -136,7 +136,7 @@ namespace ELREVIA.Installer
       // As visualization libraries are not always installed properly and since the installer currently handles
       // versionless plugins arbitrarily, we need to make sure that the greatest version of an
       // installed visualization library is actually used.
-      if (!installation.ProductId.IsModular && !addOns.ContainsKey(Key_Visu) && installation.ProductId.Generation.Major < 4)
+      if (installation.ProductId.IsModular && !addOns.ContainsKey(Key_Visu) && installation.ProductId.Generation.Major < 4)
       {
         // The visualization version is taken from the product generation, for example 3.5 gives
         // 3.5.
