@@ -16,11 +16,19 @@ namespace ELREVIA.Installer
             string[] elementsVersion= version.ToString().Split(".");
             string[] elementsCompareVersion = compareVersion.ToString().Split(".");
             bool result = false;
+            if (elementsVersion.Length < elementsCompareVersion.Length)
+            {
+                return false;
+            }
 
 
             for (int i = 0; i < elementsVersion.Length; i++)
             {
                 var element = elementsVersion[i];
+                if (elementsCompareVersion.Length >= i + 1 && element.Length < elementsCompareVersion[i].Length)
+                {
+                    return false;
+                }
                 for (int j = 0; j < element.Length; j++)
                 {
                     if (elementsCompareVersion.Length >= i + 1)

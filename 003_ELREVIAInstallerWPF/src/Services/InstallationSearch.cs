@@ -205,7 +205,7 @@ namespace ELREVIA.Installer.WPF.Services
             var found = false;
             foreach (var addon in card.Installation.AddOns)
             {
-                var versionMatch = AddonVersionSearchParts!.Item2.CompareVersionSeparately(addon.Package.Version);
+                var versionMatch = addon.Package.Version.CompareVersionSeparately(AddonVersionSearchParts!.Item2);
                 // The non-short-circuit & is harmless here because both operands are already
                 // evaluated.
                 if ((addon.Name?.ToLower().Contains(AddonVersionSearchParts.Item1.ToLower()) ?? false) & versionMatch) {
