@@ -71,7 +71,7 @@ namespace ELREVIA.Installer.Services
             }
             if (x.Packages != null && y.Packages != null)
             {
-                packagesAreEqual = x.Packages.All((PackageInfo gav) => y.Packages.Contains(gav));
+                packagesAreEqual = x.Packages.Count() == y.Packages.Count() && x.Packages.All((PackageInfo gav) => y.Packages.Contains(gav)) && y.Packages.All((PackageInfo gav) => x.Packages.Contains(gav));
             }
             else
             {
