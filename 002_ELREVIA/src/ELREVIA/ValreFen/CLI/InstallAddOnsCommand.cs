@@ -156,10 +156,15 @@ namespace ELREVIA.ValreFen.CLI
 
             // Only entries not marked Downloadable are fetched here; Downloadable ones keep their
             // state and are fetched in PerformInstallation. Each fetched entry gets a local path
-            // and is marked Available.
+            // and is marked Available; an entry without a local path aborts the run.
             foreach (var info in resolvedPackageInfos.Where(r => r.Status.Availability != PackageAvailability.Downloadable))
             {
                 var path = await _packageRepositoryProvider.GetPackage(_packageRepositoryProvider[args.Channel], info);
+                if (string.IsNullOrEmpty(path))
+                {
+                    args.Console.Error.Write(string.Format(Resources.FailedToDownload_0_, $"{info.Name} - {info.Version}"));
+                    return -1;
+                }
                 info.Path = path;
                 info.Status.Availability = PackageAvailability.Available;
             }
