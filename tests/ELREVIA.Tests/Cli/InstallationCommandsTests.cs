@@ -158,7 +158,8 @@ public sealed class InstallationCommandsTests : IDisposable
         (code, output, _) = await _machine.RunAsync("--searchInstallation", "--plugins", """[{"Guid":"5f1a6a52-8a4e-4a6e-9a8e-1d2c3b4a5f60"}]""");
         Assert.Empty(Machine.Json(output));
 
-        (_, _, var error) = await _machine.RunAsync("--searchInstallation", "--plugins", "[]", "--types", "[]");
+        (code, _, var error) = await _machine.RunAsync("--searchInstallation", "--plugins", "[]", "--types", "[]");
+        Assert.NotEqual(0, code);
         Assert.Contains("--types", error);
     }
 

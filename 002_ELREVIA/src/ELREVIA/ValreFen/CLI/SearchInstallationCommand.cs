@@ -37,12 +37,12 @@ namespace ELREVIA.ValreFen.CLI
                 IEnumerable<GuidAndVersion> guids = null;
                 IEnumerable<IInstallation> installations = null;
 
-                // Type and plugin switches cannot be combined. In that case only the error is
-                // written: installations stays null and the method still writes output and returns
-                // 0.
+                // Type and plugin switches cannot be combined. In that case the error is
+                // written and the method returns -1.
                 if ((args.Types != null || args.TypeFile != null) && (args.Plugins != null || args.PluginFile != null))
                 {
                     args.Console.Error.Write(string.Format(Resources.SwitchesMutuallyExclusiveError_4, "--plugins", "--pluginFile", "--types", "--typeFile"));
+                    return -1;
                 }
                 else if (args.Plugins != null || args.PluginFile != null)
                 {
