@@ -440,11 +440,11 @@ public partial class App : Application
                 }
                 else if (index2 > -1)
                 {
-                    tempIndex = index2;
+                    arg = "\"" + arg + "\"";
                 }
 #pragma warning restore CA1416 // Validate platform compatibility
-                // A value after the first '=' (or, failing that, the first space) is wrapped in
-                // quotes. For example, --location=C:\My Dir becomes --location="C:\My Dir".
+                // A value after the first '=' is wrapped in quotes; without '=', an argument with a
+                // space is quoted whole. For example, --location=C:\My Dir becomes --location="C:\My Dir".
                 if (tempIndex != -1)
                 {
                     arg = arg.Insert(tempIndex + 1, "\"");
@@ -488,7 +488,7 @@ public partial class App : Application
         }
 
         // The mutex is released only here, after the hosted services have stopped.
-        SingleInstance.Dispose();
+        SingleInstance?.Dispose();
         if (fileSystem != null)
         {
             IOUtils.ClearUsedDirectories(fileSystem);
@@ -503,7 +503,13 @@ public partial class App : Application
         var executableName = Path.GetFileName(currentInstancePath);
         // This throws if the view command has no --location argument. Quotes are removed so the
         // comparison with other command lines ignores quoting.
-        var location = args.First(x => x.StartsWith("--location", StringComparison.InvariantCultureIgnoreCase)).Replace("\"", "");
+        var locationArg = args.First(x => x.StartsWith("--location", StringComparison.InvariantCultureIgnoreCase));
+        var locationIndex = Array.IndexOf(args, locationArg);
+        if (!locationArg.Contains('=') && locationIndex + 1 < args.Length)
+        {
+            locationArg = args[locationIndex + 1];
+        }
+        var location = locationArg.Replace("\"", "");
         var currentProcessId = Environment.ProcessId;
 
         // Backslashes and single quotes are escaped so the executable name can go inside the
