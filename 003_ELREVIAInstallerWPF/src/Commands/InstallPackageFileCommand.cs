@@ -160,7 +160,7 @@ namespace ELREVIA.Installer.WPF.Commands
                     }
                     return new SelectInstallationViewValues([], null, errorMessage, false, null);
                 },
-                () => new Task<bool>(() => false));
+                () => Task.FromResult(false));
         }
     }
 }
