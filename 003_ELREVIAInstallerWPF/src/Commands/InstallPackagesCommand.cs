@@ -200,9 +200,8 @@ namespace ELREVIA.Installer.WPF.Commands
             var stringBuilder = new StringBuilder();
 
             stringBuilder.Append("installPackages");
-            // Only one package source is forwarded, in the order --packages, then --packageFile,
-            // then --packageFilePath. HandleErrors guarantees at least one is set, so
-            // PackageFilePath is not null in the last branch.
+            // At most one of --packages and --packageFile is forwarded, --packages first.
+            // --packageFilePath is forwarded whenever it is set.
             if (commandLineArguments.Packages != null)
             {
                 stringBuilder.Append(" --packages=\"" + EscapeArgument(commandLineArguments.Packages) + "\"");
@@ -211,7 +210,8 @@ namespace ELREVIA.Installer.WPF.Commands
             {
                 stringBuilder.Append(" --packageFile=\"" + EscapeArgument(commandLineArguments.PackageFile.FullName) + "\"");
             }
-            else
+
+            if (commandLineArguments.PackageFilePath != null)
             {
                 stringBuilder.Append(" --packageFilePath=\"" + EscapeArgument(commandLineArguments.PackageFilePath.FullName) + "\"");
             }
