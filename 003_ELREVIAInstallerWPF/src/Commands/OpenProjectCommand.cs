@@ -250,7 +250,7 @@ namespace ELREVIA.Installer.WPF.Commands
             }
 #pragma warning disable S3358
             args += $" --version=\"{inspectionProfile}\"" + " --interactive"
-                   + $" --installationName=\"{Path.GetFileNameWithoutExtension(_projectLocation)}\"" + $" --startArgs=\"{_startArgs}\"";
+                   + $" --installationName=\"{Path.GetFileNameWithoutExtension(_projectLocation)}\"" + $" --startArgs=\"{_startArgs.Replace("\"", "\\\"")}\"";
             return args;
 #pragma warning restore S3358
         }
@@ -308,8 +308,8 @@ namespace ELREVIA.Installer.WPF.Commands
 
 #pragma warning disable S3358 // Ternary operators should not be nested
             var projectName = Path.GetFileNameWithoutExtension(projectFile);
-            var extension = Path.GetExtension(projectFile);
-            extension = extension[1..];
+            var extension = Path.GetExtension(projectFile.TrimEnd(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar));
+            extension = extension.Length > 0 ? extension[1..] : extension;
             var fileName = Path.GetFileName(projectFile.TrimEnd(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar));
 #pragma warning restore S3358
 
