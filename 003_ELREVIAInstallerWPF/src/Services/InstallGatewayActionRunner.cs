@@ -54,8 +54,8 @@ namespace ELREVIA.Installer.WPF.Services
 
             foreach(string directory in action.SandboxDirectories)
             {
-                // The target directory is worked out before the setup search, so it needs readable
-                // sandbox info even when a setup is already present.
+                // The target directory is worked out before the setup search; without readable
+                // sandbox info it stays null and the setup uses its default directory.
                 string targetDirectory = GetTargetDirectory(directory);
                 
                 
@@ -66,7 +66,7 @@ namespace ELREVIA.Installer.WPF.Services
                 if(exe != null)
                 {
                     // If installer exists, just use that
-                    result &= result && await ExecuteSetup(exe, observable, targetDirectory);
+                    result &= await ExecuteSetup(exe, observable, targetDirectory);
                 }
                 else
                 {
@@ -159,9 +159,11 @@ namespace ELREVIA.Installer.WPF.Services
 
         private string GetTargetDirectory(string sandboxRootDir)
         {
-            // The result of TryGetInfo is ignored, so info.ElreviaInfo.Version is read even when
-            // parsing fails.
-            SandboxUtils.TryGetInfo(sandboxRootDir, out TargetInfo info);
+            // Without readable sandbox info no target directory is given.
+            if (!SandboxUtils.TryGetInfo(sandboxRootDir, out TargetInfo info))
+            {
+                return null;
+            }
 
             string targetDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "ELREVIA Sandbox", "Gateway PLC", $"ELREVIA {info.ElreviaInfo.Version}");
             // An existing folder is never reused; a free numeric suffix is picked instead, e.g.
