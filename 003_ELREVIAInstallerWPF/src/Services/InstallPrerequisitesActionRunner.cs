@@ -181,7 +181,8 @@ namespace ELREVIA.Installer.WPF.Services
 
         private string GetTargetDirectory(string sandboxRootDir)
         {
-            SandboxUtils.TryGetInfo(sandboxRootDir, out TargetInfo info);
+            if (!SandboxUtils.TryGetInfo(sandboxRootDir, out TargetInfo info))
+                return null;
 
             string targetDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "ELREVIA Sandbox", "Prerequisites", $"ELREVIA {info.ElreviaInfo.Version}");
             // An existing folder is never reused; the first free "_n" suffix is appended, e.g.
