@@ -114,7 +114,7 @@ namespace ELREVIA.Installer.WPF.Services
         /// <summary>
         /// Goes back to the last page.
         /// </summary>
-        public void GoBack() => Task.Run(() => GoBackAsync()).GetAwaiter().GetResult();
+        public async void GoBack() => await GoBackAsync();
 
         /// <summary>
         /// Goes back to the last page.
