@@ -111,8 +111,9 @@ namespace ELREVIA.Installer.WPF.Services
                     // packages it shows 2 of 3.
                     progress?.OnProgress(i, addOns.Count);
                 }
-                catch (IOException)
+                catch (IOException ex)
                 {
+                    exceptions.Add(new Tuple<AddOn, Exception>(addOn, ex));
                 }
                 catch (Exception ex)
                 {
