@@ -221,12 +221,12 @@ namespace ELREVIA.Installer.WPF.Services
                         string targetFolderValue = targetFolder.Substring(1, targetFolder.Length - 1);
                         // A target folder starting with '$' names a directory definition; if none
                         // matches, the '$' text is kept as it stands.
-                        XElement? targetDirectory = manifestXml.XPathSelectElements("/Package/TargetDirectoryDefinitions")
-                            .FirstOrDefault(r => r.FirstNode?.XPathSelectElement("//Id")?.Value.Equals(targetFolderValue) ?? false);
+                        XElement? targetDirectory = manifestXml.XPathSelectElements("/Package/TargetDirectoryDefinitions/*")
+                            .FirstOrDefault(r => r.XPathSelectElement(".//Id")?.Value.Equals(targetFolderValue) ?? false);
 
                         if(targetDirectory != null)
                         {
-                            targetFolder = targetDirectory.XPathSelectElement("//DefaultValue")?.Value;
+                            targetFolder = targetDirectory.XPathSelectElement(".//DefaultValue")?.Value;
                         }
                     }
 
