@@ -126,9 +126,9 @@ public sealed class AddOnTreeNode : ViewModelBase
             {
                 if (Children is not null)
                 {
-                    // The filter tests this node's IsEnabled, not the child's, so all children
-                    // follow when this node is enabled and none when it is disabled.
-                    foreach (var child in Children.Where(_ => IsEnabled))
+                    // The filter tests each child's IsEnabled, so only enabled children follow
+                    // and children with warnings keep their state.
+                    foreach (var child in Children.Where(c => c.IsEnabled))
                     {
                         child.IsChecked = value;
                     }
