@@ -100,7 +100,7 @@ public class ProjectInspector
         var extension = Path.GetExtension(_project);
         if (extension.Equals(ProjectArchive, System.StringComparison.InvariantCultureIgnoreCase))
         {
-            using var projectStream = new FileStream(_project, FileMode.Open);
+            using var projectStream = new FileStream(_project, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             using var archive = new ZipArchive(projectStream);
             var projectEntry = archive.Entries.First(entry => entry.Name.EndsWith("project"));
             using var entryStream = projectEntry.Open();
@@ -112,7 +112,7 @@ public class ProjectInspector
             return result;
         }
 
-        return new FileStream(_project, FileMode.Open);
+        return new FileStream(_project, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
     }
 
     private IEnumerable<Installation> MatchingInstallations(ProjectInspectionData inspectionData,
@@ -195,11 +195,11 @@ public class ProjectInspector
     /// <summary>
     /// When a forced profile name and a customization function are both present, that function maps
     /// the profile name to a version for every type. Otherwise the plug-in version string is
-    /// parsed, and Version.Parse throws on malformed text.
+    /// parsed, and missing or malformed text yields null.
     /// </summary>
     private Func<string, Version?> GetCustomEssentialsVersionParser(string forceVersionName)
     {
         var customEssentialsVersion = _customization.GetValue("App", "OpenProjectConsiderStorageProfile") as Func<string, Version>;
-        return arg => forceVersionName != null && customEssentialsVersion != null ? customEssentialsVersion(forceVersionName) : Version.Parse(arg);
+        return arg => forceVersionName != null && customEssentialsVersion != null ? customEssentialsVersion(forceVersionName) : Version.TryParse(arg, out var parsed) ? parsed : null;
     }
 }
