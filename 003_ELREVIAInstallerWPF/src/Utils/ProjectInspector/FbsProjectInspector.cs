@@ -51,7 +51,7 @@ public class FbsProjectInspector : ProjectInspector
             {
                 try
                 {
-                    using var stream = File.Open(inspectionFile, FileMode.Open);
+                    using var stream = File.Open(inspectionFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     var serializer = new System.Xml.Serialization.XmlSerializer(typeof(ProjectInspectionData));
                     return (ProjectInspectionData)serializer.Deserialize(stream);
                 }
@@ -73,7 +73,7 @@ public class FbsProjectInspector : ProjectInspector
             {
                 try
                 {
-                    using var stream = File.Open(profile7File, FileMode.Open);
+                    using var stream = File.Open(profile7File, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     var reader = new BinaryArchiveReader();
                     return reader.GetProfile7(stream);
                 }
