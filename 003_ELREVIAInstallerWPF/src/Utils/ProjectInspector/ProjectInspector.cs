@@ -37,8 +37,7 @@ public abstract class ProjectInspector
     
     /// <summary>
     /// When a forced version name and a custom parser are both present, the parser maps that name
-    /// to a version; otherwise the argument is parsed with Version.Parse, which throws on null or
-    /// malformed input.
+    /// to a version; otherwise the argument is parsed, and missing or malformed text yields null.
     /// </summary>
     protected Func<string?, Version?> GetCustomEssentialsVersionParser(string? forceVersionName)
     {
@@ -52,7 +51,7 @@ public abstract class ProjectInspector
                 return customEssentialsVersion(forceVersionName);
             }
 
-            return Version.Parse(arg!);
+            return Version.TryParse(arg, out var parsed) ? parsed : null;
         };
     }
 
