@@ -97,7 +97,7 @@ public class V3ProjectInspector : ProjectInspector
         var extension = Path.GetExtension(_project);
         if (extension.Equals(ProjectArchive, System.StringComparison.InvariantCultureIgnoreCase))  // The jobserver provides a ".projectarchive" on HandleMissingLibs
         {
-            using var fileStream = new FileStream(_project, FileMode.Open);
+            using var fileStream = new FileStream(_project, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             using var zipArchive = new ZipArchive(fileStream);
             
             // Takes the first entry whose name ends in "project"; First throws if the archive has
@@ -114,7 +114,7 @@ public class V3ProjectInspector : ProjectInspector
         else
         {
             // The caller owns and must dispose the returned stream.
-            stream = new FileStream(_project, FileMode.Open);
+            stream = new FileStream(_project, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         }
 
         return stream;
