@@ -215,7 +215,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
         public override void OnCompleted()
         {
             // An empty list leaves the check box unchecked instead of showing "all selected".
-            AllCheckboxState = Items.Any() && Items.All(x => x.IsSelected);
+            AddOnSelectionChanged();
 
             Timeout();
             StopRetryTimer();
@@ -362,7 +362,8 @@ namespace ELREVIA.Installer.WPF.ViewModels
             DescendingButtonSelected = false;
 
             // Evaluated before the search and tags are cleared, so it covers all items.
-            AllCheckboxState = Items.Any() && Items.All(x => x.IsSelected);
+            _allCheckBoxState = Items.Any() && Items.All(x => x.IsSelected);
+            OnPropertyChanged(nameof(AllCheckboxState));
 
             // Setting SearchText also reapplies the view filter and recomputes the check box
             // state.
