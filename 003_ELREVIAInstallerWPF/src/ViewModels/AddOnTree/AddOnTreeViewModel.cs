@@ -367,6 +367,7 @@ public partial class AddOnTreeViewModel : ViewModelBase
             }
             else if (addOnParentNodes.First().Version is null && !addOnParentNodes.First().Children.Any(x => x.Version.PackageVersionEquals(node.Version)))
             {
+                addOnNode.Parent = addOnParentNodes.First();
                 addOnParentNodes.First().Children.Add(addOnNode);
                 addOnParentNodes.First().SetTags(addOnParentNodes.First().Children?.SelectMany(x => x.Tags?.ToList() ?? new List<string>()).Distinct().ToList() ?? new List<string>());
                 AddOnAdded?.Invoke(this, addOnNode);
@@ -381,6 +382,7 @@ public partial class AddOnTreeViewModel : ViewModelBase
             // with no version, which replaces it in the list.
             var newParentNode = CreateAddOnNode(new AddOnNodeParameter() { PackageInfo = addOnParentNodes.First().PackageInfo, Name = addOnParentNodes.First().Name, Version = null, DisplayVersion = false, });
             newParentNode.Children = new ObservableCollection<AddOnTreeNode> { addOnParentNodes.First(), addOnNode };
+            newParentNode.Children.ToList().ForEach(x => x.Parent = newParentNode);
             newParentNode.SetTags(newParentNode.Children?.SelectMany(x => x.Tags?.ToList() ?? new List<string>()).Distinct().ToList() ?? new List<string>());
             AddOns.Remove(addOnParentNodes.First());
             AddOns.Add(newParentNode);
@@ -956,9 +958,10 @@ public partial class AddOnTreeViewModel : ViewModelBase
         if (onlyNewest)
         {
             // Takes the highest version among enabled children that have one. MaxBy returns null
-            // when there is none, and the next line then throws.
+            // when there is none, and nothing is checked then.
             var newestVersion = aotn.Children.Where(x => x.IsEnabled && x.Version != null).MaxBy(x => x.Version);
-            newestVersion.IsChecked = true;
+            if (newestVersion is not null)
+                newestVersion.IsChecked = true;
         }
         else
         {
