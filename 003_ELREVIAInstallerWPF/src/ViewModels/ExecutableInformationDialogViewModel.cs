@@ -48,7 +48,11 @@ namespace ELREVIA.Installer.WPF.ViewModels
         public X509Certificate Certificate
         {
             get => _certificate;
-            set => SetProperty(ref _certificate, value);
+            set
+            {
+                SetProperty(ref _certificate, value);
+                ShowCertificateDetailsCommand.NotifyCanExecuteChanged();
+            }
         }
 
         public RelayCommand ShowCertificateDetailsCommand { get; }
