@@ -62,7 +62,7 @@ public class InstallationCardMenuViewModel : ViewModelBase, IActivatable
 
     public bool RepairButtonVisibility => AdditionalCardButtons.AdditionalButtons[IAdditionalCardButtons.AvailableButtons.Repair] 
                                           && _installation.Info is not ISandboxInstallationInfo 
-                                          && !string.IsNullOrEmpty(null);
+                                          && CanRepair(_installation);
 
     public bool UninstallButtonVisibility => AdditionalCardButtons.AdditionalButtons[IAdditionalCardButtons.AvailableButtons.Uninstall];
 
