@@ -125,8 +125,10 @@ public class InstallationEditorViewModel : ViewModelBase, IActivatable, IInstall
         set
         {
             _selectedDependencyItem = value;
-            // value must not be null; its Package is read without a check.
-            ScrollToItemInDataGrid = AddOns.FirstOrDefault(r => r.AddOn.Package.PackageIdEquals(value.Package));
+            // A null value clears the scroll target.
+            ScrollToItemInDataGrid = value == null
+                ? null
+                : AddOns.FirstOrDefault(r => r.AddOn.Package.PackageIdEquals(value.Package));
             OnPropertyChanged();
             OnPropertyChanged(nameof(ScrollToItemInDataGrid));
         }
@@ -307,9 +309,15 @@ public class InstallationEditorViewModel : ViewModelBase, IActivatable, IInstall
     {
         if (sender is InstallationEditorEntry entry)
         {
-            // Each change starts an unawaited background check. Several checks can run at once
-            // over the same collections.
-            Task.Run(() => CheckDependencies(entry));
+            // Each change starts an unawaited background task that runs the check on the UI
+            // thread, one at a time, under the lock that guards the dependency lists.
+            Task.Run(() => _dispatcher.Invoke(() =>
+            {
+                lock (_dependencies)
+                {
+                    CheckDependencies(entry);
+                }
+            }));
         }
     }
 
@@ -516,8 +524,7 @@ public class InstallationEditorViewModel : ViewModelBase, IActivatable, IInstall
             CurrentlyLoadingAddOn = item.AddOn.Name;
             // Maps each reference to the first entry whose version falls in [MinimumVersion,
             // MaximumVersion], then keeps it only if it is the highest version of its key. A
-            // reference with no match yields null, and the filter then reads k.Package on that
-            // null.
+            // reference with no match yields null, which the filter drops.
             var dependencies = item.AddOn.References
                 .Select(r =>
                     AddOns
@@ -525,7 +532,7 @@ public class InstallationEditorViewModel : ViewModelBase, IActivatable, IInstall
                             b.AddOn.Package.Key.PackageKeyEquals(r.Key) &&
                             b.AddOn.Package.Version >= r.MinimumVersion &&
                             b.AddOn.Package.Version <= r.MaximumVersion)?.AddOn)
-                .Where(k => k == AddOns
+                .Where(k => k != null && k == AddOns
                     .Where(j => j.AddOn.Package.Key.PackageKeyEquals(k.Package.Key))
                     .MaxBy(m => m.AddOn.Package.Version)
                     .AddOn)
@@ -560,11 +567,11 @@ public class InstallationEditorViewModel : ViewModelBase, IActivatable, IInstall
                     {
                         _dependencies.Add(package);
                     }
-                }
 
-                if (!package.DependsOn.Contains(dependency))
-                {
-                    package.DependsOn.Add(dependency);
+                    if (!package.DependsOn.Contains(dependency))
+                    {
+                        package.DependsOn.Add(dependency);
+                    }
                 }
             }
 
