@@ -179,6 +179,7 @@ public sealed class InstallationsViewModel : ViewModelBase, IInstallationsViewMo
         _filterCancellation.Cancel();
         _filterCancellation.Dispose();
         _filterCancellation = new CancellationTokenSource();
+        var filterToken = _filterCancellation.Token;
 
         foreach (var installationCard in Installations.Items)
         {
@@ -186,11 +187,11 @@ public sealed class InstallationsViewModel : ViewModelBase, IInstallationsViewMo
             // order rather than installation order.
             _ = Task.Run(() =>
             {
-                // The token is read from the field when the task runs, so a task that starts after
-                // a later filter change uses that newer token.
-                var result = _installationSearchService.IsMatchingInstallation(installationCard.Installation, filterText, _filterCancellation.Token);
+                // The token is captured when the filter is set, so a task that starts after a later
+                // filter change still sees its own cancelled token.
+                var result = _installationSearchService.IsMatchingInstallation(installationCard.Installation, filterText, filterToken);
 
-                if (!result.IsMatch)
+                if (!result.IsMatch || filterToken.IsCancellationRequested)
                 {
                     return;
                 }
