@@ -90,6 +90,11 @@ public sealed class MainViewModel : ViewModelBase
                 }
             }
         }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Installer plan failed");
+            _dialogService.ShowMessage(ex.Message, Resources.TaskFailed, false, false, MessageBoxImage.Warning);
+        }
         finally
         {
             // Runs even when confirmation or execution throws, so senders are always released.
