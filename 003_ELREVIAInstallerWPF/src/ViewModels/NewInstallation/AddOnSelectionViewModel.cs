@@ -109,7 +109,7 @@ public partial class AddOnSelectionViewModel : ViewModelBase, IActivatable, IWiz
         return Task.CompletedTask;
     }
 
-    public Task<bool> ValidateAsync()
+    public async Task<bool> ValidateAsync()
     {
         var addOnsInstalled = InstallAddOns();
         // The wizard closes whether or not the user accepted the missing references.
@@ -117,12 +117,12 @@ public partial class AddOnSelectionViewModel : ViewModelBase, IActivatable, IWiz
 
         if (!addOnsInstalled)
         {
-            return Task.FromResult(true);
+            return true;
         }
 
-        _newInstallationService.CreateNewInstallationPlanAsync(_newInstallationParameter);
+        await _newInstallationService.CreateNewInstallationPlanAsync(_newInstallationParameter);
 
-        return Task.FromResult(true);
+        return true;
     }
 
 
