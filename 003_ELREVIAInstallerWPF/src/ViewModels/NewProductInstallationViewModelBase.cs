@@ -247,6 +247,11 @@ public abstract class NewProductInstallationViewModelBase : ViewModelBase, INewP
         // The name field is shown only when a modular setup matched an existing installation of
         // the selected version.
         IsInstallationNameVisible = Setups.SelectedItem?.Inner.IsModular == true && SharedInstallation != null;
+        if(SeparateRepositories && !CanToggleSeparateRepositories)
+        {
+            SeparateRepositories = false;
+        }
+        OnPropertyChanged(nameof(CanToggleSeparateRepositories));
         RefreshCommands();
         Validate(nameof(Name));
         Validate(nameof(Versions));
