@@ -133,7 +133,7 @@ public class WizardHostViewModel : ViewModelBase, IActivatable, IWizardHost
 
         if (CurrentContent?.Control != null)
         {
-            await CurrentContent.Control.Dispatcher.InvokeAsync(async () =>
+            await await CurrentContent.Control.Dispatcher.InvokeAsync(async () =>
             {
                 if (CurrentContent.Control.DataContext is IWizardPage wizardPage)
                 {
@@ -225,7 +225,7 @@ public class WizardHostViewModel : ViewModelBase, IActivatable, IWizardHost
     {
         if (CurrentContent?.Control != null)
         {
-            await CurrentContent.Control.Dispatcher.InvokeAsync(async () =>
+            await await CurrentContent.Control.Dispatcher.InvokeAsync(async () =>
             {
                 if (CurrentContent.Control.DataContext is IWizardPage wizardPage)
                 {
@@ -235,8 +235,9 @@ public class WizardHostViewModel : ViewModelBase, IActivatable, IWizardHost
         }
 
         OkButtonText = Resources.Finish;
-        // Index from end: with three pages this is _contents[2]. _currentIndex is not updated
-        // here.
+        // Index from end: with three pages this is _contents[2]. _currentIndex is moved to it as
+        // well.
+        _currentIndex = _contents.Count - 1;
         CurrentContent = _contents[^1];
         CanCancel = false;
         await ExecuteCurrentControl();
@@ -307,7 +308,7 @@ public class WizardHostViewModel : ViewModelBase, IActivatable, IWizardHost
     {
         if (CurrentContent?.Control != null)
         {
-            await CurrentContent.Control.Dispatcher.InvokeAsync(async () =>
+            await await CurrentContent.Control.Dispatcher.InvokeAsync(async () =>
             {
                 if (CurrentContent.Control.DataContext is IWizardPage wizardPage)
                 {
@@ -325,7 +326,7 @@ public class WizardHostViewModel : ViewModelBase, IActivatable, IWizardHost
     {
         if (CurrentContent?.Control != null)
         {
-            await CurrentContent.Control.Dispatcher.InvokeAsync(async () =>
+            await await CurrentContent.Control.Dispatcher.InvokeAsync(async () =>
             {
                 if (CurrentContent.Control.DataContext is IWizardPage wizardPage)
                 {
