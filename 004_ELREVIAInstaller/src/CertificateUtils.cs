@@ -41,7 +41,7 @@ namespace ELREVIA.Installer
             {
                 try
                 {
-                    using (var fs = new System.IO.FileStream(packagePath, System.IO.FileMode.Open))
+                    using (var fs = new System.IO.FileStream(packagePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
                     {
                         var authZip = new AuthZipArchive.AuthZipArchive(fs, ZipArchiveMode.Read);
                         // Verified only when the archive supports verification, its signature
