@@ -350,6 +350,7 @@ namespace ELREVIA.Installer.Services
                 var process = new Process() { StartInfo = psi };
                 if (_shellService.StartProcess(process))
                 {
+                    process.BeginOutputReadLine();
                     // Polls every 50 ms and brings the setup window forward each time, so a setup
                     // window that gets hidden is raised again.
                     while (!process.HasExited)
@@ -367,9 +368,9 @@ namespace ELREVIA.Installer.Services
                     string errorMessage;
                     try
                     {
-                        // stderr is read only after exit. A setup that writes a lot to a
-                        // redirected stream can therefore block before exiting. If reading fails,
-                        // the message falls back to the exit code.
+                        // stderr is read only after exit, while stdout is drained as it comes. A
+                        // setup that writes a lot to stderr can therefore block before exiting. If
+                        // reading fails, the message falls back to the exit code.
                         errorMessage = await process.StandardError.ReadToEndAsync();
                     }
                     catch
