@@ -986,7 +986,7 @@ namespace ELREVIA.Installer.Services
                 // An add-on whose package id is already in the result is not added twice, even
                 // with a different version.
                 foreach (var item in innerResult
-                    .Where(item => !result.Any(r => r.Package.PackageIdEquals(item.Package))))
+                    .Where(item => item != null && !result.Any(r => r.Package.PackageIdEquals(item.Package))))
                 {
                     result.Add(item);
                 }
