@@ -54,10 +54,11 @@ public sealed class JsonFileSettingsProvider : ISettingsProvider
             return _internalSettingsCache;
 
         // Return cached sandbox settings
-        if (installationInfo is ISandboxInstallationInfo infoSandbox && _internalSandboxSettingsCache.TryGetValue(installationInfo.InstallationId, out var innerCache))
+        if (installationInfo is ISandboxInstallationInfo infoSandbox && _internalSettingsCache is not null && _internalSandboxSettingsCache.TryGetValue(installationInfo.InstallationId, out var innerCache))
             return MergeSandboxSettings(_internalSettingsCache, innerCache, (SandboxInstallationInfo)infoSandbox);
 
         string path = "";
+        bool existingFileUnreadable = false;
         // Load settings from file and decode
         Settings outputSettings;
         try
@@ -82,10 +83,13 @@ public sealed class JsonFileSettingsProvider : ISettingsProvider
             // Could not open settings
             _logger.LogError(e, $"GetSettings failed. Creating empty settings. Path: {path}");
             outputSettings = new Settings();
+            existingFileUnreadable = File.Exists(path);
         }
 
-        // Cache the global settings, override in memory only 
-        _internalSettingsCache = outputSettings;
+        // Cache the global settings, override in memory only. Empty settings standing in for an
+        // existing but unreadable settings.json are not cached.
+        if (!existingFileUnreadable)
+            _internalSettingsCache = outputSettings;
 
         // load sandbox settings
         if (installationInfo is ISandboxInstallationInfo)
@@ -148,6 +152,9 @@ public sealed class JsonFileSettingsProvider : ISettingsProvider
         lock (_syncroot)
         {
             var settings = GetSettings(installationInfo);
+            // settings.json exists but could not be read: do not write empty settings over it
+            if (_internalSettingsCache is null)
+                return;
             var didChange = update(settings);
             if (didChange)
             {
@@ -212,6 +219,7 @@ public sealed class JsonFileSettingsProvider : ISettingsProvider
             {
                 string settingsJson = JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true });
                 File.WriteAllText(path, settingsJson);
+                _internalSandboxSettingsCache.Clear();
             }
             catch { }
         }

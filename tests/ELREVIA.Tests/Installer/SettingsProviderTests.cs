@@ -49,5 +49,9 @@ public sealed class SettingsProviderTests : IDisposable
 
         Assert.Equal("Releases", settings.AddOnChannel);
         Assert.Empty(settings.Installations);
+
+        // The defaults stand in for the file; an update does not write them over it.
+        NewProvider().UpdateSettings(settings => true);
+        Assert.Equal("{ no json", File.ReadAllText(Path.Combine(_root, "settings.json")));
     }
 }
