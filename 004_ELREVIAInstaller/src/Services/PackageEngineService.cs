@@ -37,7 +37,7 @@ namespace ELREVIA.Installer.Services
                         // after exit and picks up the final lines.
                         hasExited = process.HasExited;
                         if (cancellationToken.IsCancellationRequested)
-                            await File.WriteAllTextAsync(cancelFile, "CANCEL", cancellationToken);
+                            await File.WriteAllTextAsync(cancelFile, "CANCEL", CancellationToken.None);
                         var ppfr = ProcessProgressFile(progressFile, progress);
                         if (ppfr == ProcessProgressFileResult.CancelWaitingForResponse)
                         {
