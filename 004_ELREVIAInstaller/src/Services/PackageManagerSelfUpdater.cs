@@ -55,7 +55,7 @@ public sealed class PackageManagerSelfUpdater : IPackageManagerSelfUpdater
     public async IAsyncEnumerable<(Installation installation, Task<bool> whenFinished)> UpdatePackageManager(
         params Installation[] installations)
     {
-        string packagePath = null;
+        var packagePaths = new Dictionary<SemanticVersion, string>();
         foreach (var installation in installations)
         {
             (var newestVersion, string channel) =
@@ -68,9 +68,12 @@ public sealed class PackageManagerSelfUpdater : IPackageManagerSelfUpdater
 
                 if (newestVersion.Version > installedPmVersion)
                 {
-                    // Might be the exact same file on multiple installations.
-                    // We retrieve the package only for the first installation
-                    packagePath ??= await this.RetrievePackageFile(newestVersion, channel).ConfigureAwait(false);
+                    // The newest compatible version can differ per installation, so the package is
+                    // retrieved once for each version.
+                    if (!packagePaths.TryGetValue(newestVersion.Version, out var packagePath))
+                    {
+                        packagePath = packagePaths[newestVersion.Version] = await this.RetrievePackageFile(newestVersion, channel).ConfigureAwait(false);
+                    }
 
                     if (packagePath != null)
                     {
