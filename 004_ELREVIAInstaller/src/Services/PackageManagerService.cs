@@ -416,7 +416,7 @@ namespace ELREVIA.Installer.Services
                         // When it is returned twice, it does not matter because we only return if a message was added
                         // Therefore we can avoid locking here, because it does not matter if someone sets it to true at any point.
                         // Also it does not provide the necessary error messages if we lock here.
-                        messagedAdded |= CheckReference(reference, package, messages, messageSyncObject, addOn);
+                        if (CheckReference(reference, package, messages, messageSyncObject, addOn)) { messagedAdded = true; }
                     }
                 }
             });
