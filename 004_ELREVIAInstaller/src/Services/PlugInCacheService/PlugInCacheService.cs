@@ -46,7 +46,15 @@ namespace ELREVIA.Installer.Services.PlugInCacheService
                 _semaphore.Release();
                 return _dict[installationInfo.AdditionalRootDirectory]?.Item3;
             }
-            LoadPlugInCache(installationInfo);
+            try
+            {
+                LoadPlugInCache(installationInfo);
+            }
+            catch
+            {
+                _semaphore.Release();
+                throw;
+            }
             _semaphore.Release();
 
             return _dict[installationInfo.AdditionalRootDirectory]?.Item3;
