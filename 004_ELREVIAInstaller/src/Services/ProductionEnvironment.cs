@@ -20,6 +20,7 @@ namespace ELREVIA.Installer.Services
         private readonly ISettingsProvider _settingsProvider;
         private readonly Dictionary<Uri, HttpClient> _clients = [];
         private WebProxy? _proxy;
+        private readonly Dictionary<Uri, WebProxy?> _proxies = [];
         private bool _useSystemProxy;
 
         public ProductionEnvironment(IFileSystem fileSystem, ILogger<ProductionEnvironment> logger, ISettingsProvider settingsProvider)
@@ -64,26 +65,29 @@ namespace ELREVIA.Installer.Services
             // restart. This also resets _useSystemProxy.
             var proxy = ConfigureProxy();
             var proxyCredentials = proxy?.Credentials?.GetCredential(baseAddress, "Basic");
-            var currentProxyCredentials = _proxy?.Credentials?.GetCredential(baseAddress, "Basic");
             HttpClient client;
+            WebProxy? currentProxy;
             lock (_clients)
             {
                 if (!_clients.ContainsKey(baseAddress))
                 {
-                    client = new(new HttpClientHandler { Proxy = proxy }) { BaseAddress = baseAddress };
+                    client = new(new HttpClientHandler { Proxy = proxy, UseProxy = proxy != null || _useSystemProxy }) { BaseAddress = baseAddress };
                     // _proxy is shared by all base addresses, so it holds the proxy of whichever
                     // client was built last.
                     _proxy = proxy;
+                    _proxies[baseAddress] = proxy;
                     _clients.Add(baseAddress, client);
                 }
                 else
                 {
                     client = _clients[baseAddress];
                 }
+                _proxies.TryGetValue(baseAddress, out currentProxy);
             }
-            // The check is against that last stored proxy. A client created just above always
-            // matches it and is kept.
-            if (proxy?.Address != _proxy?.Address
+            var currentProxyCredentials = currentProxy?.Credentials?.GetCredential(baseAddress, "Basic");
+            // The check is against the proxy stored for this base address. A client created just
+            // above always matches it and is kept.
+            if (proxy?.Address != currentProxy?.Address
                 || proxyCredentials?.UserName != currentProxyCredentials?.UserName
                 || proxyCredentials?.Password != currentProxyCredentials?.Password
                 || _useSystemProxy != _settingsProvider.GetSettings(null).UseSystemProxy)
@@ -92,8 +96,9 @@ namespace ELREVIA.Installer.Services
                 {
                     client.Dispose();
                     _clients.Remove(baseAddress);
-                    client = new(new HttpClientHandler { Proxy = proxy }) { BaseAddress = baseAddress };
+                    client = new(new HttpClientHandler { Proxy = proxy, UseProxy = proxy != null || _useSystemProxy }) { BaseAddress = baseAddress };
                     _proxy = proxy;
+                    _proxies[baseAddress] = proxy;
                     _clients.Add(baseAddress, client);
                 }
             }
