@@ -116,9 +116,9 @@ namespace ELREVIA.Installer.Services.Sandbox
                 if (package.Key.PackageKeyEquals(packageId.Key))
                 {
                     // The first built-in or customized entry with a matching key decides the
-                    // result. It returns true only when the listed version is at least the given
+                    // result. It returns true only when the given version is at least the listed
                     // one. Later entries for the same key are never consulted here.
-                    return package.Version >= packageId.Version;
+                    return packageId.Version >= package.Version;
                 }
 
             return false;
