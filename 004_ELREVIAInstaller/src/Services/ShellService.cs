@@ -37,8 +37,10 @@ namespace ELREVIA.Installer.Services
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden
             });
-            // Output is redirected but never read, so a command that writes more than the pipe
-            // buffer can block here.
+            // Output is redirected and drained asynchronously, so a command that writes more than
+            // the pipe buffer cannot block here.
+            compiler.BeginOutputReadLine();
+            compiler.BeginErrorReadLine();
             compiler.WaitForExit();
             return compiler.ExitCode;
         }
