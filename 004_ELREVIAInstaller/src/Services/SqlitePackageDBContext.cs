@@ -160,9 +160,9 @@ namespace ELREVIA.Installer.Services
 						addOn.Tags = localPackageHandler.GetTags(repositoryDownload);
 						addOn.LanguageModelVersion = localPackageHandler.GetLanguageModelVersion(repositoryDownload);
 
-						// This is assigned again for every add-on that loads, so the returned
-						// value comes from the last such add-on.
-						prereleaseInstalled = addOn.Tags?.Contains("Prerelease") ?? false;
+						// This becomes true once any add-on that loads carries the prerelease
+						// tag, and stays true.
+						prereleaseInstalled |= addOn.Tags?.Contains("Prerelease") ?? false;
 						var addOnInInstalled = installation.AddOns.FirstOrDefault(r => r.Package.PackageIdEquals(addOn.Package));
 						if (addOnInInstalled != null)
 						{
@@ -634,7 +634,7 @@ namespace ELREVIA.Installer.Services
 					install.cached_name as cachedNameId
 	                FROM PACKAGE_REFERENCES as refs
 		            join PACKAGE_INSTALLATIONS install on install.key == refs.referencing_package_key
-	                join PACKAGE_REFERENCES_CONSTRAINTS const on const.key == refs.key
+	                join PACKAGE_REFERENCES_CONSTRAINTS const on const.referencing_package_reference_key == refs.key
 	                {idMatch}";
 			command.Parameters.AddWithValue("@id1", id.ToString());
 			command.Parameters.AddWithValue("@id2", id2);
