@@ -190,6 +190,10 @@ namespace ELREVIA.Installer.Utils
 			}
 			foreach (var dir in settings.Sandboxes)
 			{
+				if (!Directory.Exists(dir))
+				{
+					continue;
+				}
 				// at any directory level from the sandbox path downwards
 				if (SandboxesInDirectory(dir).ToList().Any(x => x.Equals(sandboxRootDir, StringComparison.InvariantCultureIgnoreCase)))
 				{
