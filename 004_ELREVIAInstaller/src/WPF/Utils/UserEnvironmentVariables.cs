@@ -28,7 +28,7 @@ namespace ELREVIA.Installer.WPF.Utils
 
 			vars.Add(new UserVariable { Name = "DESKTOP", Value = Environment.GetFolderPath(Environment.SpecialFolder.Desktop) });
 			vars.Add(new UserVariable { Name = "DESKTOPDIRECTORY", Value = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) });
-			vars.Add(new UserVariable { Name = "APP_DATA_ELREVIA", Value = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory) });
+			vars.Add(new UserVariable { Name = "APP_DATA_ELREVIA", Value = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) });
 
 			// The file holds Base64 of the UTF-8 XML of the list, so a reader must decode the
 			// Base64 before deserializing List<UserVariable>.
