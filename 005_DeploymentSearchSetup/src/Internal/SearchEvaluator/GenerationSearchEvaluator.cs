@@ -43,7 +43,7 @@ internal class GenerationSearchEvaluator : ISearchEvaluator<SetupSearchCriteria,
         throw new ArgumentException($"'{generation}' is not a valid generation.'");
       }
 
-      spStyleGenerationString = generation.Major.ToString() + "." + generation.Minor.ToString() + " SP" + generation.Build.ToString();
+      spStyleGenerationString = generation.Major.ToString() + "." + generation.Minor.ToString() + (generation.Build >= 0 ? " SP" + generation.Build.ToString() : "");
 
       return _dbContext.Setups.Where(setup =>
         EF.Functions.Like(spStyleGenerationString, setup.Generation));
