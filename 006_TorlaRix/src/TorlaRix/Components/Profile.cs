@@ -249,26 +249,29 @@ namespace TorlaRix.Components
         /// <returns>All PlugIn GUIDs listed by this Profile</returns>
         public Guid[] GetEntries()
         {
-            Hashtable hashTable = new Hashtable();
-            if (_plugInGuidToVersionConstraint != null)
+            lock (_syncroot)
             {
-                foreach (DictionaryEntry entry in _plugInGuidToVersionConstraint)
+                Hashtable hashTable = new Hashtable();
+                if (_plugInGuidToVersionConstraint != null)
                 {
-                    hashTable[entry.Key] = entry.Key;
+                    foreach (DictionaryEntry entry in _plugInGuidToVersionConstraint)
+                    {
+                        hashTable[entry.Key] = entry.Key;
+                    }
                 }
-            }
-            if (_plugInGuidToExtensionList != null)
-            {
-                foreach (DictionaryEntry entry in _plugInGuidToExtensionList)
+                if (_plugInGuidToExtensionList != null)
                 {
-                    hashTable[entry.Key] = entry.Key;
+                    foreach (DictionaryEntry entry in _plugInGuidToExtensionList)
+                    {
+                        hashTable[entry.Key] = entry.Key;
+                    }
                 }
+
+                var entries = new Guid[hashTable.Count];
+                hashTable.Keys.CopyTo(entries, 0);
+
+                return entries;
             }
-
-            var entries = new Guid[hashTable.Count];
-            hashTable.Keys.CopyTo(entries, 0);
-
-            return entries;
         }
 
         /// <summary>
