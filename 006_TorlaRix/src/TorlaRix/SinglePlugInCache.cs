@@ -331,6 +331,10 @@ namespace TorlaRix
 		internal void Clear()
 		{
 			_typeGuidToTypeInfos.Clear();
+			_plugInGuidToVersions.Clear();
+			_plugInNameToPlugInInfo.Clear();
+			_itfTypeNameToTypeInfos.Clear();
+			_itfTypeNameToAssemblyName.Clear();
 		}
 
         #endregion internal methods
