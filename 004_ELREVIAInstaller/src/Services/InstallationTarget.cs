@@ -429,7 +429,7 @@ namespace ELREVIA.Installer.Services
                     arguments.Append(" --additionalfolder=\"").Append(installation.Info.AdditionalRootDirectory.Trim()).Append("\"");
                 }
             }
-            //PLCD-20214: Always add a common repository as sandbox default. Has no effect for already existing sandbox configurations and enables the installation in sandbox folder again
+            //Always add a common repository as sandbox default. Has no effect for already existing sandbox configurations and enables the installation in sandbox folder again
             {
                 // Always appended, whatever startArgs holds; a caller's own --repositoryRoot or
                 // --productPathComponent still appears after these values, because startArgs is
@@ -468,7 +468,7 @@ namespace ELREVIA.Installer.Services
                     installationCulture = Thread.CurrentThread.CurrentCulture.Name;
                 }
 
-                // PLCD-15856: Workaround to support Chinese
+                // Workaround to support Chinese
                 if (installationCulture == "zh-Hans")
                 {
                     installationCulture = "zh-CHS";

@@ -149,7 +149,6 @@ namespace ELREVIA.Installer.Services
             // This can be considered a bug unfortunately.
             // As long as one of those processes keeps a handle to a file before the PackageManager uses it to install the package, the file cannot be updated.
             // Therefore, we need to prevent the installation of packages while one or more installation subprocesses are running.
-            // ADAPT-7791
             if (IsRunning(installation, out _))
             {
                 throw new InvalidOperationException(string.Format(Resources.CannotInstallPackagesWhileProcessesAreRunningInDirectory0, installation.Info.RootDirectory));
@@ -226,7 +225,6 @@ namespace ELREVIA.Installer.Services
             // This can be considered a bug unfortunately.
             // As long as one of those processes keeps a handle to a file before the PackageManager uses it to install the package, the file cannot be updated.
             // Therefore, we need to prevent the installation of packages while one or more installation subprocesses are running.
-            // ADAPT-7791
             if (_shellService.GetRunningProcesses(installation.RootDirectory)?.Length > 0)
             {
                 throw new InvalidOperationException(string.Format(ELREVIA.Installer.Properties.Resources.CannotInstallPackagesWhileProcessesAreRunningInDirectory0, installation.RootDirectory));
@@ -311,7 +309,6 @@ namespace ELREVIA.Installer.Services
             // This can be considered a bug unfortunately.
             // As long as one of those processes keeps a handle to a file before the PackageManager uses it to install the package, the file cannot be updated.
             // Therefore, we need to prevent the migration of packages while one or more installation subprocesses are running.
-            // ADAPT-6931
             if (IsRunning(installation, out _))
             {
                 // This would mean that migration does not work and the installer will not show any installations.
@@ -462,7 +459,7 @@ namespace ELREVIA.Installer.Services
         public async Task<bool> UninstallAll(Installation installation, bool silent)
         {
             // When a lot of packages need to be uninstalled the commandline string can become too large resulting in an error.
-            // For this case we use the method "UninstallAll", as suggested in ADAPT-15950.
+            // For this case we use the method "UninstallAll".
             string args = GetUninstallArguments(installation, silent);
             // UninstallAll is public and does not check Supports(UninstallAll) or running
             // processes itself. Callers must make sure the package manager is recent enough.

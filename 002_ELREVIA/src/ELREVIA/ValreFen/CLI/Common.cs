@@ -187,7 +187,7 @@ namespace ELREVIA.ValreFen.CLI
             try
             {
                 var guidList = (await ParseGuidsAndVersions(types, typeFile)).ToList();
-                // verify that no types was empty (#43184)
+                // verify that no types was empty
                 var empty = guidList.Where(x => x.Guid == Guid.Empty);
                 // Entries that deserialize to Guid.Empty are rejected. The full list goes to the
                 // log so the bad entry can be found; the console only gets a short message.
@@ -235,7 +235,7 @@ namespace ELREVIA.ValreFen.CLI
                 // The result is not materialized, so the Guid.Empty check and the log loop each
                 // enumerate it.
                 var guidList = await ParseGuidsAndVersions(plugins, pluginFile);
-                // verify that no types was empty (#43184)
+                // verify that no types was empty
                 var empty = guidList.Where(x => x.Guid == Guid.Empty);
                 if (empty.Any())
                 {
