@@ -32,15 +32,15 @@ public class LocalSetupSearchCrawler : LocalSearchCrawlerBase<ISetupRepository, 
       string? etag, CancellationToken cancellationToken)
   {
     // The download is disposed on leaving the method; only its ETag is kept.
-    using var dowload = await repository.GetContentAsync(key, version, etag, null, cancellationToken);
-    if (dowload == null)
+    using var download = await repository.GetContentAsync(key, version, etag, null, cancellationToken);
+    if (download == null)
     {
       return null;
     }
 
     return new SetupSearchPayload()
     {
-      ETag = dowload.ETag,
+      ETag = download.ETag,
     };
   }
 }

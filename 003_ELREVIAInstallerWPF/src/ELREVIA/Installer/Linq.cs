@@ -81,7 +81,7 @@ public static class Linq
         IEnumerator<T> e = source.GetEnumerator();
         if (e.MoveNext())
         {
-            T curentMax = e.Current;
+            T currentMax = e.Current;
             TKey currentKey = keySelector.Invoke(e.Current);
             while (e.MoveNext())
             {
@@ -90,12 +90,12 @@ public static class Linq
                 // Ties keep the earliest item, as in MaxOrDefault.
                 if (comparer.Compare(currentKey, key) < 0)
                 {
-                    curentMax = e.Current;
+                    currentMax = e.Current;
                     currentKey = key;
                 }
             }
 
-            return curentMax;
+            return currentMax;
         }
 
         return default!;

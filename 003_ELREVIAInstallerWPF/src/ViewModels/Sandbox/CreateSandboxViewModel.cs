@@ -242,10 +242,10 @@ namespace ELREVIA.Installer.WPF.ViewModels.Sandbox
                     sb.AppendLine(joined);
                 }
 
-                var progess = new SandBoxProgress();
+                var progress = new SandBoxProgress();
                 var cancellationTokenSource = new CancellationTokenSource();
 
-                var context = new SandBoxDialogViewModel(progess, cancellationTokenSource);
+                var context = new SandBoxDialogViewModel(progress, cancellationTokenSource);
 
                 _dispatcher.Invoke(() =>
                 {
@@ -272,7 +272,7 @@ namespace ELREVIA.Installer.WPF.ViewModels.Sandbox
                         return;
                     }
 
-                    progess.Report(new SandBoxProgressInfo(0, 0, Resources.DownloadingPrerequisites));
+                    progress.Report(new SandBoxProgressInfo(0, 0, Resources.DownloadingPrerequisites));
 
                     await _sandBoxServiceUIWrapper.SandBoxService.DownloadPrerequisitesForSandboxAsync(temporarySandboxDirectory,
                         _settingsProvider.GetSettings().SetupChannel);
@@ -283,7 +283,7 @@ namespace ELREVIA.Installer.WPF.ViewModels.Sandbox
                     }
 
 
-                    progess.Report(new SandBoxProgressInfo(0, 0, Resources.DownloadingGatewaySetup));
+                    progress.Report(new SandBoxProgressInfo(0, 0, Resources.DownloadingGatewaySetup));
 
                     var downloader = new SetupDownloader();
 

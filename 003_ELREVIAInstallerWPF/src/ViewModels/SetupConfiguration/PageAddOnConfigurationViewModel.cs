@@ -34,7 +34,7 @@ public class PageAddOnConfigurationViewModel : ViewModelBase, IWizardPage
 {
 
     private AddOnTreeViewModel? _treeViewModel;
-    private AddOnTreeViewModel? _selecteAddOnsTreeViewModel;
+    private AddOnTreeViewModel? _selectedAddOnsTreeViewModel;
     private bool _isLoadingWheelVisible = true;
     private bool _isResolveReferencedVisible = false;
     private readonly IPackageRepositoryProvider _packageRepositoryProvider;
@@ -63,8 +63,8 @@ public class PageAddOnConfigurationViewModel : ViewModelBase, IWizardPage
     }
     
     public AddOnTreeViewModel? SelectedAddOnsTreeViewModel {
-        get => _selecteAddOnsTreeViewModel;
-        set => SetProperty(ref _selecteAddOnsTreeViewModel, value);
+        get => _selectedAddOnsTreeViewModel;
+        set => SetProperty(ref _selectedAddOnsTreeViewModel, value);
     }
 
     public bool IsLoadingWheelVisible {

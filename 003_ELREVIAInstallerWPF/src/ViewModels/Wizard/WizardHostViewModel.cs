@@ -37,7 +37,7 @@ public class WizardHostViewModel : ViewModelBase, IActivatable, IWizardHost
     private IControlWrapper? _currentContent;
     private string _title = null!;
     private CancellationTokenSource? _wizardPagesCancellationTokenSource;
-    private string _okButtonTest = Resources.Next;
+    private string _okButtonText = Resources.Next;
     private bool _nextEnabled;
     private bool _canCancel = true;
     private bool _isBackButtonVisible;
@@ -62,8 +62,8 @@ public class WizardHostViewModel : ViewModelBase, IActivatable, IWizardHost
 
     public string? OkButtonText
     {
-        get => _okButtonTest;
-        private set => SetProperty(ref _okButtonTest, value);
+        get => _okButtonText;
+        private set => SetProperty(ref _okButtonText, value);
     }
     
     public ICommand NextCommand { get; }

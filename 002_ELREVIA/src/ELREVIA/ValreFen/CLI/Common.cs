@@ -496,7 +496,7 @@ namespace ELREVIA.ValreFen.CLI
 
             try
             {
-                var code_Changing = false;
+                var codeChanging = false;
                 var security = false;
 
                 // Without metadata, both flags stay false, so the mode is checked as a
@@ -504,15 +504,15 @@ namespace ELREVIA.ValreFen.CLI
                 if (metadataDownload is not null)
                 {
                     var imageVersion = localPackageHandler.GetLanguageModelVersion(metadataDownload);
-                    code_Changing = UpdateMode.IsCodeChanging(originalAddOn.LanguageModelVersion, imageVersion);
+                    codeChanging = UpdateMode.IsCodeChanging(originalAddOn.LanguageModelVersion, imageVersion);
                     security = UpdateMode.IsSecurity(localPackageHandler.GetTags(metadataDownload));
                 }
 
-                var result = UpdateMode.CheckAddOnWithUpdateMode(updateMode, security, code_Changing);
+                var result = UpdateMode.CheckAddOnWithUpdateMode(updateMode, security, codeChanging);
 
                 if (!result)
                 {
-                    var errorMessageCodeChanging = code_Changing ? Resources.Error_UpdateIsCodeChanging : "";
+                    var errorMessageCodeChanging = codeChanging ? Resources.Error_UpdateIsCodeChanging : "";
                     // The "not security relevant" text is added only when security is true and the
                     // mode is Security or No_Code_Change.
                     var errorMessageSecurity = security && (updateMode == UpdateMode.Mode.Security || updateMode == UpdateMode.Mode.No_Code_Change) ? Resources.Error_UpdateIsNotSecurityRelevant : "";
