@@ -306,7 +306,7 @@ public sealed class CreateFixedInstallationCommand : Command
 
         IEnumerable<PackageInfo> packages = System.Array.Empty<PackageInfo>();
 
-        var jsonConverter = new JsonSerializerSettings
+        var serializerSettings = new JsonSerializerSettings
         {
             Converters = new JsonConverter[] { new SemanticVersionConverter() }
         };
@@ -318,7 +318,7 @@ public sealed class CreateFixedInstallationCommand : Command
         }
         else if (args.Packages != null)
         {
-            packages = JsonConvert.DeserializeObject<IEnumerable<PackageInfo>>(args.Packages, jsonConverter);
+            packages = JsonConvert.DeserializeObject<IEnumerable<PackageInfo>>(args.Packages, serializerSettings);
         }
         else if (args.InstallationConfiguration != null)
         {

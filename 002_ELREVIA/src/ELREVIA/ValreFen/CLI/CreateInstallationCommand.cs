@@ -408,33 +408,33 @@ public sealed class CreateInstallationCommand : Command
         // installation and the folder.
         targetInstallation = Installation.FromEssentials(targetInstallation, installationName.Trim());
 
-        var createInstallationFolder =
+        var additionalFolderInstallation =
             await targetInstallation.CreateInstallationFolder(installationName.Trim(), _packageManagerService);
 
         // A null result is reported as already existing. Channels are copied from the new folder's
         // settings, with null replaced by an empty string only for new entries.
-        if (createInstallationFolder != null)
+        if (additionalFolderInstallation != null)
         {
             _settingsProvider.UpdateSettings(s =>
             {
-                if (!s.Installations.TryGetValue(createInstallationFolder.Info.Key(), out var installationSettings))
+                if (!s.Installations.TryGetValue(additionalFolderInstallation.Info.Key(), out var installationSettings))
                 {
-                    s.Installations[createInstallationFolder.Info.Key()] = new InstallationSettings()
+                    s.Installations[additionalFolderInstallation.Info.Key()] = new InstallationSettings()
                     {
-                        AddOnChannel = createInstallationFolder.Settings.AddOnChannel ?? "",
-                        SetupChannel = createInstallationFolder.Settings.SetupChannel ?? "",
+                        AddOnChannel = additionalFolderInstallation.Settings.AddOnChannel ?? "",
+                        SetupChannel = additionalFolderInstallation.Settings.SetupChannel ?? "",
                         UpdateMode = updateMode
                     };
                 }
                 else
                 {
-                    installationSettings.AddOnChannel = createInstallationFolder.Settings.AddOnChannel;
-                    installationSettings.SetupChannel = createInstallationFolder.Settings.SetupChannel;
+                    installationSettings.AddOnChannel = additionalFolderInstallation.Settings.AddOnChannel;
+                    installationSettings.SetupChannel = additionalFolderInstallation.Settings.SetupChannel;
                     installationSettings.UpdateMode = updateMode;
                 }
 
                 return true;
-            }, createInstallationFolder.Info);
+            }, additionalFolderInstallation.Info);
         }
         else
         {

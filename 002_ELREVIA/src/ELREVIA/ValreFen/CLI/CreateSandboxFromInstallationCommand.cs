@@ -149,9 +149,9 @@ namespace ELREVIA.ValreFen.CLI
         /// Fails when no default installation exists at the location or the sandbox service cannot
         /// convert its product or version.
         /// </summary>
-        private bool CheckLocationParameter(CreateSandboxFromInstallationCommandParameters sandboxFromProductIdCommandParameters)
+        private bool CheckLocationParameter(CreateSandboxFromInstallationCommandParameters commandParameters)
         {
-            var installation = Common.GetDefaultInstallation(_installationTarget, sandboxFromProductIdCommandParameters.Location, sandboxFromProductIdCommandParameters.Console);
+            var installation = Common.GetDefaultInstallation(_installationTarget, commandParameters.Location, commandParameters.Console);
             if (installation == null)
             {
                 return false;
@@ -160,7 +160,7 @@ namespace ELREVIA.ValreFen.CLI
             var convertResult = _sandBoxService.CanConvert(installation.Info);
             if (!convertResult)
             {
-                sandboxFromProductIdCommandParameters.Console.Error.Write(string.Format(Resources.Error_CanNotConvertToSandboxDueProductOrVersion, sandboxFromProductIdCommandParameters.Location));
+                commandParameters.Console.Error.Write(string.Format(Resources.Error_CanNotConvertToSandboxDueProductOrVersion, commandParameters.Location));
                 return false;
             }
             return true;

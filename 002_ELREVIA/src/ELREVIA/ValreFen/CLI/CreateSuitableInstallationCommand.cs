@@ -63,8 +63,7 @@ namespace ELREVIA.ValreFen.CLI
 
         public async Task<int> CreateSuitableInstallationAsync(CreateSuitableInstallationCommandParameters args)
         {
-            var parsedTypes = await Common.ParseTypes(args.Types, args.TypeFile, args.Console, _logger);
-            var types = parsedTypes;
+            var types = await Common.ParseTypes(args.Types, args.TypeFile, args.Console, _logger);
             var destinationFolder = args.DestinationFolder;
             var installationName = args.InstallationName;
             var interactive = args.Interactive;

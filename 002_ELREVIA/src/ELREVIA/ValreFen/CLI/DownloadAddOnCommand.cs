@@ -66,8 +66,8 @@ namespace ELREVIA.ValreFen.CLI
                 // An empty or missing packageIds yields an empty list, not null, so the
                 // exclusivity check below can rely on packages being non-null. Malformed JSON
                 // falls into the catch and ends the command with -1.
-                var dl = string.IsNullOrEmpty(packageIds) ? null : Newtonsoft.Json.JsonConvert.DeserializeObject<List<GuidAndVersion>>(packageIds);
-                downloadList = dl ?? new List<GuidAndVersion>();
+                var parsedIds = string.IsNullOrEmpty(packageIds) ? null : Newtonsoft.Json.JsonConvert.DeserializeObject<List<GuidAndVersion>>(packageIds);
+                downloadList = parsedIds ?? new List<GuidAndVersion>();
             }
             catch
             {
@@ -154,9 +154,9 @@ namespace ELREVIA.ValreFen.CLI
                     // Kept in a field so the progress and stage callbacks, which get no package
                     // argument, can name the add-on being downloaded.
                     _currentAddOn = package;
-                    var def = new ArtifactId<PackageKey, SemanticVersion>(new PackageKey() { Id = package.Guid }, new SemanticVersion(package.Version.ToString()));
+                    var packageId = new ArtifactId<PackageKey, SemanticVersion>(new PackageKey() { Id = package.Guid }, new SemanticVersion(package.Version.ToString()));
 
-                    await _packageRepositoryProvider.GetPackage(repository, def, progress, CancellationToken.None, false, targetDirectory);
+                    await _packageRepositoryProvider.GetPackage(repository, packageId, progress, CancellationToken.None, false, targetDirectory);
                 }
                 catch (IOException)
                 {

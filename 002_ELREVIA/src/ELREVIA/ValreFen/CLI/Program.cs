@@ -61,11 +61,11 @@ namespace ELREVIA.ValreFen.CLI
                 // The source must be registered before writing; creating it needs administrator
                 // rights, which is why failures are swallowed.
                 string logSource = "Contoso Automation Suite Setup";
-                string eventType = "Application";
+                string logName = "Application";
 
                 if(!EventLog.SourceExists(logSource))
                 {
-                    EventLog.CreateEventSource(logSource, eventType);
+                    EventLog.CreateEventSource(logSource, logName);
                 }
 
                 EventLog.WriteEntry(logSource, message, EventLogEntryType.Information);
@@ -232,9 +232,9 @@ namespace ELREVIA.ValreFen.CLI
                 services.AddSingleton(installationProvider);
             }
 
-            foreach (var installerInfoProvider in _pluginProvider.PackageInfoProviders)
+            foreach (var packageInfoProvider in _pluginProvider.PackageInfoProviders)
             {
-                services.AddSingleton(installerInfoProvider);
+                services.AddSingleton(packageInfoProvider);
             }
 
             foreach (var executableHandlerProvider in _pluginProvider.ExecutableHandlerProviders)

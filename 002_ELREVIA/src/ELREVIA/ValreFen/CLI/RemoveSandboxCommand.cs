@@ -30,11 +30,11 @@ namespace ELREVIA.ValreFen.CLI
                 // A case-insensitive exact match removes the sandbox entry; otherwise a directory
                 // inside a known sandbox is added to the exclusions. Returning false reports that
                 // the settings were left unchanged.
-                var shouldExclude = settings.Sandboxes.FirstOrDefault((x) => x.Equals(targetDirectory, StringComparison.CurrentCultureIgnoreCase));
+                var matchingSandbox = settings.Sandboxes.FirstOrDefault((x) => x.Equals(targetDirectory, StringComparison.CurrentCultureIgnoreCase));
 
-                if (shouldExclude != null)
+                if (matchingSandbox != null)
                 {
-                    settings.Sandboxes.Remove(shouldExclude);
+                    settings.Sandboxes.Remove(matchingSandbox);
                     return true;
                 }
                 // The sandbox may be a subdirectory of another sandbox, add it to the excluded sandboxes

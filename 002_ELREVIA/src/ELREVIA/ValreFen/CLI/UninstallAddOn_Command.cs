@@ -71,7 +71,7 @@ namespace ELREVIA.ValreFen.CLI
             // version is removed.
             bool hasValidVersion = SemanticVersion.TryParse(args.Version, out var packageVersion);
 
-            var artifacts = installation.AddOns.Where(addOnId => addOnId.Package.Key.Id == packageKey.Id && (!checkForId2 || (addOnId.Package.Key.Id2 == packageKey.Id2))).Select(r => new ArtifactId<PackageKey, SemanticVersion>(r.Package.Key, r.Package.Version)).ToList();
+            var artifacts = installation.AddOns.Where(addOn => addOn.Package.Key.Id == packageKey.Id && (!checkForId2 || (addOn.Package.Key.Id2 == packageKey.Id2))).Select(r => new ArtifactId<PackageKey, SemanticVersion>(r.Package.Key, r.Package.Version)).ToList();
 
             if (hasValidVersion)
             {
