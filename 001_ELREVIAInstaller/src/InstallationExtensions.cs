@@ -123,12 +123,12 @@ namespace ELREVIA.Installer
     public static IDictionary<PackageKey, ArtifactId<PackageKey, SemanticVersion>> CreatePackageDictionary(this Installation installation)
     {
       var addOns = new Dictionary<PackageKey, ArtifactId<PackageKey, SemanticVersion>>();
-      foreach (var v in installation.AddOns.Select(addon => addon.Package))
+      foreach (var packageId in installation.AddOns.Select(addon => addon.Package))
       {
         // Add greatest version of each AddOn (e.g. all plugins can be installed in multiple versions)
-        if (!addOns.ContainsKey(v.Key) || PackageHandler.Bare.VersionComparer.Compare(addOns[v.Key].Version, v.Version) < 0)
+        if (!addOns.ContainsKey(packageId.Key) || PackageHandler.Bare.VersionComparer.Compare(addOns[packageId.Key].Version, packageId.Version) < 0)
         {
-          addOns[v.Key] = v;
+          addOns[packageId.Key] = packageId;
         }
       }
 
@@ -170,13 +170,13 @@ namespace ELREVIA.Installer
     {
       foreach (var dir in pluginDirs.Where(dir => Directory.Exists(dir)))
       {
-        foreach (var x in Directory.GetDirectories(dir))
+        foreach (var versionDir in Directory.GetDirectories(dir))
         {
           SemanticVersion version;
           // Only subfolders whose names parse as versions are visited.
-          if (SemanticVersion.TryParse(Path.GetFileName(x), out version))
+          if (SemanticVersion.TryParse(Path.GetFileName(versionDir), out version))
           {
-            act?.Invoke(x, version);
+            act?.Invoke(versionDir, version);
           }
         }
       }

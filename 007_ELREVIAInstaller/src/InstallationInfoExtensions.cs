@@ -75,14 +75,14 @@ namespace ELREVIA.Installer
         /// </summary>
         public static IEnumerable<string> GetProfileFiles(this IInstallationInfo info)
         {
-            var hashes = new HashSet<string>();
+            var seenFileNames = new HashSet<string>();
             return ((info.IsAdditionalFolder() ? new[] { info.ProfilesDirectory(), info.ProfilesDirectoryEssentials() } : new[] { info.ProfilesDirectory() })
                     .Where((profilesDir) => Directory.Exists(profilesDir))
                     .SelectMany((profilesDir) => Directory.EnumerateFiles(profilesDir), (profilesDir, path) => new { profilesDir, path })
                     .Where((x) => x.path.EndsWith(".profile")||x.path.EndsWith(".profile.xml"))
-                    .Select((x) => new { k = x, hashName = Path.GetFileName(x.path).ToUpperInvariant() })
-                    .Where((x) => hashes.Add(x.hashName))
-                    .Select((x) => x.k.path));
+                    .Select((x) => new { file = x, fileNameKey = Path.GetFileName(x.path).ToUpperInvariant() })
+                    .Where((x) => seenFileNames.Add(x.fileNameKey))
+                    .Select((x) => x.file.path));
         }
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace ELREVIA.Installer
         /// </summary>
         public static string CalculatePlugInCacheFile(this IInstallationInfo info, string rootDirectory)
         {
-            bool ProductBit64 = info.ProductId.Bit == 64;
+            bool isProductBit64 = info.ProductId.Bit == 64;
             string pluginsDirectory = Path.Combine(rootDirectory, info.RelativePluginsPath);
             string appData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
 
@@ -131,7 +131,7 @@ namespace ELREVIA.Installer
 
             // The hash variant follows the product's bitness, not the bitness of the current
             // process.
-            if (ProductBit64)
+            if (isProductBit64)
                 plugInCacheHash = LegacyHashes.GetHashCode64(directoryKey);
             else
                 plugInCacheHash = LegacyHashes.GetHashCode32(directoryKey);

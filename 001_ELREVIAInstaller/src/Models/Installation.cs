@@ -86,15 +86,15 @@ namespace ELREVIA.Installer.Models
             {
                 if (_info.IsAdditionalFolder())
                 {
-                    var an = Path.Combine(_info.AdditionalRootDirectory, @"Corrupted");
+                    var additionalFolderMarker = Path.Combine(_info.AdditionalRootDirectory, @"Corrupted");
 
-                    if (File.Exists(an))
+                    if (File.Exists(additionalFolderMarker))
                         return true;
                 }
 
-                var en = Path.Combine(_info.RootDirectory, _info.RelativeCommonPath, @"Corrupted");
+                var essentialsMarker = Path.Combine(_info.RootDirectory, _info.RelativeCommonPath, @"Corrupted");
                 
-                if (!string.IsNullOrEmpty(CorruptionCause) || File.Exists(en))
+                if (!string.IsNullOrEmpty(CorruptionCause) || File.Exists(essentialsMarker))
                     return true;
 
                 return false;
@@ -112,17 +112,17 @@ namespace ELREVIA.Installer.Models
                 if (!string.IsNullOrEmpty(_corruptionCause))
                     return _corruptionCause;
                 
-                var en = Path.Combine(_info.RootDirectory, _info.RelativeCommonPath, @"Corrupted");
+                var essentialsMarker = Path.Combine(_info.RootDirectory, _info.RelativeCommonPath, @"Corrupted");
 
                 if (_info.IsAdditionalFolder())
                 {
-                    var an = Path.Combine(_info.AdditionalRootDirectory, @"Corrupted");
+                    var additionalFolderMarker = Path.Combine(_info.AdditionalRootDirectory, @"Corrupted");
 
-                    if (File.Exists(an))
+                    if (File.Exists(additionalFolderMarker))
                         return ResourcesImpl.CorruptionFile;
                 }
 
-                if (File.Exists(en))
+                if (File.Exists(essentialsMarker))
                     return ResourcesImpl.CorruptionFile;
 
                 return null;
@@ -145,12 +145,10 @@ namespace ELREVIA.Installer.Models
         public static Installation FromEssentials(Installation baseInstallation, string name)
         {
             var info = baseInstallation._info;
-            var installation = new Installation(info.Duplicate(string.IsNullOrWhiteSpace(name) ? null : name.Trim()))
+            return new Installation(info.Duplicate(string.IsNullOrWhiteSpace(name) ? null : name.Trim()))
             {
                 Settings = baseInstallation.Settings == null ? null : new InstallationSettings(baseInstallation.Settings)
             };
-
-            return installation;
         }
         
         public IEnumerable<string> GetAdditionalFolders() => _info.GetAdditionalFolders();
@@ -162,22 +160,22 @@ namespace ELREVIA.Installer.Models
         /// </summary>
         public int CompareTo(object obj)
         {
-            if (obj is Installation compareTo)
+            if (obj is Installation other)
             {
-                var result = compareTo.Info.ProductId.Generation.CompareTo(Info.ProductId.Generation);
+                var result = other.Info.ProductId.Generation.CompareTo(Info.ProductId.Generation);
                 if (result != 0)
                     return result;
 
-                result = compareTo.Info.ProductId.Version.CompareTo(Info.ProductId.Version);
+                result = other.Info.ProductId.Version.CompareTo(Info.ProductId.Version);
                 if (result != 0)
                     return result;
 
                 // InstallationName already falls back to Info.Name when no custom name is set, so
                 // these fallbacks apply only if that name is empty too.
-                var otherName = !string.IsNullOrEmpty(InstallationName) ? InstallationName : Info.Name;
-                var otherCompare = !string.IsNullOrEmpty(compareTo.InstallationName) ? compareTo.InstallationName : compareTo.Info.Name;
+                var thisName = !string.IsNullOrEmpty(InstallationName) ? InstallationName : Info.Name;
+                var otherName = !string.IsNullOrEmpty(other.InstallationName) ? other.InstallationName : other.Info.Name;
 
-                result = string.Compare(otherName, otherCompare, StringComparison.CurrentCultureIgnoreCase);
+                result = string.Compare(thisName, otherName, StringComparison.CurrentCultureIgnoreCase);
 
                 return result;
             }

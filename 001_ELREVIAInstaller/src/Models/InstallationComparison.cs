@@ -39,35 +39,35 @@ namespace ELREVIA.Installer.Models
 
         private void CollectDifferences()
         {
-            var package1V = _baseAddOns.GroupBy(r => r.Package.Key);
-            var package2V = _compareAddOns.GroupBy(r => r.Package.Key);
+            var baseGroups = _baseAddOns.GroupBy(r => r.Package.Key);
+            var compareGroups = _compareAddOns.GroupBy(r => r.Package.Key);
             
             // AddOnsList1 holds every base add-on for the key; AddOnsList2 starts with the base
             // versions that also exist under a matching key in the compared set.
-            foreach (var packageK in package1V)
+            foreach (var baseGroup in baseGroups)
             {
                 var addonList = new List<AddOn>();
                 var listWithSameKey = new List<AddOn>();
 
-                foreach (var version in packageK)
+                foreach (var addOn in baseGroup)
                 {
                     // The lookup depends only on the group key, so it gives the same result for
                     // every version in the group.
-                    var packageKMatchInList2 = package2V.FirstOrDefault(r => r.Key.PackageKeyEquals(packageK.Key));
+                    var matchingCompareGroup = compareGroups.FirstOrDefault(r => r.Key.PackageKeyEquals(baseGroup.Key));
 
-                    AddOn missingAddOn = packageKMatchInList2?.FirstOrDefault(r => r.Package.Version.Equals(version.Package.Version));
+                    AddOn matchingAddOn = matchingCompareGroup?.FirstOrDefault(r => r.Package.Version.Equals(addOn.Package.Version));
 
-                    addonList.Add(version);
+                    addonList.Add(addOn);
 
-                    if (missingAddOn != null)
+                    if (matchingAddOn != null)
                     {
-                        listWithSameKey.Add(version);
+                        listWithSameKey.Add(addOn);
                     }
                 }
 
                 _addOnComparison.Add(new AddonComparison
                 {
-                    PackageKey = packageK.Key, 
+                    PackageKey = baseGroup.Key, 
                     AddOnsList1 = addonList, 
                     AddOnsList2 = listWithSameKey
                 });
@@ -75,24 +75,24 @@ namespace ELREVIA.Installer.Models
 
             // Keys found only in the compared set get an entry with an empty AddOnsList1; versions
             // not yet in AddOnsList2 are appended to existing entries.
-            foreach (var packageL in package2V)
+            foreach (var compareGroup in compareGroups)
             {
-                foreach (var version in packageL)
+                foreach (var addOn in compareGroup)
                 {
-                    var addonComparison = _addOnComparison.Find(a => a.PackageKey.Equals(version.Package.Key));
+                    var addonComparison = _addOnComparison.Find(a => a.PackageKey.Equals(addOn.Package.Key));
                     if (addonComparison == null)
                     {
                         _addOnComparison.Add(new AddonComparison
                         {
-                            PackageKey = version.Package.Key, 
-                            AddOnsList2 = new List<AddOn> {version}
+                            PackageKey = addOn.Package.Key, 
+                            AddOnsList2 = new List<AddOn> {addOn}
                         });
                     }
                     else
                     {
-                        if (!addonComparison.AddOnsList2.Exists(r => r.Package.Version.PackageVersionEquals(version.Package.Version)))
+                        if (!addonComparison.AddOnsList2.Exists(r => r.Package.Version.PackageVersionEquals(addOn.Package.Version)))
                         {
-                            addonComparison.AddOnsList2.Add(version);
+                            addonComparison.AddOnsList2.Add(addOn);
                         }
                     }
                 }

@@ -71,7 +71,7 @@ namespace ELREVIA.Installer.Services
             }
             if (x.Packages != null && y.Packages != null)
             {
-                packagesAreEqual = x.Packages.Count() == y.Packages.Count() && x.Packages.All((PackageInfo gav) => y.Packages.Contains(gav)) && y.Packages.All((PackageInfo gav) => x.Packages.Contains(gav));
+                packagesAreEqual = x.Packages.Count() == y.Packages.Count() && x.Packages.All((PackageInfo package) => y.Packages.Contains(package)) && y.Packages.All((PackageInfo package) => x.Packages.Contains(package));
             }
             else
             {
