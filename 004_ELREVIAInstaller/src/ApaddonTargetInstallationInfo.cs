@@ -31,7 +31,7 @@ internal sealed class ApaddonTargetInstallationInfo : IInstallationInfo2
         {
             // For modular products with a non-blank Name, extra folders go under
             // AdditionalFolders/<trimmed Name>; otherwise the root itself is used.
-            return ((IProductKey)((IInstallationInfo)this).ProductId).IsModular && !string.IsNullOrWhiteSpace(Name)
+            return ProductId.IsModular && !string.IsNullOrWhiteSpace(Name)
                 ? Path.Combine(RootDirectory, "AdditionalFolders", Name.Trim())
                 : RootDirectory;
         }
@@ -61,7 +61,7 @@ internal sealed class ApaddonTargetInstallationInfo : IInstallationInfo2
         // Same normalisation as the constructor, so a duplicate keeps the product, location and id
         // and only the name changes.
         name = string.IsNullOrWhiteSpace(name) ? null : name.Trim();
-        return new ApaddonTargetInstallationInfo((ApaddonProductId)((IInstallationInfo)this).ProductId, Location, InstallationId, name);
+        return new ApaddonTargetInstallationInfo((ApaddonProductId)ProductId, Location, InstallationId, name);
     }
 
     private static ApaddonProductId GetProductId(string targetPath)

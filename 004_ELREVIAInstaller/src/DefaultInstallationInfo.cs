@@ -26,7 +26,7 @@ internal sealed class DefaultInstallationInfo : IInstallationInfo2
         {
             // Modular products with a non-blank Name use AdditionalFolders/<trimmed Name> below
             // the root.
-            return ((IProductKey)((IInstallationInfo)this).ProductId).IsModular && !string.IsNullOrWhiteSpace(Name)
+            return ProductId.IsModular && !string.IsNullOrWhiteSpace(Name)
                 ? Path.Combine(RootDirectory, "AdditionalFolders", Name.Trim())
                 : RootDirectory;
         }

@@ -24,7 +24,7 @@ public sealed class SandboxInstallationInfo : ISandboxInstallationInfo
     {
         get
         {
-            return ((IProductKey)((IInstallationInfo)this).ProductId).IsModular && !string.IsNullOrWhiteSpace(Name)
+            return ProductId.IsModular && !string.IsNullOrWhiteSpace(Name)
                 ? Path.Combine(RootDirectory, "AdditionalFolders", Name.Trim())
                 : RootDirectory;
         }
@@ -49,7 +49,7 @@ public sealed class SandboxInstallationInfo : ISandboxInstallationInfo
         name = string.IsNullOrWhiteSpace(name) ? null : name.Trim();
         // Keeps product, location and id; a null name lets the constructor pick up the first
         // additional folder.
-        return new SandboxInstallationInfo((SandboxProductId)((IInstallationInfo)this).ProductId, Location, InstallationId, name);
+        return new SandboxInstallationInfo((SandboxProductId)ProductId, Location, InstallationId, name);
     }
 
     public string SelectProfile(IEnumerable<string> availableProfiles, string executableName, StartupContext context)

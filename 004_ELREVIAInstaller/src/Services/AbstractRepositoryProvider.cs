@@ -148,7 +148,7 @@ namespace ELREVIA.Installer.Services
                 // as successful.
                 try
                 {
-                    ((IAsyncDisposable)repository).DisposeAsync().GetAwaiter().GetResult();
+                    repository.DisposeAsync().GetAwaiter().GetResult();
                 }
                 catch { }
                 return true;
@@ -264,7 +264,7 @@ namespace ELREVIA.Installer.Services
                     continue;
                 try
                 {
-                    await ((IAsyncDisposable)kvp.Value).DisposeAsync().ConfigureAwait(false);
+                    await kvp.Value.DisposeAsync().ConfigureAwait(false);
                 }
                 catch { }
             }
