@@ -6,6 +6,7 @@ using System.IO;
 using System.Threading.Tasks;
 using ELREVIA.Installer.Properties;
 using ELREVIA.Installer.Services.PlugInCache;
+using ELREVIA.Utilities.Shell;
 using System.Threading;
 
 namespace ELREVIA.Installer.Services.PlugInCacheService
@@ -89,7 +90,7 @@ namespace ELREVIA.Installer.Services.PlugInCacheService
                 var exitCode = _shellService.RunProcess(new Process { StartInfo = processStartInfo });
                 // Only exit code 1 counts as success. The cache is reloaded then so the stored
                 // write times match the freshly written files.
-                var isPlugInCacheCreated = exitCode == 1;
+                var isPlugInCacheCreated = exitCode == ShellServiceResult.ExitCode.Success;
                 if (isPlugInCacheCreated)
                 {
                     LoadPlugInCache(installationInfo);
@@ -157,12 +158,12 @@ namespace ELREVIA.Installer.Services.PlugInCacheService
 
         private void LoadPlugInCache(IInstallationInfo installationInfo)
         {
-            PlugInCache loadPluginCache = installationInfo.LoadPluginCache(_shellService);
+            PlugInCache loadedPlugInCache = installationInfo.LoadPluginCache(_shellService);
             var essentialsPlugInCache = installationInfo.CalculatePlugInCacheFile(installationInfo.RootDirectory);
             var essentialsPlugInCacheModificationTime = File.GetLastWriteTimeUtc(essentialsPlugInCache);
             var additionalPlugInCache = installationInfo.CalculatePlugInCacheFile(installationInfo.AdditionalRootDirectory);
             var additionalPlugInCacheModificationTime = File.GetLastWriteTimeUtc(additionalPlugInCache);
-            _dict[installationInfo.AdditionalRootDirectory] = new Tuple<DateTime, DateTime, PlugInCache>(essentialsPlugInCacheModificationTime, additionalPlugInCacheModificationTime, loadPluginCache);
+            _dict[installationInfo.AdditionalRootDirectory] = new Tuple<DateTime, DateTime, PlugInCache>(essentialsPlugInCacheModificationTime, additionalPlugInCacheModificationTime, loadedPlugInCache);
         }
 
         /// <summary>
