@@ -110,7 +110,7 @@ public static class InstallationCompatibilityChecks
         // component check below.
         var plugInCache = await plugInCacheService.GetPlugInCache(target);
 
-        foreach (var v in packages)
+        foreach (var package in packages)
         {
             if (cancellationToken.IsCancellationRequested)
                 return false;
@@ -118,7 +118,7 @@ public static class InstallationCompatibilityChecks
             // After the first incompatible package, later packages are skipped but the loop keeps
             // running so cancellation is still observed.
             if (compatible)
-                compatible = await CheckPackageInstallation(target, plugInCache, v, messages, provider, channel);
+                compatible = await CheckPackageInstallation(target, plugInCache, package, messages, provider, channel);
         }
 
         return compatible;
@@ -163,7 +163,7 @@ public static class InstallationCompatibilityChecks
 
         var result = true;
         // A package without components has nothing further to check and counts as compatible.
-        foreach (var i in packageInfo.Status.Components ?? Enumerable.Empty<Deployment.Repository.Package.Metadata.PackageComponent>())
+        foreach (var component in packageInfo.Status.Components ?? Enumerable.Empty<Deployment.Repository.Package.Metadata.PackageComponent>())
         {
             if (cancellationToken.IsCancellationRequested)
                 return false;
@@ -174,7 +174,7 @@ public static class InstallationCompatibilityChecks
                 {
                     Target = target,
                     PlugInCache = plugInCache,
-                    Component = i,
+                    Component = component,
                     Messages = messages,
                     PackageInfo = packageInfo,
                     Provider = provider,
@@ -210,11 +210,11 @@ public static class InstallationCompatibilityChecks
         // looked up as an add-on in the repository so the message can name it.
         if (found != null)
         {
-            var newest = plugInCache.GetPlugInInformation(new(minPlugIn.PlugIn, found));
+            var foundPlugInInfo = plugInCache.GetPlugInInformation(new(minPlugIn.PlugIn, found));
             // AddMessage skips duplicates, because the same dependency is checked once per profile
             // and would otherwise repeat its text.
             AddMessage(string.Format(Resources.Error_Version_0_OrHigherOf_1_RequiredForPackage_2, minVersion,
-                newest.Title, packageInfo.Name), messages);
+                foundPlugInInfo.Title, packageInfo.Name), messages);
         }
         else
         {
@@ -251,9 +251,9 @@ public static class InstallationCompatibilityChecks
         
         if (found != null)
         {
-            var newest = plugInCache.GetPlugInInformation(new(maxPlugIn.PlugIn, found));
+            var foundPlugInInfo = plugInCache.GetPlugInInformation(new(maxPlugIn.PlugIn, found));
             AddMessage(string.Format(Resources.Error_Version_0_OrLowerOf_1_RequiredForPackage_2, maxVersion,
-                newest.Title, packageInfo.Name), messages);
+                foundPlugInInfo.Title, packageInfo.Name), messages);
         }
         else
         {

@@ -101,10 +101,10 @@ namespace ELREVIA.Installer
 
             _setupId = setupId;
             _softwareGeneration = _setupId.Key.GenerationAsVersion();
-            var configVer = _setupId.Version;
+            var setupVersion = _setupId.Version;
             // Patch, Hotfix and Build map to Major, Minor and Build, and Revision is pinned to 0.
             // Patch 2, hotfix 1, build 300 gives 2.1.300.0.
-            _softwareVersion = new Version(configVer.Patch, configVer.Hotfix, configVer.Build, 0);
+            _softwareVersion = new Version(setupVersion.Patch, setupVersion.Hotfix, setupVersion.Build, 0);
 
             // NOTE: Identify "EO" key!
             if (setupId.Key.Product == ElreviaEoProductKey)
@@ -182,18 +182,18 @@ namespace ELREVIA.Installer
             {
                 builder.Append(" 64");
             }
-            var swVersion = _setupId.Key.GenerationAsVersion();
+            var generationVersion = _setupId.Key.GenerationAsVersion();
             // Year-style generations show only the major part. A 64-bit EO setup of 2021 gives
             // "ELREVIA EO 64 2021", and a 32-bit 3.5.17 gives "ELREVIA 3.5.17".
-            if (swVersion.Major >= 2020)
+            if (generationVersion.Major >= 2020)
             {
-                builder.Append(' ').Append(swVersion.Major);
+                builder.Append(' ').Append(generationVersion.Major);
             }
             else
             {
                 // An unset Minor (-1) is shown as 0.
-                builder.Append(' ').Append(swVersion.Major).Append('.').Append(Math.Max(swVersion.Minor, 0));
-                builder.Append('.').Append(swVersion.Build);
+                builder.Append(' ').Append(generationVersion.Major).Append('.').Append(Math.Max(generationVersion.Minor, 0));
+                builder.Append('.').Append(generationVersion.Build);
             }
             return builder.ToString();
         }

@@ -157,8 +157,8 @@ namespace ELREVIA.Installer.Services
                             {
                                 WorkingDirectory = Path.Combine(installation.Info.RootDirectory, installation.Info.RelativeCommonPath)
                             };
-                            var startInfo = new Process() { StartInfo = psi };
-                            return _shellService.StartProcess(startInfo, pidFile);
+                            var process = new Process() { StartInfo = psi };
+                            return _shellService.StartProcess(process, pidFile);
                         }
                     }
 
@@ -204,8 +204,8 @@ namespace ELREVIA.Installer.Services
                     {
                         WorkingDirectory = installationDir
                     };
-                    var startInfo = new Process() { StartInfo = psi };
-                    return _shellService.StartProcess(startInfo);
+                    var process = new Process() { StartInfo = psi };
+                    return _shellService.StartProcess(process);
                 }
 
                 return false;
@@ -270,20 +270,20 @@ namespace ELREVIA.Installer.Services
                 {
                     // Sandboxes are skipped here; their settings are loaded separately, after this
                     // update, through UpdateSandBoxSettings.
-                    foreach (var info in installations.Where(x => x.Info is not ISandboxInstallationInfo))
+                    foreach (var installation in installations.Where(x => x.Info is not ISandboxInstallationInfo))
                     {
-                        if (settings.Installations.TryGetValue(info.Info.Key(), out var value))
+                        if (settings.Installations.TryGetValue(installation.Info.Key(), out var value))
                         {
-                            info.Settings = value;
+                            installation.Settings = value;
                         }
                         else
                         {
-                            info.Settings = new InstallationSettings
+                            installation.Settings = new InstallationSettings
                             {
                                 SetupChannel = provider is DefaultInstallationProvider ? "Releases" : provider.DefaultAddOnChannel,
                                 AddOnChannel = provider.DefaultAddOnChannel,
                             };
-                            settings.Installations[info.Info.Key()] = info.Settings;
+                            settings.Installations[installation.Info.Key()] = installation.Settings;
                             changed = true;
                         }
                     }
@@ -308,13 +308,13 @@ namespace ELREVIA.Installer.Services
 
             foreach ((IInstallationProvider provider, ICollection<Installation> installations) in providerInstallations)
             {
-                foreach (var info in installations.Where(x => x.Info is ISandboxInstallationInfo))
+                foreach (var installation in installations.Where(x => x.Info is ISandboxInstallationInfo))
                 {
                     // The callback always returns true and only copies the stored sandbox settings
                     // onto the installation.
-                    _settingsProvider.UpdateSandBoxSettings(info.Info, (settings) =>
+                    _settingsProvider.UpdateSandBoxSettings(installation.Info, (settings) =>
                     {
-                        info.Settings = settings;
+                        installation.Settings = settings;
                         return true;
                     });
                 }
@@ -560,12 +560,12 @@ namespace ELREVIA.Installer.Services
                 throw new ArgumentNullException(nameof(rootDir));
 
             // Get ALL by ELREVIA.Installer
-            IEnumerable<IInstallationInfo> getAll = installationTarget is InstallationTarget target ?
+            IEnumerable<IInstallationInfo> allInfos = installationTarget is InstallationTarget target ?
                 target.InternalGetCachedInstallations().Select(i => i.Info) :
                 installationTarget.GetLocalInstallations().Select(i => i.Info).ToArray();
 
             // Determine all installations pointing to a common 'rootDir'
-            var results = getAll.Where(info => IOUtils.PathCompare(info.RootDirectory, rootDir) == 0).ToArray();
+            var results = allInfos.Where(info => IOUtils.PathCompare(info.RootDirectory, rootDir) == 0).ToArray();
 
             // Return 'Default' if found
             return results.FirstOrDefault(i => !i.IsAdditionalFolder() || i.Name.EqualsInstallationName("Default")) ??

@@ -104,11 +104,11 @@ namespace ELREVIA.Installer.Services
 
             var actions = new List<IInstallerAction>();
 
-            var installAction = new UninstallPackagesAction(packages, silent)
+            var uninstallAction = new UninstallPackagesAction(packages, silent)
             {
                 InstallationPath = installation.Info.AdditionalRootDirectory
             };
-            actions.Add(installAction);
+            actions.Add(uninstallAction);
 
             return new InstallerPlan(actions, Resources.PlanName_UninstallPackages);
         }

@@ -157,10 +157,9 @@ namespace ELREVIA.Installer.Services
             // An installation without requested types is created as an installation with no
             // packages.
             var hasPackagesToInstall = parameter.Types.Any();
-            var dis = await CreateInstallationInternalAsync(productId, setupRepo, parameter.DestinationFolder,
+            var newInstallation = await CreateInstallationInternalAsync(productId, setupRepo, parameter.DestinationFolder,
                 parameter.InstallationName, parameter.Silent, hasPackagesToInstall, (int)parameter.Architecture);
 
-            var newInstallation = dis;
             newInstallation.Settings.UpdateMode = parameter.UpdateMode;
 
             if (hasPackagesToInstall)
@@ -322,14 +321,14 @@ namespace ELREVIA.Installer.Services
             {
                 try
                 {
-                    var package = await _packageRepositoryProvider.GetAddOn(addOnRepo, info.Key, info.Version, null, cancellationToken);
-                    if (package == null)
+                    var addOn = await _packageRepositoryProvider.GetAddOn(addOnRepo, info.Key, info.Version, null, cancellationToken);
+                    if (addOn == null)
                     {
                         throw new RepositoryDownloadException(string.Format(Resources.FailedToDownload_0_, info.Name), null);
                     }
                     else
                     {
-                        resolvedPackageInfos.Add(new PackageInfo(package));
+                        resolvedPackageInfos.Add(new PackageInfo(addOn));
                     }
                 }
                 catch (Exception e)
@@ -339,14 +338,14 @@ namespace ELREVIA.Installer.Services
             }
 
             // Only packages not already local are downloaded and then marked available.
-            var emptyStates = resolvedPackageInfos.Where(r => r.Status.Availability != PackageAvailability.Local);
+            var packagesToDownload = resolvedPackageInfos.Where(r => r.Status.Availability != PackageAvailability.Local);
 
-            foreach (var info in emptyStates)
+            foreach (var info in packagesToDownload)
             {
                 try
                 {
-                    var package = await _packageRepositoryProvider.GetPackage(addOnRepo, info, null, cancellationToken);
-                    info.Path = package;
+                    var packagePath = await _packageRepositoryProvider.GetPackage(addOnRepo, info, null, cancellationToken);
+                    info.Path = packagePath;
                     info.Status.Availability = PackageAvailability.Available;
                 }
                 catch (Exception e)
@@ -504,20 +503,20 @@ namespace ELREVIA.Installer.Services
 
                 try
                 {
-                    var allTsVersions = new List<ArtifactId<SetupKey, SetupVersion>>();
+                    var setupVersionIds = new List<ArtifactId<SetupKey, SetupVersion>>();
                     // The observable of versions is drained into a list so the maximum can be
                     // taken after all versions have arrived.
                     foreach (var setupIdItem in setupRepository.EnumerateVersions(setupId.Key).ToEnumerable())
                     {
-                        allTsVersions.Add(setupIdItem);
+                        setupVersionIds.Add(setupIdItem);
                     }
 
-                    var maxTsVersion = allTsVersions.OrderByDescending(x => x.Version).FirstOrDefault();
-                    if (maxTsVersion == null)
+                    var newestSetupId = setupVersionIds.OrderByDescending(x => x.Version).FirstOrDefault();
+                    if (newestSetupId == null)
                         return false;
 
                     var setup =
-                        await setupRepository.GetMetadataAsync(maxTsVersion.Key, maxTsVersion.Version);
+                        await setupRepository.GetMetadataAsync(newestSetupId.Key, newestSetupId.Version);
 
                     return setup != null;
                 }
@@ -535,14 +534,14 @@ namespace ELREVIA.Installer.Services
         private async Task<Models.Installation> CreateInstallationInternalAsync(IProductId productId, ISetupRepository setupRepository,
             string destinationFolder, string installationName, bool silent, bool noPackages, int bits)
         {
-            productId.GetSetupId(out var dis);
-            var keys = new List<ArtifactId<SetupKey, SetupVersion>>();
-            foreach (var allsetupid in setupRepository.EnumerateVersions(dis.Key).ToEnumerable())
+            productId.GetSetupId(out var requestedSetupId);
+            var availableSetupIds = new List<ArtifactId<SetupKey, SetupVersion>>();
+            foreach (var availableSetupId in setupRepository.EnumerateVersions(requestedSetupId.Key).ToEnumerable())
             {
-                keys.Add(allsetupid);
+                availableSetupIds.Add(availableSetupId);
             }
 
-            var maxId = keys.OrderByDescending(x => x.Version).FirstOrDefault();
+            var maxId = availableSetupIds.OrderByDescending(x => x.Version).FirstOrDefault();
 
             if (maxId == null)
                 throw new NotFoundException("Setup not available on Deployment server");
@@ -747,7 +746,7 @@ namespace ELREVIA.Installer.Services
         /// <summary>
         /// Picks the setup key of the newest generation for the product, "ELREVIA" when none is
         /// given. A 64-bit request also accepts keys of other bit sizes, but an exact bit match is
-        /// preferred at 690.
+        /// preferred.
         /// </summary>
         private async Task<SetupId> GetNewestAvailableSetupAsync(ISetupRepository setupRepository, Architecture architecture, string product)
         {
@@ -1054,8 +1053,7 @@ namespace ELREVIA.Installer.Services
                 }
                 else
                 {
-                    var addOn = await _packageRepositoryProvider.GetAddOn(repo, foundPackage.Key, foundPackage.Version);
-                    foundAddOn = addOn;
+                    foundAddOn = await _packageRepositoryProvider.GetAddOn(repo, foundPackage.Key, foundPackage.Version);
                     IEnumerable<PackageSearchCriteria> referenceCriterias = new List<PackageSearchCriteria>();
                     if (installReferences)
                     {
@@ -1124,9 +1122,9 @@ namespace ELREVIA.Installer.Services
                     var availablePackageManagerVersion = installation.GetPackageManagerVersion();
                     // The package manager version is fixed from the installation, so the check
                     // does not fetch another one.
-                    Func<bool, Task<SemanticVersion>> getPackageVersion = _ => Task.FromResult(availablePackageManagerVersion);
+                    Func<bool, Task<SemanticVersion>> getPackageManagerVersion = _ => Task.FromResult(availablePackageManagerVersion);
 
-                    var packageManagerIsOk = await installation.Info.CheckPackageManager(packages, getPackageVersion,
+                    var packageManagerIsOk = await installation.Info.CheckPackageManager(packages, getPackageManagerVersion,
                         new List<string>(), true);
                     var packagesAreInstallable = await installation.Info.CheckPackageInstallation(packages,
                         new List<string>(), _packageRepositoryProvider, installation.Settings.AddOnChannel, _plugInCacheService, CancellationToken.None);
@@ -1167,9 +1165,9 @@ namespace ELREVIA.Installer.Services
                 var foundAddOn = await repo.EnumerateVersions(key)
                     .SingleAsync(id => id.Version.PackageVersionEquals(addOn.Package.Version));
 
-                var package = await _packageRepositoryProvider.GetPackage(repo, foundAddOn, progress);
+                var packagePath = await _packageRepositoryProvider.GetPackage(repo, foundAddOn, progress);
                 currentAddOn++;
-                packages.Add(new PackageInfo(addOn) { Path = package, Status = { Availability = PackageAvailability.Available } });
+                packages.Add(new PackageInfo(addOn) { Path = packagePath, Status = { Availability = PackageAvailability.Available } });
             }
 
             if (packages.Count > 0)

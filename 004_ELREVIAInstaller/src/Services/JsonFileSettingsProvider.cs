@@ -64,7 +64,7 @@ public sealed class JsonFileSettingsProvider : ISettingsProvider
         try
         {
             path = _settingsJsonFilePath;
-            outputSettings = JsonSerializer.Deserialize<Settings>(ReadFileSave(path), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            outputSettings = JsonSerializer.Deserialize<Settings>(ReadFileWithRetries(path), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
             // Blank channels default to "Releases", and a missing Installations map becomes empty,
             // so callers can index it without null checks.
@@ -95,15 +95,15 @@ public sealed class JsonFileSettingsProvider : ISettingsProvider
         if (installationInfo is ISandboxInstallationInfo)
         {
             InstallationSettings innerSettings = null;
-            string path2 = string.Empty;
+            string sandboxSettingsPath = string.Empty;
             try
             {
-                path2 = Path.Combine(installationInfo.RootDirectory, ".settings");
-                innerSettings = JsonSerializer.Deserialize<InstallationSettings>(File.ReadAllText(path2), new JsonSerializerOptions() { PropertyNameCaseInsensitive = true });
+                sandboxSettingsPath = Path.Combine(installationInfo.RootDirectory, ".settings");
+                innerSettings = JsonSerializer.Deserialize<InstallationSettings>(File.ReadAllText(sandboxSettingsPath), new JsonSerializerOptions() { PropertyNameCaseInsensitive = true });
             }
             catch (Exception e)
             {
-                _logger.LogError(e, $"Could not get settings for sandbox at {installationInfo.RootDirectory}. Creating empty settings. Path: {path2}");
+                _logger.LogError(e, $"Could not get settings for sandbox at {installationInfo.RootDirectory}. Creating empty settings. Path: {sandboxSettingsPath}");
                 innerSettings = new InstallationSettings();
             }
 
@@ -286,7 +286,7 @@ public sealed class JsonFileSettingsProvider : ISettingsProvider
     /// Tries the read three times, 100 ms apart. A fourth attempt then lets its exception reach the
     /// caller, whose catch falls back to empty settings.
     /// </summary>
-    private string ReadFileSave(string filePath)
+    private string ReadFileWithRetries(string filePath)
     {
         int i;
         string content = null;

@@ -294,11 +294,11 @@ namespace ELREVIA.Installer.Services
                 var packageInfoObjectsOfInstallerPlan = installerPlan.Actions.OfType<InstallPackagesAction>().Select(ipa => ipa.Packages);
                 // Blocked packages are removed in place from each install action; the snapshot via
                 // ToArray avoids changing the list while it is enumerated.
-                foreach (IList<PackageInfo> packageInfo in packageInfoObjectsOfInstallerPlan)
+                foreach (IList<PackageInfo> packages in packageInfoObjectsOfInstallerPlan)
                 {
-                    foreach (var id in packageInfo.Where(info => _config.NoInstall(info.Key.Id, info.Key.Id2)).ToArray())
+                    foreach (var blockedPackage in packages.Where(info => _config.NoInstall(info.Key.Id, info.Key.Id2)).ToArray())
                     {
-                        packageInfo.Remove(id);
+                        packages.Remove(blockedPackage);
                     }
                 }
                 // The plan remembers where it was loaded from.

@@ -260,8 +260,8 @@ namespace ELREVIA.Installer.Services
                     var endspaceInd = st.IndexOf(' ', i + 1);
                     // A '%' starts a decimal character code that ends at the next space. For
                     // example, "a%59 b" becomes "a;b", which lets ';' appear inside a field.
-                    var pages = Convert.ToChar(int.Parse(st.Substring(i + 1, endspaceInd - i - 1)));
-                    sb.Append(pages);
+                    var decodedChar = Convert.ToChar(int.Parse(st.Substring(i + 1, endspaceInd - i - 1)));
+                    sb.Append(decodedChar);
                     i = endspaceInd;
                 }
                 else

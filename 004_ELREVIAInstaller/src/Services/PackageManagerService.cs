@@ -780,9 +780,9 @@ namespace ELREVIA.Installer.Services
                 {
                     // The recursion has no visited set, so a reference cycle among the packages
                     // would recurse without end.
-                    var referringPackage = packages.Where(p => p.Key.PackageKeyEquals(packageReference.Key)).SelectMany(prI => ReferencesOfPackage(prI, packages));
+                    var transitiveReferences = packages.Where(p => p.Key.PackageKeyEquals(packageReference.Key)).SelectMany(referencedPackage => ReferencesOfPackage(referencedPackage, packages));
                     // Add only references which are not covered
-                    fullReferencingList?.AddRange(referringPackage.Except(fullReferencingList));
+                    fullReferencingList?.AddRange(transitiveReferences.Except(fullReferencingList));
                 }
             }
             return fullReferencingList ?? new List<PackageKey>();
@@ -867,12 +867,12 @@ namespace ELREVIA.Installer.Services
 
                 // Standard output is redirected here, which turns off UseShellExecute in
                 // NewPackageManagerProcess.
-                var startInfo = NewPackageManagerProcess(info, internalCommandLine, silent, true);
-                _shellService.StartProcess(startInfo);
+                var process = NewPackageManagerProcess(info, internalCommandLine, silent, true);
+                _shellService.StartProcess(process);
 
                 // ObservePackageManagerProcess reports progress, forwards cancellation and decides
                 // success. A false result stops the whole install.
-                if (!await _packageEngineService.ObservePackageManagerProcess(startInfo, progress, progressFile, cancelFile, silent, cancellationToken))
+                if (!await _packageEngineService.ObservePackageManagerProcess(process, progress, progressFile, cancelFile, silent, cancellationToken))
                 {
                     return false;
                 }
@@ -946,12 +946,12 @@ namespace ELREVIA.Installer.Services
                         new ProgressData(package.Path, 0, 0)
                     }));
 
-                    var startInfo = NewPackageManagerProcess(info, internalCommandLine, silent, true);
+                    var process = NewPackageManagerProcess(info, internalCommandLine, silent, true);
 
-                    _shellService.StartProcess(startInfo);
+                    _shellService.StartProcess(process);
 
                     // The first failure stops the loop, and later packages are never attempted.
-                    if (!await _packageEngineService.ObservePackageManagerProcess(startInfo, progress, progressFile, cancelFile, silent, cancellationToken)) { return false; }
+                    if (!await _packageEngineService.ObservePackageManagerProcess(process, progress, progressFile, cancelFile, silent, cancellationToken)) { return false; }
                 }
                 finally
                 {

@@ -76,14 +76,14 @@ public sealed class ServiceConfiguration : IServiceConfiguration
     {
         lock (_lock)
         {
-            Installation entirelyInstallation = GetDefaultInstallation(id);
-            if (entirelyInstallation is null)
+            Installation installation = GetDefaultInstallation(id);
+            if (installation is null)
                 return false;
             // Older installation info without a GatewayPLCDirectory falls back to the "GatewayPLC"
             // folder under the installation location.
-            var gatewayPlcDirectory = (entirelyInstallation.Info is IInstallationInfo2 info2)
+            var gatewayPlcDirectory = (installation.Info is IInstallationInfo2 info2)
                 ? info2.GatewayPLCDirectory
-                : Path.Combine(entirelyInstallation.Info.Location, "GatewayPLC");
+                : Path.Combine(installation.Info.Location, "GatewayPLC");
 
             try
             {
@@ -170,12 +170,12 @@ public sealed class ServiceConfiguration : IServiceConfiguration
     {
         lock (_lock)
         {
-            Installation entirelyInstallation = GetDefaultInstallation(id);
-            if (entirelyInstallation is null)
+            Installation installation = GetDefaultInstallation(id);
+            if (installation is null)
                 return false;
-            var gatewayPlcDirectory = (entirelyInstallation.Info is IInstallationInfo2 info2)
+            var gatewayPlcDirectory = (installation.Info is IInstallationInfo2 info2)
                 ? info2.GatewayPLCDirectory
-                : Path.Combine(entirelyInstallation.Info.Location, "GatewayPLC");
+                : Path.Combine(installation.Info.Location, "GatewayPLC");
 
             try
             {

@@ -29,7 +29,7 @@ namespace ELREVIA.Installer.Services
         // https://stackoverflow.com/a/2996872
         public int RunCommand(string command)
         {
-            using Process compiler = Process.Start(new ProcessStartInfo("cmd", $"/d /c \"{command}\"")
+            using Process process = Process.Start(new ProcessStartInfo("cmd", $"/d /c \"{command}\"")
             {
                 UseShellExecute = false,
                 RedirectStandardError = true,
@@ -39,10 +39,10 @@ namespace ELREVIA.Installer.Services
             });
             // Output is redirected and drained asynchronously, so a command that writes more than
             // the pipe buffer cannot block here.
-            compiler.BeginOutputReadLine();
-            compiler.BeginErrorReadLine();
-            compiler.WaitForExit();
-            return compiler.ExitCode;
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            process.WaitForExit();
+            return process.ExitCode;
         }
 
         /// <summary>
@@ -53,7 +53,7 @@ namespace ELREVIA.Installer.Services
         // https://stackoverflow.com/a/2996872
         public bool StartCommand(string command)
         {
-            using Process compiler = Process.Start(new ProcessStartInfo("cmd", $"/d /c \"{command}\"")
+            using Process process = Process.Start(new ProcessStartInfo("cmd", $"/d /c \"{command}\"")
             {
                 UseShellExecute = false,
                 RedirectStandardError = true,
@@ -62,7 +62,7 @@ namespace ELREVIA.Installer.Services
                 WindowStyle = ProcessWindowStyle.Hidden
             });
 
-            return (compiler != null);
+            return (process != null);
         }
 
         [ExcludeFromCodeCoverage]
@@ -288,15 +288,15 @@ namespace ELREVIA.Installer.Services
                     return false;
                 }
 
-                // Despite its name this holds our main window handle; with no window of our own
-                // there is nothing to compare against, so false is returned.
-                IntPtr ownProcessId = GetCurrentProcess().MainWindowHandle;
-                if (ownProcessId == IntPtr.Zero)
+                // With no window of our own there is nothing to compare against, so false is
+                // returned.
+                IntPtr ownMainWindowHandle = GetCurrentProcess().MainWindowHandle;
+                if (ownMainWindowHandle == IntPtr.Zero)
                 {
                     return false;
                 }
 
-                if (onlyOwnProcess && (UnsafeNativeMethods.GetForegroundWindow() != ownProcessId))
+                if (onlyOwnProcess && (UnsafeNativeMethods.GetForegroundWindow() != ownMainWindowHandle))
                 {
                     return false;
                 }

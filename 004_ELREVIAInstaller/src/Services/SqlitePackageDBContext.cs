@@ -707,14 +707,12 @@ namespace ELREVIA.Installer.Services
 					// constraint open.
 					SemanticVersion.TryParse(min, out var minVersion);
 					SemanticVersion.TryParse(max, out var maxVersion);
-					var ids = new PackageKey { Id = new System.Guid(pkg_id), Id2 = pkg_id2 };
-					var KeyValue = new KeyValuePair<PackageInfo, bool>(new PackageInfo(ids, new SemanticVersion(pkg_version), pkg_name, false) { VersionConstraint = new PackageReference { MaximumVersion = maxVersion, MinimumVersion = minVersion } }, optional);
-					yield return KeyValue;
+					var packageKey = new PackageKey { Id = new System.Guid(pkg_id), Id2 = pkg_id2 };
+					yield return new KeyValuePair<PackageInfo, bool>(new PackageInfo(packageKey, new SemanticVersion(pkg_version), pkg_name, false) { VersionConstraint = new PackageReference { MaximumVersion = maxVersion, MinimumVersion = minVersion } }, optional);
 				}
 				else
 				{
-					var KeyValue = new KeyValuePair<PackageInfo, bool>(new PackageInfo(new PackageKey { Id = new System.Guid(pkg_id), Id2 = pkg_id2 }, new SemanticVersion(pkg_version), pkg_name, false), optional);
-					yield return KeyValue;
+					yield return new KeyValuePair<PackageInfo, bool>(new PackageInfo(new PackageKey { Id = new System.Guid(pkg_id), Id2 = pkg_id2 }, new SemanticVersion(pkg_version), pkg_name, false), optional);
 				}
 
 			}

@@ -125,8 +125,7 @@ namespace ELREVIA.Installer.Services
                     return null;
                 }
 
-                var setupFile = await GetSetup(setupRepository, progress, cancellationToken).ConfigureAwait(false);
-                _setupFile = setupFile;
+                _setupFile = await GetSetup(setupRepository, progress, cancellationToken).ConfigureAwait(false);
                 // Returns null on cancellation or when no file arrived, even though the file stays
                 // locked until DenyUpdate or Dispose.
                 if (!cancellationToken.IsCancellationRequested && File.Exists(_setupFile))

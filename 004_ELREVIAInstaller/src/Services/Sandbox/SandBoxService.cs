@@ -334,10 +334,10 @@ namespace ELREVIA.Installer.Services.Sandbox
                     var targetSettingsFolder = Path.Combine(targetDir, "Settings");
                     var targetRepoLocationFile = Path.Combine(targetSettingsFolder, RepositoryLocationsFile);
                     var iniFile = new IniFile(targetRepoLocationFile);
-                    var prunedIniEntries = iniFile.GetAllEntries();
+                    var allIniEntries = iniFile.GetAllEntries();
 
                     var newIniEntries = new List<IniFile.IniEntry>();
-                    foreach (var entry in prunedIniEntries)
+                    foreach (var entry in allIniEntries)
                     {
                         // The root directory is replaced as plain text anywhere it appears in the
                         // path, not only as a prefix. A trailing separator gained this way is
@@ -500,10 +500,10 @@ namespace ELREVIA.Installer.Services.Sandbox
             {
                 var installationPath = installation.Info.RootDirectory;
                 var iniDir = Path.Combine(installationPath, "Settings");
-                var iniFile = Path.Combine(iniDir, RepositoryLocationsFile);
+                var iniFilePath = Path.Combine(iniDir, RepositoryLocationsFile);
                 List<IniFile.IniEntry> iniData = new();
-                var iniFileAsFile = new IniFile(iniFile);
-                foreach (var entry in iniFileAsFile)
+                var iniFile = new IniFile(iniFilePath);
+                foreach (var entry in iniFile)
                 {
                     iniData.Add(entry);
                 }
@@ -511,7 +511,7 @@ namespace ELREVIA.Installer.Services.Sandbox
                 isRelative = SupportsRelativePaths(installation);
                 // The root directory's Repositories folder is written as the repository root. It
                 // is relative when supported, otherwise absolute.
-                CreateRepositoryIni(iniData, iniFile, Path.Combine(installation.Info.RootDirectory, "Repositories"),
+                CreateRepositoryIni(iniData, iniFilePath, Path.Combine(installation.Info.RootDirectory, "Repositories"),
                     isRelative);
                 return true;
             }

@@ -72,12 +72,12 @@ namespace ELREVIA.Installer.Services.UpdateService
                     var prodId = _installationProviders.GetProductId(product, prodVersion);
                     // When the vendor declares a default edition for this product version, that
                     // edition's setup is returned and recorded instead of the one actually found.
-                    var def = _installationProviders.GetDefaultProduct(prodId);
-                    if (def != null)
+                    var defaultProductId = _installationProviders.GetDefaultProduct(prodId);
+                    if (defaultProductId != null)
                     {
-                        def.GetSetupId(out var defSetup);
-                        SaveMostRecentEssentialsUpdate(defSetup);
-                        return defSetup;
+                        defaultProductId.GetSetupId(out var defaultSetupId);
+                        SaveMostRecentEssentialsUpdate(defaultSetupId);
+                        return defaultSetupId;
                     }
 
                     prodId.GetSetupId(out var setupId);
