@@ -42,11 +42,11 @@ public partial class App : Application
         var contentRootOption = new Option<string>("--contentRoot");
         var contentRootAppRootCommand = new RootCommand { contentRootOption };
         var contentRootAppResult = contentRootAppRootCommand.Parse(args);
-        string? optionValue = contentRootAppResult.ValueForOption<string>(contentRootOption);
+        string? contentRootDir = contentRootAppResult.ValueForOption<string>(contentRootOption);
 
-        _appServices = new AppServices(pluginProvider, isMainApp, _isCalledAsCommand, contentRootDir: optionValue);
-        IHostEnvironment service = _appServices.GetRequiredService<IHostEnvironment>();
-        string? contentPath = service.ContentRootPath;
+        _appServices = new AppServices(pluginProvider, isMainApp, _isCalledAsCommand, contentRootDir: contentRootDir);
+        IHostEnvironment hostEnvironment = _appServices.GetRequiredService<IHostEnvironment>();
+        string? contentPath = hostEnvironment.ContentRootPath;
         string filePath = Path.Combine(contentPath, StartupArgFileName);
         // A leftover argument file means an update has just finished. The arguments of the
         // instance that started the update are replayed in a fresh process and this one exits
@@ -54,14 +54,13 @@ public partial class App : Application
         if (File.Exists(filePath))
         {
             var fileLines = File.ReadAllLines(filePath);
-            var fileLinesList = fileLines.ToList();
 
 #pragma warning disable CA1416 // Validate platform compatibility
             // Each line of the file becomes one space-separated token. WriteStartupArgFile has
             // already put quotes around values that contain '=' or a space.
-            System.Diagnostics.ProcessStartInfo pinfo = new()
+            System.Diagnostics.ProcessStartInfo startInfo = new()
             {
-                Arguments = string.Join(" ", fileLinesList),
+                Arguments = string.Join(" ", fileLines),
                 FileName = AppDomain.CurrentDomain.BaseDirectory + AppDomain.CurrentDomain.FriendlyName + ".exe"
             };
 #pragma warning restore CA1416 // Validate platform compatibility
@@ -75,7 +74,7 @@ public partial class App : Application
             }
             catch { }
 #pragma warning disable CA1416 // Validate platform compatibility
-            System.Diagnostics.Process.Start(pinfo);
+            System.Diagnostics.Process.Start(startInfo);
 #pragma warning restore CA1416 // Validate platform compatibility
 
             Shutdown();
@@ -318,8 +317,7 @@ public partial class App : Application
 
         var observableTask = new ObservableTask("Checking for updates...", Task.Run(async () =>
         {
-            bool retVal = await updater.CheckForUpdatesAsync(channel);
-            return retVal;
+            return await updater.CheckForUpdatesAsync(channel);
         }))
         { CanCancel = false, Description = "Checking for updates..." };
 
@@ -425,20 +423,20 @@ public partial class App : Application
             // Index 0 of the command-line array is the executable path, so it is skipped. The file
             // is rewritten after every argument, so each write contains all arguments collected so
             // far.
-            for (int x = 1; x < Environment.GetCommandLineArgs().Length; x++)
+            for (int argIndex = 1; argIndex < Environment.GetCommandLineArgs().Length; argIndex++)
             {
-                var arg = Environment.GetCommandLineArgs()[x];
-                int index = arg.IndexOf("=");
+                var arg = Environment.GetCommandLineArgs()[argIndex];
+                int equalsIndex = arg.IndexOf("=");
 #pragma warning disable CA1416 // Validate platform compatibility
-                int index2 = arg.IndexOf(" ");
+                int spaceIndex = arg.IndexOf(" ");
 #pragma warning restore CA1416 // Validate platform compatibility
 #pragma warning disable CA1416 // Validate platform compatibility
                 var tempIndex = -1;
-                if (index > -1)
+                if (equalsIndex > -1)
                 {
-                    tempIndex = index;
+                    tempIndex = equalsIndex;
                 }
-                else if (index2 > -1)
+                else if (spaceIndex > -1)
                 {
                     arg = "\"" + arg + "\"";
                 }
@@ -516,22 +514,22 @@ public partial class App : Application
         // quoted WQL string literal.
         var escapedExecutableName = executableName.Replace("\\", "\\\\").Replace("'", "\\'");
         SelectQuery selectQuery = new("Win32_Process", "Name='" + escapedExecutableName + "'");
-        foreach (var obj in shellService.ExecuteManagementQuery(selectQuery))
+        foreach (var managementObject in shellService.ExecuteManagementQuery(selectQuery))
         {
             // The current process is excluded so the method does not match itself.
-            int processId = int.Parse(obj.Property["ProcessId"].ToString() ?? "-1");
+            int processId = int.Parse(managementObject.Property["ProcessId"].ToString() ?? "-1");
             if (currentProcessId != processId && processId != -1)
             {
-                var commandLine = obj.Property["Commandline"]?.ToString();
+                var commandLine = managementObject.Property["Commandline"]?.ToString();
 
                 if (commandLine is not null)
                 {
                     // The executable path is removed, then everything up to the first space. The
                     // first remaining token is taken as the other instance's command.
-                    var parameter = commandLine.Replace(obj.Property["ExecutablePath"]?.ToString() ?? string.Empty, "");
+                    var parameter = commandLine.Replace(managementObject.Property["ExecutablePath"]?.ToString() ?? string.Empty, "");
                     parameter = parameter[(parameter.IndexOf(" ", StringComparison.InvariantCultureIgnoreCase) + 1)..].TrimStart();
-                    string commandLineArgs = parameter.Split(" ")[0];
-                    bool commandIsView = commandLineArgs.Contains("view", StringComparison.InvariantCultureIgnoreCase);
+                    string otherCommand = parameter.Split(" ")[0];
+                    bool commandIsView = otherCommand.Contains("view", StringComparison.InvariantCultureIgnoreCase);
                     bool locationIsCorrect = commandLine.Replace("\"", "").Contains(location, StringComparison.InvariantCultureIgnoreCase);
 
                     if (commandIsView && locationIsCorrect)

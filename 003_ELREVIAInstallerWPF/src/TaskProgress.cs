@@ -43,16 +43,16 @@ public sealed class TaskProgress
             {
                 // The scale is chosen from the maximum when there is one, so value and maximum
                 // always share a unit.
-                var desiredUnit = maxValue ?? value;
+                var referenceSize = maxValue ?? value;
                 // Integer division truncates: 15,728,640 bytes over the 10 MB limit is shown as 15
                 // MB, and 2,048 bytes as 2 KB.
-                if (desiredUnit > 10 * 1024 * 1024)
+                if (referenceSize > 10 * 1024 * 1024)
                 {
                     value = value / (1024 * 1024);
                     maxValue = maxValue / (1024 * 1024);
                     unit = "MB";
                 }
-                else if (desiredUnit > 1024)
+                else if (referenceSize > 1024)
                 {
                     value = value / 1024;
                     maxValue = maxValue / 1024;

@@ -103,9 +103,9 @@ namespace ELREVIA.Installer.WPF.Commands
             {
                 return await HandleFbsWorkspace(_projectLocation) ? 0 : 1;
             }
-            var vm = CreateDialogActions();
+            var parameter = CreateDialogActions();
             // Any result other than true, including cancel, gives exit code 1.
-            if (await _navigationService.ShowDialogAsync("select-installation", Resources.SelectInstallation, vm) != true)
+            if (await _navigationService.ShowDialogAsync("select-installation", Resources.SelectInstallation, parameter) != true)
             {
                 return 1;
             }
@@ -142,20 +142,20 @@ namespace ELREVIA.Installer.WPF.Commands
         /// </summary>
         private Task<SelectInstallationViewValues> ActivateCommand()
         {
-            SelectInstallationViewValues function_result;
+            SelectInstallationViewValues viewValues;
 
             if (File.Exists(_projectLocation) || IsFbsDirectory())
             {
-                function_result = GetViewValues(_projectLocation);
+                viewValues = GetViewValues(_projectLocation);
             }
             else
             {
                 string message = string.Format(Resources.ProjectDoesNotExist_0, _projectLocation);
-                function_result = new SelectInstallationViewValues(Enumerable.Empty<Installation>(), null, message);
+                viewValues = new SelectInstallationViewValues(Enumerable.Empty<Installation>(), null, message);
             }
             // The values are computed synchronously before this line; the task only wraps the
             // finished result.
-            return Task.Factory.StartNew(() => function_result);
+            return Task.Factory.StartNew(() => viewValues);
         }
 
         private bool IsFbsDirectory()
@@ -195,8 +195,8 @@ namespace ELREVIA.Installer.WPF.Commands
             {
                 // The project argument is appended only once, even if this runs again, because
                 // _startArgs keeps the appended text.
-                var res = _startArgs.IndexOf("--project");
-                if (res == -1)
+                var projectArgIndex = _startArgs.IndexOf("--project");
+                if (projectArgIndex == -1)
                 {
                     _startArgs += " --project=\"" + _projectLocation + "\"";
                 }
@@ -275,10 +275,10 @@ namespace ELREVIA.Installer.WPF.Commands
                 inspectorProfile = null;
             }
 
-            bool function_result = false;
+            bool started = false;
             try
             {
-                function_result = await _installationTarget.Start(selectedItem, inspectorProfile, _projectLocation, _startArgs, _pidFile);
+                started = await _installationTarget.Start(selectedItem, inspectorProfile, _projectLocation, _startArgs, _pidFile);
             }
             catch (Exception exception)
             {
@@ -288,7 +288,7 @@ namespace ELREVIA.Installer.WPF.Commands
                 return false;
             }
 
-            if (function_result)
+            if (started)
             {
                 _navigationService.CloseDialog("select-installation", true);
             }
@@ -395,8 +395,8 @@ namespace ELREVIA.Installer.WPF.Commands
                         StartInfo = startInfo
                     };
 
-                    var function_result = _shellService.StartProcess(selectionProcess);
-                    if (function_result)
+                    var started = _shellService.StartProcess(selectionProcess);
+                    if (started)
                     {
                         return true;
                     }
@@ -426,8 +426,8 @@ namespace ELREVIA.Installer.WPF.Commands
                         StartInfo = startInfo
                     };
 
-                    var function_result = _shellService.StartProcess(selectionProcess);
-                    if (function_result)
+                    var started = _shellService.StartProcess(selectionProcess);
+                    if (started)
                     {
                         return true;
                     }
@@ -469,13 +469,12 @@ namespace ELREVIA.Installer.WPF.Commands
             // The button is visible only when the CLI tool exists and no installation was marked
             // as found. It stays disabled when no profile is known.
             var enabled = !_foundInstallation && File.Exists(_cliFile);
-            CreateSuitableInstallationButtonProperties function_result = new CreateSuitableInstallationButtonProperties {
+            return new CreateSuitableInstallationButtonProperties {
                 IsVisible =  enabled,
                 IsDisabled = string.IsNullOrEmpty(profile),
                 IsWarning = isWarning,
                 ToolTip = tooltip
             };
-            return function_result;
         }
 
         /// <summary>

@@ -390,13 +390,13 @@ internal sealed class CreateInstallationActionRunner : InstallationActionRunnerB
 
 		if (!cia.NoPackages && productId.IsEssentialsOnly())
 		{
-			var essentialsOnlyCounterpart = _installationProviders.GetDefaultProduct(productId);
-			if (essentialsOnlyCounterpart is not null)
+			var defaultCounterpart = _installationProviders.GetDefaultProduct(productId);
+			if (defaultCounterpart is not null)
 			{
-				essentialsOnlyCounterpart.GetSetupId(out var defaultSetupId);
+				defaultCounterpart.GetSetupId(out var defaultSetupId);
 				if (await _setupRepositoryProvider.SetupExists(setupRepository, defaultSetupId))
 				{
-					return essentialsOnlyCounterpart;
+					return defaultCounterpart;
 				}
 			}
 		}

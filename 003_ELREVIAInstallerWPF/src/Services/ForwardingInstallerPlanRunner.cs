@@ -132,8 +132,7 @@ public sealed class ForwardingInstallerPlanRunner : IInstallerPlanRunner
 		observableTask.Task = RunOnThreadPool(() => function.Invoke(observableTask), observableTask);
 		// The task is published to listeners before it is awaited, so they see it while it runs.
 		_messenger.Send(observableTask);
-		var success = await observableTask.Task;
-		return success;
+		return await observableTask.Task;
 	}
 
 	private static async Task<T> RunOnThreadPool<T>(Func<Task<T>> function, ObservableTask observableTask)

@@ -22,6 +22,6 @@ namespace ELREVIA.Installer.WPF.Services
         /// purpose is optional text shown while choosing the directory.
         /// </summary>
         string SelectSandboxDirectory(Installation installation, string purpose = null);
-        string SelectSandboxDirectory(IProductId installation, string purpose = null);
+        string SelectSandboxDirectory(IProductId productId, string purpose = null);
     }
 }

@@ -42,8 +42,7 @@ internal abstract class InstallationActionRunnerBase<TAction> : IInstallerAction
 		cancellationToken.Register(() => { observableTask.Cancel(); });
 		observableTask.Task = RunOnThreadPool(() => function.Invoke(observableTask), observableTask);
 		_messenger.Send(observableTask);
-		var success = await observableTask.Task;
-		return success;
+		return await observableTask.Task;
 	}
 
 	/// <summary>

@@ -223,11 +223,11 @@ namespace ELREVIA.Installer.WPF.Services
         {
             var found = false;
             
-            if (((IProductKey)card.Installation.ProductId).KeyString.ToLower().Contains(SearchText.ToLower()))
+            if (card.Installation.ProductId.KeyString.ToLower().Contains(SearchText.ToLower()))
             {
                 found = true;
                 if (!SearchedInstallationCards.Contains(card)) SearchedInstallationCards.Add(card);
-                AddOrAppendEntries(card, "Version", ((IProductKey)card.Installation.ProductId).KeyString ?? string.Empty);
+                AddOrAppendEntries(card, "Version", card.Installation.ProductId.KeyString ?? string.Empty);
             }
 
             return found;

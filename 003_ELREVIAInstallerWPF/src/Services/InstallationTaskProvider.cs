@@ -154,9 +154,9 @@ namespace ELREVIA.Installer.WPF.Services
         {
             try
             {
-                var task = await Task.Run(function).ConfigureAwait(false);
+                var result = await Task.Run(function).ConfigureAwait(false);
                 observableTask.OnCompleted();
-                return task;
+                return result;
             }
             catch (Exception e)
             {
@@ -183,13 +183,13 @@ namespace ELREVIA.Installer.WPF.Services
                 // truncates, so the bar can lag by under one percent.
                 var previousPercentDone = (int)((double)iPackage / packages.Length * 100);
 
-                void RepositoryProgressReporter(object? _, Deployment.Repository.RepositoryProgressInfo rpi)
+                void RepositoryProgressReporter(object? _, Deployment.Repository.RepositoryProgressInfo progressInfo)
                 {
                     // Each package gets an equal 100 / packages.Length share of the bar, scaled by
                     // the bytes received so far. For example, with 4 packages, package index 1 and
                     // half of its bytes in, this gives 25 + 25 * 0.5 = 37.5, which is reported as
                     // 37.
-                    var percentDone = (double)100 / packages.Length * (rpi.Received / (double)rpi.Total!);
+                    var percentDone = (double)100 / packages.Length * (progressInfo.Received / (double)progressInfo.Total!);
                     observable.OnProgress((long)(previousPercentDone + percentDone), 100, null, null);
                 }
                 var progress = new RepositoryProgress();
@@ -199,10 +199,10 @@ namespace ELREVIA.Installer.WPF.Services
                     try
                     {
                         observable.CancellationToken.ThrowIfCancellationRequested();
-                        var network = _packageRepositoryProvider[channel];
+                        var packageRepository = _packageRepositoryProvider[channel];
                         // When targetFolder is given, the package ends up in that folder and that
                         // path is returned. Otherwise the repository's own cache path is used.
-                        var path = await _packageRepositoryProvider.GetPackage(network, package, progress, observable.CancellationToken, targetFolder); //When targetFolder is provided, the file is copied to the targetFolder and the new path is returned
+                        var path = await _packageRepositoryProvider.GetPackage(packageRepository, package, progress, observable.CancellationToken, targetFolder); //When targetFolder is provided, the file is copied to the targetFolder and the new path is returned
                         // Checked again after the await, so a cancellation during the transfer
                         // stops the loop before the package is marked as available.
                         observable.CancellationToken.ThrowIfCancellationRequested();
@@ -359,15 +359,15 @@ namespace ELREVIA.Installer.WPF.Services
                 channel ??= target.Settings.AddOnChannel;
             }
 
-            var network = _packageRepositoryProvider[channel];
-            if (network == null)
+            var packageRepository = _packageRepositoryProvider[channel];
+            if (packageRepository == null)
             {
                 // An unknown channel throws here. Inside RunTask this ends up as an error on the
                 // observable task, not as a thrown exception.
                 throw new InvalidOperationException(@"Invalid AddOn channel '" + channel + "'");
             }
             cancellationToken.ThrowIfCancellationRequested();
-            return _packageRepositoryProvider.ResolveAllDependenciesAsync(network, packageHandler, packages, installedIdentities, progress, cancellationToken);
+            return _packageRepositoryProvider.ResolveAllDependenciesAsync(packageRepository, packageHandler, packages, installedIdentities, progress, cancellationToken);
         }
 
         #region Private task methods
@@ -457,10 +457,10 @@ namespace ELREVIA.Installer.WPF.Services
             packageDownloadTask = DownloadPackageInternal(downloadTask, channel, packageId, downloadSemaphore);
             // An out parameter cannot be captured inside a lambda, so the task is copied into a
             // local first.
-            var tempdownload = packageDownloadTask;
+            var pathTask = packageDownloadTask;
             // Turns the downloaded path into a success flag. A null or empty path from
             // DownloadPackageInternal means the download failed, and the result is false.
-            return Task.Run(async () => !string.IsNullOrEmpty(await tempdownload));
+            return Task.Run(async () => !string.IsNullOrEmpty(await pathTask));
         }
 
 
@@ -489,8 +489,8 @@ namespace ELREVIA.Installer.WPF.Services
 
                 progress.ProgressChanged += RepositoryProgressReporter;
                 downloadTask.CancellationToken.ThrowIfCancellationRequested();
-                var network = _packageRepositoryProvider[channel];
-                var path = await _packageRepositoryProvider.GetPackage(network, packageId, progress, downloadTask.CancellationToken);
+                var packageRepository = _packageRepositoryProvider[channel];
+                var path = await _packageRepositoryProvider.GetPackage(packageRepository, packageId, progress, downloadTask.CancellationToken);
                 downloadTask.OnCompleted();
                 // Cancellation is checked after the download. A cancelled download then goes
                 // through the catch, is reported through OnError, and returns null, so the install

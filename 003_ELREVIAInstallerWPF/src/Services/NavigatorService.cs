@@ -331,11 +331,9 @@ namespace ELREVIA.Installer.WPF.Services
 
             // .Value throws when the dialog result is null, for example for a null element or a
             // window closed without setting DialogResult.
-            var result = _dispatcher.InvokeRequired()
+            return _dispatcher.InvokeRequired()
                 ? _dispatcher.Invoke(showDialog).Value
                 : showDialog().Value;
-
-            return result;
         }
 
         private Window SetWindowsProperties(FrameworkElement element, string title)
@@ -445,7 +443,7 @@ namespace ELREVIA.Installer.WPF.Services
 
             // A registered control lives as the content of a wrapper window, so the content type
             // is compared instead.
-            if (((ContentControl)dialog).Content?.GetType() == frameworkElementType)
+            if (dialog.Content?.GetType() == frameworkElementType)
             {
                 CloseDialog(dialog, windowKey, result);
             }
@@ -569,7 +567,7 @@ namespace ELREVIA.Installer.WPF.Services
             // Elements come from the service provider, so whether each call gives a new instance
             // depends on how the type is registered.
             var element = _dispatcher.InvokeRequired() ?
-                _dispatcher.Invoke((Func<FrameworkElement>)(() => _serviceProvider.GetRequiredService(_frameworkElements[key]) as FrameworkElement))
+                _dispatcher.Invoke(() => _serviceProvider.GetRequiredService(_frameworkElements[key]) as FrameworkElement)
                 : _serviceProvider.GetRequiredService(_frameworkElements[key]) as FrameworkElement;
 
             void SetViewModelInDataContext(FrameworkElement element)

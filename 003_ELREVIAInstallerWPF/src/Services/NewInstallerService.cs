@@ -38,21 +38,21 @@ namespace ELREVIA.Installer.WPF.Services
 		{
 			// Add-ons are flagged only when the package list is non-null and non-empty, matching
 			// the condition that adds the install action.
-			CreateInstallationAction item = new CreateInstallationAction(parameter.Version, null, parameter.InstallationName, parameter.SetupChannel, parameter.PackagesToInstall != null && parameter.PackagesToInstall.Any(), silent: false, installServices: true, parameter.AddOnChannel)
+			CreateInstallationAction createInstallationAction = new CreateInstallationAction(parameter.Version, null, parameter.InstallationName, parameter.SetupChannel, parameter.PackagesToInstall != null && parameter.PackagesToInstall.Any(), silent: false, installServices: true, parameter.AddOnChannel)
 			{
 				SeparateRepositories = parameter.SeparateRepositories
 			};
-			List<IInstallerAction> list = new List<IInstallerAction> { item };
+			List<IInstallerAction> actions = new List<IInstallerAction> { createInstallationAction };
 			if (parameter.PackagesToInstall != null && parameter.PackagesToInstall.Count > 0)
 			{
 				IPackageRepository packageRepository = _packageRepositoryProvider[parameter.AddOnChannel];
-				InstallPackagesAction item2 = new InstallPackagesAction(parameter.PackagesToInstall, null, packageRepository.Name, includeDependencies: true, silent: false)
+				InstallPackagesAction installPackagesAction = new InstallPackagesAction(parameter.PackagesToInstall, null, packageRepository.Name, includeDependencies: true, silent: false)
 				{
 					Requires64Bit = parameter.Architecture == Architecture.Bit64
 				};
-				list.Add(item2);
+				actions.Add(installPackagesAction);
 			}
-			InstallerPlan plan = new InstallerPlan(list, Resources.NewInstallation);
+			InstallerPlan plan = new InstallerPlan(actions, Resources.NewInstallation);
 			_messenger.Send(new InstallerPlanMessage(plan, async delegate (bool successful)
 			{
 				if (!successful)
@@ -85,13 +85,13 @@ namespace ELREVIA.Installer.WPF.Services
 
 		private Installation GetNewInstallation(IProductId productId, string? installationName)
 		{
-			IEnumerable<Installation> source = from x in _installationTarget.GetLocalInstallations()
+			IEnumerable<Installation> installations = from x in _installationTarget.GetLocalInstallations()
 				where x.ProductId.Equals(productId)
 				select x;
 			// A named installation is matched by name; otherwise a modular product looks for
 			// "Default" ignoring case, and a non-modular one for a null name. First throws when
 			// nothing matches.
-			return ((installationName != null) ? source.First((Installation x) => x.Info.Name.Equals(installationName)) : (productId.IsModular ? source.First((Installation x) => x.Info.Name.Equals("Default", StringComparison.InvariantCultureIgnoreCase)) : source.First((Installation x) => x.Info.Name == null)));
+			return ((installationName != null) ? installations.First((Installation x) => x.Info.Name.Equals(installationName)) : (productId.IsModular ? installations.First((Installation x) => x.Info.Name.Equals("Default", StringComparison.InvariantCultureIgnoreCase)) : installations.First((Installation x) => x.Info.Name == null)));
 		}
 
 		private void UpdateSettingInstallation(Installation newInstallation, UpdateMode.Mode updateMode)
@@ -133,12 +133,12 @@ namespace ELREVIA.Installer.WPF.Services
 					// prompts never leave two handlers that would each request the updates
 					// perspective.
 					_messenger.Unregister<NavigationMessage>(this);
-					_messenger.Register(this, delegate(object _, NavigationMessage b)
+					_messenger.Register(this, delegate(object _, NavigationMessage message)
 					{
 						// The updates perspective is requested only after the detail page has
 						// actually changed, so it applies to the new installation's page; the
 						// handler unregisters itself on its first match.
-						if (b.Key == "installation-detail" && b.Event == NavigationEvent.PageChange)
+						if (message.Key == "installation-detail" && message.Event == NavigationEvent.PageChange)
 						{
 							_messenger.Unregister<NavigationMessage>(this);
 							_messenger.Send(new NavigationRequestMessage("updates", NavigationRequest.Perspective));

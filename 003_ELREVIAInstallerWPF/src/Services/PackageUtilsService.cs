@@ -54,7 +54,7 @@ namespace ELREVIA.Installer.WPF.Services
             {
                 // Add-ons the config marks as not to be installed are left out; a missing channel
                 // falls back to "Releases".
-                bool result = await DownloadPackagesInternal(
+                return await DownloadPackagesInternal(
                     installation.AddOns
                         .Where(x => !_config.NoInstall(x.Package.Key.Id, x.Package.Key.Id2))
                         .ToList()!, 
@@ -62,7 +62,6 @@ namespace ELREVIA.Installer.WPF.Services
                     directory.FullName, 
                     cancellationToken, 
                     progress);
-                return result;
             }
             
             return false;
@@ -76,8 +75,7 @@ namespace ELREVIA.Installer.WPF.Services
             });
             if(dialogResult && addOn != null)
             {
-                bool result = await DownloadPackagesInternal([addOn], channel, directory.FullName, cancellationToken, progress);
-                return result;
+                return await DownloadPackagesInternal([addOn], channel, directory.FullName, cancellationToken, progress);
             }
             return false;
         }

@@ -77,11 +77,11 @@ namespace ELREVIA.Installer.WPF.Services
             string tempFile = Path.Combine(tempFolder, fileName);
 
             using var reader = new StreamReader(zipStream);
-            string zipBack = await reader.ReadToEndAsync();
+            string html = await reader.ReadToEndAsync();
 
             Directory.CreateDirectory(tempFolder);
 
-            await File.WriteAllTextAsync(tempFile, zipBack);
+            await File.WriteAllTextAsync(tempFile, html);
 
             // UseShellExecute lets the system open the .html file with the default browser.
             ProcessStartInfo processStartInfo = new ProcessStartInfo(tempFile)
@@ -108,8 +108,7 @@ namespace ELREVIA.Installer.WPF.Services
                 if (result ?? false)
                 {
                     string project = vm.SelectedProject;
-                    bool success = await _installationTarget.Start(installation, projectToOpen: project);
-                    return success;
+                    return await _installationTarget.Start(installation, projectToOpen: project);
                 }
                 return false;
             }
@@ -120,8 +119,7 @@ namespace ELREVIA.Installer.WPF.Services
             {
                 if (projectsToOpen.Exists(x => x.Value.Count == 1))
                 {
-                    bool success = await _installationTarget.Start(installation, projectToOpen: projectsToOpen.FirstOrDefault().Value.FirstOrDefault());
-                    return success;
+                    return await _installationTarget.Start(installation, projectToOpen: projectsToOpen.FirstOrDefault().Value.FirstOrDefault());
                 }
             }
             return true;
@@ -133,8 +131,7 @@ namespace ELREVIA.Installer.WPF.Services
             List<string> projectsToOpen = GetProjectsToOpen(manifestXml, installation);
             List<KeyValuePair<string, List<string>>> keyValuePairs = new();
             keyValuePairs.Add(new KeyValuePair<string, List<string>>(packageFilePath, projectsToOpen));
-            bool result = await HandlePostInstallOpenProjectAction(keyValuePairs, installation);
-            return result;
+            return await HandlePostInstallOpenProjectAction(keyValuePairs, installation);
         }
 
         /// <summary>
@@ -163,26 +160,25 @@ namespace ELREVIA.Installer.WPF.Services
                     //continue
                 }
             }
-            bool result = await HandlePostInstallOpenProjectAction(projectsToOpen, installation);
-            return result;
+            return await HandlePostInstallOpenProjectAction(projectsToOpen, installation);
         }
 
         private List<string> GetProjectsToOpen(XDocument manifestXml, Installation installation)
         {
             // A package without a manifest has nothing to open.
             if (manifestXml == null) return new List<string>();
-            Dictionary<int, string> copiesProjects = GetCopiedProjects(manifestXml, installation);
+            Dictionary<int, string> copiedProjects = GetCopiedProjects(manifestXml, installation);
             List<int> projectsToOpenIds = ProjectToOpenIds(manifestXml);
             List<string> projects = new List<string>();
             foreach (var projectToOpenId in projectsToOpenIds)
             {
-                if (copiesProjects.ContainsKey(projectToOpenId))
+                if (copiedProjects.ContainsKey(projectToOpenId))
                 {
                     // Only projects whose file exists after installation are offered; ids with no
                     // matching copied file are ignored.
-                    if (File.Exists(copiesProjects[projectToOpenId]))
+                    if (File.Exists(copiedProjects[projectToOpenId]))
                     {
-                        projects.Add(copiesProjects[projectToOpenId]);
+                        projects.Add(copiedProjects[projectToOpenId]);
                     }
                 }
             }

@@ -56,8 +56,8 @@ public sealed class SandBoxServiceUIWrapper : ISandBoxServiceUIWrapper
     public string SelectSandboxDirectory(Installation installation, string purpose = null) =>
         SelectDirectory(Path.GetDirectoryName(installation?.Info.RootDirectory?.TrimEnd('\\', '/')), purpose);
 
-    public string SelectSandboxDirectory(IProductId installation, string purpose = null) =>
-        SelectDirectory(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), purpose ?? installation?.ToString());
+    public string SelectSandboxDirectory(IProductId productId, string purpose = null) =>
+        SelectDirectory(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), purpose ?? productId?.ToString());
 
     private string SelectDirectory(string initialDirectory, string title)
     {

@@ -133,8 +133,8 @@ namespace ELREVIA.Installer.WPF.Services
                 return new PackageId(key, semanticVersion);
             }
 
-            PackageKey key2 = new PackageKey { Id2 = displayId };
-            return new PackageId(key2, semanticVersion);
+            PackageKey id2Key = new PackageKey { Id2 = displayId };
+            return new PackageId(id2Key, semanticVersion);
         }
     }
 }

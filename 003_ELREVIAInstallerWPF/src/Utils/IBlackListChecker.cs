@@ -8,7 +8,7 @@ public interface IBlackListChecker
 {
     /// <summary>
     /// The result tuple reports whether the check itself succeeded and, separately, which packages
-    /// and add-ons are blocked; NotifySustainable is nullable, so callers must handle a missing
+    /// and add-ons are blocked; userAccepted is nullable, so callers must handle a missing
     /// value.
     /// </summary>
     public Task<(bool blackListUsed, bool? userAccepted, List<PackageInfo> removePackages, List<AddOn> updatePackages)> CheckPackageBlackList(IProductId update,

@@ -127,7 +127,7 @@ public class V3ProjectInspector : ProjectInspector
     /// </summary>
     private IEnumerable<Installation> MatchingInstallations(IEnumerable<MissingTypeInformation2> missingTypes, IEnumerable<Installation> localInstallations, bool ignoreEssentials, string forceVersionName)
     {
-        var missingTypeArray = new List<IgnorableGuidAndVersion>();
+        var ignorableTypes = new List<IgnorableGuidAndVersion>();
         var customEssentialsVersion = GetCustomEssentialsVersionParser(forceVersionName);
         
         foreach (var missing in missingTypes)
@@ -147,18 +147,17 @@ public class V3ProjectInspector : ProjectInspector
 
             if (string.IsNullOrEmpty(missing.OwningPackageName) && ignoreEssentials)
             {
-                missingTypeArray.Add(new IgnorableGuidAndVersion(missing.MissingTypeGuid, lowestMatchingPluginVersion!, true));
+                ignorableTypes.Add(new IgnorableGuidAndVersion(missing.MissingTypeGuid, lowestMatchingPluginVersion!, true));
             }
             else
             {
-                missingTypeArray.Add(new IgnorableGuidAndVersion(missing.MissingTypeGuid, missing.PlugInVersion, false));
+                ignorableTypes.Add(new IgnorableGuidAndVersion(missing.MissingTypeGuid, missing.PlugInVersion, false));
             }
         }
 
         var matchingInstallations = InstallerService
-            .GetMatchingInstallations(missingTypeArray, null);
+            .GetMatchingInstallations(ignorableTypes, null);
 
-        var result = localInstallations.Where(local => matchingInstallations.Any(match => match.Location.Equals(local.Info.AdditionalRootDirectory, System.StringComparison.InvariantCultureIgnoreCase)));
-        return result;
+        return localInstallations.Where(local => matchingInstallations.Any(match => match.Location.Equals(local.Info.AdditionalRootDirectory, System.StringComparison.InvariantCultureIgnoreCase)));
     }
 }
