@@ -172,7 +172,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
 
         private void TryStartComparison()
         {
-            IEnumerable<AddOn> baseInstallationConfiguration = BaseInstallation?.AddOns;
+            IEnumerable<AddOn> baseAddOns = BaseInstallation?.AddOns;
             // A configuration file is used only when no installation is selected for this side.
             if (BaseInstallation is null && !string.IsNullOrEmpty(BaseInstallationConfiguration))
             {
@@ -180,31 +180,31 @@ namespace ELREVIA.Installer.WPF.ViewModels
                 try
                 {
                     // Add-on names fall back to the key's display id when the file gives none.
-                    baseInstallationConfiguration = _installationImportExport.ImportInstallationConfiguration(BaseInstallationConfiguration).Packages.Select(x => AddOn.CreateEmpty(x.Key, x.Version, x.Name ?? x.Key.DisplayId()));
+                    baseAddOns = _installationImportExport.ImportInstallationConfiguration(BaseInstallationConfiguration).Packages.Select(x => AddOn.CreateEmpty(x.Key, x.Version, x.Name ?? x.Key.DisplayId()));
                 }
                 catch
                 {
                     // An add-on-only file carries no names, so the display id is always used.
-                    baseInstallationConfiguration = _installationImportExport.ImportAddOnConfiguration(BaseInstallationConfiguration).Select(x => AddOn.CreateEmpty(x.Key, x.Version, x.Key.DisplayId()));
+                    baseAddOns = _installationImportExport.ImportAddOnConfiguration(BaseInstallationConfiguration).Select(x => AddOn.CreateEmpty(x.Key, x.Version, x.Key.DisplayId()));
                 }
             }
 
-            IEnumerable<AddOn> compareInstallationConfiguration = CompareInstallation?.AddOns;
+            IEnumerable<AddOn> compareAddOns = CompareInstallation?.AddOns;
             if (CompareInstallation is null && !string.IsNullOrEmpty(CompareInstallationConfiguration))
             {
                 // first try to import complete installation config, otherwise only add-on-config
                 try
                 {
-                    compareInstallationConfiguration = _installationImportExport.ImportInstallationConfiguration(CompareInstallationConfiguration).Packages.Select(x => AddOn.CreateEmpty(x.Key, x.Version, x.Name ?? x.Key.DisplayId()));
+                    compareAddOns = _installationImportExport.ImportInstallationConfiguration(CompareInstallationConfiguration).Packages.Select(x => AddOn.CreateEmpty(x.Key, x.Version, x.Name ?? x.Key.DisplayId()));
                 }
                 catch
                 {
-                    compareInstallationConfiguration = _installationImportExport.ImportAddOnConfiguration(CompareInstallationConfiguration).Select(x => AddOn.CreateEmpty(x.Key, x.Version, x.Key.DisplayId()));
+                    compareAddOns = _installationImportExport.ImportAddOnConfiguration(CompareInstallationConfiguration).Select(x => AddOn.CreateEmpty(x.Key, x.Version, x.Key.DisplayId()));
                 }
             }
 
             // If either side is missing, both trees are cleared so no half comparison is shown.
-            if (baseInstallationConfiguration is null || compareInstallationConfiguration is null)
+            if (baseAddOns is null || compareAddOns is null)
             {
                 TreeViewData = null;
                 TreeViewData2 = null;
@@ -212,20 +212,20 @@ namespace ELREVIA.Installer.WPF.ViewModels
             }
 
             // Add-ons the config hides in the UI are left out of both sides before comparing.
-            var baseInstallationConfigFiltered = baseInstallationConfiguration.Where(x => _config.HideInUI(x.Package.Key.Id) == false).ToList();
-            var compareInstallationConfigFiltered = compareInstallationConfiguration.Where(x => _config.HideInUI(x.Package.Key.Id) == false).ToList();
+            var baseInstallationConfigFiltered = baseAddOns.Where(x => _config.HideInUI(x.Package.Key.Id) == false).ToList();
+            var compareInstallationConfigFiltered = compareAddOns.Where(x => _config.HideInUI(x.Package.Key.Id) == false).ToList();
             
             var ret = new AddOnTree.SimpleAddOnTree.AddOnListComparer().Compare(baseInstallationConfigFiltered, compareInstallationConfigFiltered);
             TreeViewData = ret.List1;
             TreeViewData2 = ret.List2;
         }
 
-        private void BrowseInstallationConfiguration(string x)
+        private void BrowseInstallationConfiguration(string propertyName)
         {
             if (_dialogService.SelectFile(out FileInfo file, ".installation-config|*.installation-config"))
             {
                 // The command parameter names the target property; any other value is ignored.
-                switch (x)
+                switch (propertyName)
                 {
                     case nameof(BaseInstallationConfiguration):
                         BaseInstallationConfiguration = file.FullName;
@@ -237,9 +237,9 @@ namespace ELREVIA.Installer.WPF.ViewModels
             }
         }
 
-        private void DeleteInstallationConfiguration(string x)
+        private void DeleteInstallationConfiguration(string propertyName)
         {
-            switch (x)
+            switch (propertyName)
             {
                 case nameof(BaseInstallationConfiguration):
                     BaseInstallationConfiguration = null;

@@ -408,9 +408,9 @@ public class InstallationEditorViewModel : ViewModelBase, IActivatable, IInstall
 
         // Once the package is resolved, any error recorded for it is removed. Remove on null does
         // nothing when none exists.
-        var dependants =
+        var existingError =
             DependencyErrors.FirstOrDefault(r => r.AddOn.Package.PackageIdEquals(addon.AddOn.Package));
-        DependencyErrors.Remove(dependants);
+        DependencyErrors.Remove(existingError);
     }
 
     private void SetAddOnsMissingDependencies(PackageDependency packageDependency)
@@ -578,18 +578,18 @@ public class InstallationEditorViewModel : ViewModelBase, IActivatable, IInstall
             // Other versions of the same key. With none, the entry is preselected. Otherwise it is
             // selected only if some other version is older, so with versions 1, 2 and 3, version 1
             // stays clear while both 2 and 3 end up selected.
-            var moreRecent = AddOns
+            var otherVersions = AddOns
                 .Where(r => r.AddOn.Package.Key.PackageKeyEquals(item.AddOn.Package.Key) &&
                             r.AddOn.Package.Version != item.AddOn.Package.Version);
 
-            if (!moreRecent.Any())
+            if (!otherVersions.Any())
             {
                 item.Selected = true;
             }
             else
             {
-                var local = moreRecent.FirstOrDefault(r => item.AddOn.Package.Version > r.AddOn.Package.Version);
-                item.Selected = local != null;
+                var olderVersion = otherVersions.FirstOrDefault(r => item.AddOn.Package.Version > r.AddOn.Package.Version);
+                item.Selected = olderVersion != null;
             }
 
             LoadedAddOns++;

@@ -115,21 +115,21 @@ namespace ELREVIA.Installer.WPF.ViewModels
         public string GetAdditionalInfoText()
         {
             var sb = new StringBuilder();
-            var anyNonEmptyAddOnInfo = false;
+            var anyAdditionalInfo = false;
             foreach (var action in _plan.Actions)
             {
-                var addOninfo = action.GetAdditionalInfo();
-                if (!string.IsNullOrWhiteSpace(addOninfo))
+                var additionalInfo = action.GetAdditionalInfo();
+                if (!string.IsNullOrWhiteSpace(additionalInfo))
                 {
-                    anyNonEmptyAddOnInfo = true;
-                    sb.AppendLine(addOninfo);
+                    anyAdditionalInfo = true;
+                    sb.AppendLine(additionalInfo);
                     sb.AppendLine();
                 }
             }
 
             // Falls back to the current property so a text set from outside is kept when the plan
             // supplies none.
-            return anyNonEmptyAddOnInfo ? sb.ToString() : AdditionalInfoText;
+            return anyAdditionalInfo ? sb.ToString() : AdditionalInfoText;
         }
     }
 

@@ -454,7 +454,7 @@ public abstract class NewProductInstallationViewModelBase : ViewModelBase, INewP
     {
         get
         {
-            if(Versions.SelectedItem != null && (((IProductKey)Versions.SelectedItem.Inner).Generation < Generation19Version || ((IProductKey)Versions.SelectedItem.Inner).Generation == Generation19Version && ((IProductVersion)Versions.SelectedItem.Inner).Version < Patch6Version) || SharedInstallation != null)
+            if(Versions.SelectedItem != null && (Versions.SelectedItem.Inner.Generation < Generation19Version || Versions.SelectedItem.Inner.Generation == Generation19Version && Versions.SelectedItem.Inner.Version < Patch6Version) || SharedInstallation != null)
             {
                 SeparateRepositoriesToolTip = Resources.CanNotCreateSeparateRepositoriesToolTip;
                 return false;

@@ -107,7 +107,7 @@ namespace ELREVIA.Installer.WPF.ViewModels
                     s.FilterTags = new Dictionary<string, string>();
                 }
 
-                if (s.FilterTags.TryGetValue(Tag, out string? s2))
+                if (s.FilterTags.TryGetValue(Tag, out _))
                 {
                     if (string.IsNullOrEmpty(value))
                     {

@@ -147,7 +147,7 @@ public sealed class RunInstallerPlanViewModel(
     {
         // Disposing the subscription when this method ends stops progress and failure callbacks
         // for the task once it has been handled here.
-        using var taskProgress = observable.Progress.Subscribe(
+        using var progressSubscription = observable.Progress.Subscribe(
             HandleTaskProgressMessage,
             ex => HandleTaskFailedMessage(observable, ex));
 

@@ -207,9 +207,9 @@ public partial class AddOnTreeViewModel : ViewModelBase
 
             case AddOnSelectionType.SelectNone:
                 {
-                    foreach (var aotn in AddOns.Where(a => a.IsEnabled))
+                    foreach (var node in AddOns.Where(a => a.IsEnabled))
                     {
-                        aotn.IsChecked = false;
+                        node.IsChecked = false;
                     }
                 }
                 break;
@@ -333,12 +333,12 @@ public partial class AddOnTreeViewModel : ViewModelBase
             parent.IsChecked = false;
             return;
         }
-        var strictParent = AddOns.FirstOrDefault(x => x.Key.PackageKeyEquals(node.Key));
-        if (strictParent is not null && strictParent.Children is not null)
+        var parentByKey = AddOns.FirstOrDefault(x => x.Key.PackageKeyEquals(node.Key));
+        if (parentByKey is not null && parentByKey.Children is not null)
         {
-            var children = strictParent.Children.FirstOrDefault(x => x.Version.PackageVersionEquals(node.Version));
-            if (children is not null)
-                children.IsChecked = false;
+            var child = parentByKey.Children.FirstOrDefault(x => x.Version.PackageVersionEquals(node.Version));
+            if (child is not null)
+                child.IsChecked = false;
         }
     }
 
@@ -915,20 +915,20 @@ public partial class AddOnTreeViewModel : ViewModelBase
         // context, as all of the nodes needed for plain "select All" are in AddOns
         if (onlyNewest)
         {
-            foreach (var aotn in AddOns.Where(a => a.IsEnabled && a.Version != null))
+            foreach (var node in AddOns.Where(a => a.IsEnabled && a.Version != null))
             {
-                aotn.IsChecked = true;
+                node.IsChecked = true;
             }
-            foreach (var aotn in AddOns.Where(a => a.IsEnabled && a.Version == null))
+            foreach (var node in AddOns.Where(a => a.IsEnabled && a.Version == null))
             {
-                SelectChildren(onlyNewest, aotn);
+                SelectChildren(onlyNewest, node);
             }
         }
         else
         {
-            foreach (var aotn in AddOns.Where(a => a.IsEnabled))
+            foreach (var node in AddOns.Where(a => a.IsEnabled))
             {
-                aotn.IsChecked = true;
+                node.IsChecked = true;
             }
         }
     }
@@ -939,33 +939,33 @@ public partial class AddOnTreeViewModel : ViewModelBase
         // only select packages currently visible in the list
         foreach (var item in AddOnsView)
         {
-            if (item is AddOnTreeNode aotn)
+            if (item is AddOnTreeNode node)
             {
-                if (aotn.Version != null && aotn.IsEnabled)
+                if (node.Version != null && node.IsEnabled)
                 {
-                    aotn.IsChecked = true;
+                    node.IsChecked = true;
                 }
-                else if (aotn.Children != null && aotn.Children.Any())
+                else if (node.Children != null && node.Children.Any())
                 {
-                    SelectChildren(onlyNewest, aotn);
+                    SelectChildren(onlyNewest, node);
                 }
             }
         }
     }
 
-    private void SelectChildren(bool onlyNewest, AddOnTreeNode aotn)
+    private void SelectChildren(bool onlyNewest, AddOnTreeNode parent)
     {
         if (onlyNewest)
         {
             // Takes the highest version among enabled children that have one. MaxBy returns null
             // when there is none, and nothing is checked then.
-            var newestVersion = aotn.Children.Where(x => x.IsEnabled && x.Version != null).MaxBy(x => x.Version);
-            if (newestVersion is not null)
-                newestVersion.IsChecked = true;
+            var newestChild = parent.Children.Where(x => x.IsEnabled && x.Version != null).MaxBy(x => x.Version);
+            if (newestChild is not null)
+                newestChild.IsChecked = true;
         }
         else
         {
-            foreach (var child in aotn.Children.Where(x => x.IsEnabled && x.Version != null))
+            foreach (var child in parent.Children.Where(x => x.IsEnabled && x.Version != null))
             {
                 child.IsChecked = true;
             }

@@ -258,7 +258,7 @@ public class InstallationCardMenuViewModel : ViewModelBase, IActivatable
         }
         // This runs after AddReferencesToAddOns, so the add-ons passed on to the repair plan
         // already carry their references.
-        var (confirmed, installationsWithFilteredout) = await CheckPackageAvailabilityForInstallationsAsync(installationsToRepair);
+        var (confirmed, repairInfos) = await CheckPackageAvailabilityForInstallationsAsync(installationsToRepair);
         if (!confirmed)
         {
             return;
@@ -270,7 +270,7 @@ public class InstallationCardMenuViewModel : ViewModelBase, IActivatable
             // The repair information is matched back by AdditionalRootDirectory. Every entry was
             // built from the same array, so First finds a match as long as no two installations
             // share that directory.
-            var matchingInstallationRepairInfo = installationsWithFilteredout.First(x =>
+            var matchingInstallationRepairInfo = repairInfos.First(x =>
                 x.Installation.Info.AdditionalRootDirectory == inst.Info.AdditionalRootDirectory);
             // Add-ons that are missing or marked NoInstall are dropped, so the repair plan only
             // reinstalls packages that can be obtained.
@@ -300,13 +300,13 @@ public class InstallationCardMenuViewModel : ViewModelBase, IActivatable
         if (installation.AddOns == null || installation.AddOns.Count == 0)
             return;
 
-        foreach (Models.AddOn ao in installation.AddOns)
+        foreach (Models.AddOn addOn in installation.AddOns)
         {
-            if (ao.References == null)
+            if (addOn.References == null)
             {
                 // References are loaded only when null. An empty list that is already there is
                 // kept and not queried again.
-                ao.References = _packageDbContext.GetReferencedAddOns(installation, ao.LocalKey);
+                addOn.References = _packageDbContext.GetReferencedAddOns(installation, addOn.LocalKey);
             }
         }
     }

@@ -298,7 +298,7 @@ namespace ELREVIA.Installer.WPF.ViewModels.InstallationCard
 				if (updates?.Count > 0)
 				{
 					// Maps each package key hash to its highest installed version.
-					Dictionary<string, SemanticVersion> upRev = Installation.AddOns
+					Dictionary<string, SemanticVersion> highestInstalledVersions = Installation.AddOns
 						.Select(a => a.Package)
 						.OnlyHighestVersions()
 						.ToDictionary(id => id.Key.HashId(), id => id.Version);
@@ -308,7 +308,7 @@ namespace ELREVIA.Installer.WPF.ViewModels.InstallationCard
 					{
 						// Example: stored "1.2.0" with 1.2.0 installed keeps the entry; once 1.3.0
 						// is installed the entry is removed.
-						if (upRev.ContainsKey(update.Key) && PackageHandler.Bare.VersionComparer.Compare(upRev[update.Key], new SemanticVersion(update.Value)) <= 0)
+						if (highestInstalledVersions.ContainsKey(update.Key) && PackageHandler.Bare.VersionComparer.Compare(highestInstalledVersions[update.Key], new SemanticVersion(update.Value)) <= 0)
 						{
 							_availablePackageUpdates.Add(update.Key);
 						}
@@ -533,8 +533,8 @@ namespace ELREVIA.Installer.WPF.ViewModels.InstallationCard
 			IEnumerable<PackageInfo> uninstall = unresolved.Select(x => new PackageInfo(x)).Concat(blackListResult.removePackages);
 			// Packages that are unresolved or removed by the blacklist are left out of the
 			// updates, by PackageInfo equality.
-			IEnumerable<PackageInfo> dependencies = selectedAddOns.Select(x => new PackageInfo(x)).Except(uninstall);
-			IEnumerable<PackageInfo> toUpdate = dependencies.Concat(blackListResult.updatePackages.Select(x => new PackageInfo(x)));
+			IEnumerable<PackageInfo> selectedPackages = selectedAddOns.Select(x => new PackageInfo(x)).Except(uninstall);
+			IEnumerable<PackageInfo> toUpdate = selectedPackages.Concat(blackListResult.updatePackages.Select(x => new PackageInfo(x)));
 			InstallerPlan installerPlan = InstallerPlanFactory.Patch(Installation, toUpdate, setup, true, keepOldInstallation, _installationProviders);
 			Messenger.Send(new InstallerPlanMessage(installerPlan, _ => Messenger.Send(new RefreshInstallationsMessage()), additionalMessage: additionalMessage, messageLink: linkToInclude, linkContent: linkContent));
 		}

@@ -207,14 +207,14 @@ public partial class AddOnSelectionViewModel : ViewModelBase, IActivatable, IWiz
         var missingAddOns = new HashSet<PackageInfo>();
         foreach (var missingReference in missingReferences)
         {
-            var foundMatchingAddOns =
+            var matchingAddOn =
                 allAddOns.FirstOrDefault(x => x.Key.PackageKeyEquals(missingReference.Key) && x.Version.MatchesRange(missingReference));
 
             // A reference that no known add-on satisfies is dropped here, so it is neither shown
             // in the warning nor installed.
-            if (foundMatchingAddOns != null)
+            if (matchingAddOn != null)
             {
-                missingAddOns.Add(foundMatchingAddOns);
+                missingAddOns.Add(matchingAddOn);
             }
         }
 

@@ -210,8 +210,7 @@ public class PackageInformationViewModel : ViewModelBase, IActivatable
             // not-found text if it is still null or empty.
             if (System.IO.File.Exists(logFile))
             {
-                string log = await System.IO.File.ReadAllTextAsync(logFile);
-                InstallationLog = log;
+                InstallationLog = await System.IO.File.ReadAllTextAsync(logFile);
             }
 
             if (string.IsNullOrEmpty(InstallationLog))

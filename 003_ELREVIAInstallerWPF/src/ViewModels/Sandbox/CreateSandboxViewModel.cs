@@ -66,9 +66,7 @@ namespace ELREVIA.Installer.WPF.ViewModels.Sandbox
         /// Version gates: setups are offered from generation 3.5.19 on. Versions are offered from
         /// 3.5.20 on, or from 3.5.19 only when the patch version is at least 6.0.0.0.
         /// </summary>
-        private readonly Version _sp19Generation = new Version("3.5.19.0");
         private readonly Version _sp20Generation = new Version("3.5.20.0");
-        private readonly Version _patch6Version = new Version("6.0.0.0");
 
         public CreateSandboxViewModel(
             IDialogService dialogService,
@@ -229,9 +227,8 @@ namespace ELREVIA.Installer.WPF.ViewModels.Sandbox
                     }
                 }
 
-                var sbText = Resources.SandboxCreateSecurity;
                 var sb = new System.Text.StringBuilder();
-                sb.AppendLine(sbText);
+                sb.AppendLine(Resources.SandboxCreateSecurity);
 
                 if (restrictions.Any())
                 {
@@ -364,11 +361,11 @@ namespace ELREVIA.Installer.WPF.ViewModels.Sandbox
 
             if (defaultGateway != null)
             {
-                defaultGateway.ProductId.GetSetupId(out var sbSetupId);
+                defaultGateway.ProductId.GetSetupId(out var setupId);
                 // The setup id text is trimmed at the end before it is passed on. The action is
                 // added only when a default gateway is configured.
                 var setGatewayServiceAction = new SetDefaultGatewayServiceAction(defaultGateway.Info
-                    .RootDirectory, sbSetupId.ToString().TrimEnd());
+                    .RootDirectory, setupId.ToString().TrimEnd());
                 plan.Actions.Add(setGatewayServiceAction);
             }
         }
@@ -379,10 +376,10 @@ namespace ELREVIA.Installer.WPF.ViewModels.Sandbox
 
             if (defaultControl != null)
             {
-                defaultControl.ProductId.GetSetupId(out var sbSetupId);
-                var setGatewayServiceAction = new SetControlWinServiceAction(defaultControl.Info
-                    .RootDirectory, sbSetupId.ToString().TrimEnd());
-                plan.Actions.Add(setGatewayServiceAction);
+                defaultControl.ProductId.GetSetupId(out var setupId);
+                var setControlServiceAction = new SetControlWinServiceAction(defaultControl.Info
+                    .RootDirectory, setupId.ToString().TrimEnd());
+                plan.Actions.Add(setControlServiceAction);
             }
         }
 
@@ -418,7 +415,7 @@ namespace ELREVIA.Installer.WPF.ViewModels.Sandbox
                     .Where(repoKey => repoKey.Bit == platform)
                     .Select(repoKey => (repoKey, productKey: _installationProviders.GetProductKey(repoKey)))
                     .Where(a => a.productKey != null)
-                    .Where(a => a.productKey.Generation >= _sp19Generation)
+                    .Where(a => a.productKey.Generation >= Generation19Version)
                     .Select(a => new Selectable<IProductKey>(a.productKey, true))
                     .Distinct(x => x.Inner, ProductKeyComparer.Instance);
 
@@ -436,7 +433,7 @@ namespace ELREVIA.Installer.WPF.ViewModels.Sandbox
             // Distinct keeps the first occurrence, a repository version that is already installed
             // shows as disabled.
             var selectableProducts = Installations.Items
-                .Where(inst => inst.ProductId.Generation >= _sp20Generation || (inst.ProductId.Generation == _sp19Generation && inst.ProductId.Version >= _patch6Version))
+                .Where(inst => inst.ProductId.Generation >= _sp20Generation || (inst.ProductId.Generation == Generation19Version && inst.ProductId.Version >= Patch6Version))
                 .Where(inst => ProductKeyComparer.Instance.Equals(inst.ProductId, productKey))
                 .Select(inst => new Selectable<IProductId>(inst.ProductId, false))
                 .DistinctBy(x => x.Inner, ProductIdComparer.Instance)
@@ -446,17 +443,17 @@ namespace ELREVIA.Installer.WPF.ViewModels.Sandbox
 
             if (_setupRepository != null)
             {
-                var supportedVersions = new SetupKey()
+                var setupKey = new SetupKey()
                 {
                     Bit = productKey.Bit,
                     Product = productKey.ProductName,
                     Generation = productKey.Generation.ToString()
                 };
 
-                var availableVersions = _setupRepository.EnumerateVersions(supportedVersions)
+                var availableVersions = _setupRepository.EnumerateVersions(setupKey)
                     .Select(repoVersion => (repoVersion, productVersion: _installationProviders.GetProductVersion(productKey, repoVersion.Version.Patch, repoVersion.Version.Hotfix, repoVersion.Version.Build, repoVersion.Version.Annotation)))
                     .Where(a => a.productVersion != null)
-                    .Where(a => productKey.Generation >= _sp20Generation || (productKey.Generation == _sp19Generation && a.productVersion.Version >= _patch6Version))
+                    .Where(a => productKey.Generation >= _sp20Generation || (productKey.Generation == Generation19Version && a.productVersion.Version >= Patch6Version))
                     .Select(a => (a.repoVersion, a.productVersion, productId: _installationProviders.GetProductId(productKey, a.productVersion)))
                     .Where(a => a.productId != null)
                     .Select(a => (a.repoVersion, a.productVersion, a.productId, defaultProduct: _installationProviders.GetDefaultProduct(a.productId)))

@@ -112,8 +112,7 @@ public class PageAddOnConfigurationViewModel : ViewModelBase, IWizardPage
             TreeViewModel = null;
             // A null result means the channel offers no browse data, and the tree is then built by
             // enumerating package keys and versions directly from the repository.
-            var browseDataList = await _packageRepositoryProvider.GetBrowseDataAsync(_configurationParameter?.AddOnChannel, cancellationToken: cancellationToken);
-            _browseDataList = browseDataList;
+            _browseDataList = await _packageRepositoryProvider.GetBrowseDataAsync(_configurationParameter?.AddOnChannel, cancellationToken: cancellationToken);
             if (_browseDataList != null)
             {
                 CreateAddOnsTreeFromBrowseList();

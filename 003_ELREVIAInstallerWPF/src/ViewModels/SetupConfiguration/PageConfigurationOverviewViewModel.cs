@@ -108,9 +108,8 @@ public class PageConfigurationOverviewViewModel : ViewModelBase, IWizardPage
 		StringBuilder builder = new StringBuilder("Install Packages");
 		foreach (PackageInfo packageInfo in _configurationParameter.AddOns)
 		{
-			// Each package's version is read through its ArtifactId<PackageKey, SemanticVersion>
-			// view, e.g. "- Foo, Version 1.2.3".
-			builder.AppendLine().Append('\t').Append("- ").Append(packageInfo.Name).Append($", Version {((ArtifactId<PackageKey, SemanticVersion>)packageInfo).Version}");
+			// Each package is listed with its version, e.g. "- Foo, Version 1.2.3".
+			builder.AppendLine().Append('\t').Append("- ").Append(packageInfo.Name).Append($", Version {packageInfo.Version}");
 		}
 		return builder.ToString();
 	}

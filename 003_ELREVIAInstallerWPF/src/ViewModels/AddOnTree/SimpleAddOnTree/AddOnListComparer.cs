@@ -78,7 +78,7 @@ namespace ELREVIA.Installer.WPF.ViewModels.AddOnTree.SimpleAddOnTree
         {
             foreach (var group in matchingKeys)
             {
-                var addOn0 = groupByKey2.First(x => x.Key.PackageKeyEquals(group)).ToList();
+                var addOnsInSecondList = groupByKey2.First(x => x.Key.PackageKeyEquals(group)).ToList();
                 var addOns = groupByKey1.First(x => x.Key.PackageKeyEquals(group)).ToList();
 
                 // The name of the first add-on in the first list labels every entry for this key
@@ -86,7 +86,7 @@ namespace ELREVIA.Installer.WPF.ViewModels.AddOnTree.SimpleAddOnTree
                 var addOnName = addOns.First().Name;
 
                 var list1 = addOns.Select(x => x.Package.Version).ToList();
-                var list2 = addOn0.Select(x => x.Package.Version).ToList();
+                var list2 = addOnsInSecondList.Select(x => x.Package.Version).ToList();
                 var matchingVersion = list1.Intersect(list2).ToList();
 
 
@@ -198,11 +198,11 @@ namespace ELREVIA.Installer.WPF.ViewModels.AddOnTree.SimpleAddOnTree
                 {
                     // Only reached with exactly one add-on, since each key in the list comes from
                     // at least one add-on.
-                    var treeViewItem2 = new AddOnTreeItem(key, addOns.First().Package.Version, addOns.First().Name)
+                    var singleItem = new AddOnTreeItem(key, addOns.First().Package.Version, addOns.First().Name)
                                         {
                                             ForegroundColor = brush
                                         };
-                    result1.Nodes.Add(treeViewItem2);
+                    result1.Nodes.Add(singleItem);
                 }
             }
         }

@@ -71,16 +71,16 @@ public class CreateSandboxProgressViewModel : ViewModelBase, IWizardPage, ISandb
 
             // The copy runs off the UI thread so the progress handler can keep updating the bound
             // properties.
-            var tuple = await Task.Run(() =>
+            var outcome = await Task.Run(() =>
             {
                 var result = _sandBoxService.CreateSandbox(_parameter.Installation, _parameter.SandBoxPath,
-                    out var path, progress, cancellationToken);
-                return (result, path);
+                    out var restrictionMessage, progress, cancellationToken);
+                return (result, restrictionMessage);
             });
 
             // On failure the sandbox path is cleared and the failure text carried on the parameter
             // before aborting.
-            if (tuple.result is false)
+            if (outcome.result is false)
             {
                 Messenger.Send(new NotificationMessage(Resources.FailedCreateSandbox));
                 p.FinishedText = Resources.FailedCreateSandbox;
@@ -90,16 +90,14 @@ public class CreateSandboxProgressViewModel : ViewModelBase, IWizardPage, ISandb
                 return;
             }
 
-            var message = Resources.SandboxCreateSecurity;
-
             var builder = new System.Text.StringBuilder();
 
-            builder.AppendLine( message );
-            // The returned path is appended after a blank line only when the service supplied one.
-            if (!string.IsNullOrEmpty(tuple.Item2))
+            builder.AppendLine( Resources.SandboxCreateSecurity );
+            // The service's message is appended after a blank line only when it supplied one.
+            if (!string.IsNullOrEmpty(outcome.restrictionMessage))
             {
                 builder.Append( Environment.NewLine );
-                builder.Append( tuple.Item2 );
+                builder.Append( outcome.restrictionMessage );
             }
             
             _parameter.FinishedText = builder.ToString();

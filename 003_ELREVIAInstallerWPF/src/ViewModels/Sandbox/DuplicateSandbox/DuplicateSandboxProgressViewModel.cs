@@ -99,10 +99,8 @@ public class DuplicateSandboxProgressViewModel : ViewModelBase, IWizardPage, ISa
                 return;
             }
             
-            var sandBoxCreateSecurityInformationString = Resources.SandboxCreateSecurity;
-
             var writeAccessInformationStringBuilder = new System.Text.StringBuilder();
-            writeAccessInformationStringBuilder.AppendLine(sandBoxCreateSecurityInformationString);
+            writeAccessInformationStringBuilder.AppendLine(Resources.SandboxCreateSecurity);
             // The service's write-access details are appended after a blank line only when
             // present.
             if (!string.IsNullOrEmpty(writeAccessInformation))
