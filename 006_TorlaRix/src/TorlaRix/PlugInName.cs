@@ -49,8 +49,8 @@ namespace TorlaRix
 		public override bool Equals(object obj)
 		{
 			if (obj == null || obj.GetType() != this.GetType()) { return false; }
-			PlugInName def = (PlugInName)obj;
-			return (def._guid == _guid && def._version == _version);
+			PlugInName other = (PlugInName)obj;
+			return (other._guid == _guid && other._version == _version);
 		}
 
 		/// <include file='..\..\Common\Include\Classes\ComponentModelPlugInDoc.xml' path='TorlaRix/PlugInName/Overrides/GetHashCode/*' />

@@ -108,19 +108,19 @@ namespace TorlaRix
 
 			foreach (TypeInformation typeInfo in plugInInfo.TypeInfosFast)
 			{
-				Dictionary<string, TypeInformation> dicUrlToTypeInfo;
-				_typeGuidToTypeInfos.TryGetValue(typeInfo.TypeGuid, out dicUrlToTypeInfo);
-				if (dicUrlToTypeInfo == null)
+				Dictionary<string, TypeInformation> dicOwnerKeyToTypeInfo;
+				_typeGuidToTypeInfos.TryGetValue(typeInfo.TypeGuid, out dicOwnerKeyToTypeInfo);
+				if (dicOwnerKeyToTypeInfo == null)
 				{
-					dicUrlToTypeInfo = new Dictionary<string, TypeInformation>();
-					_typeGuidToTypeInfos[typeInfo.TypeGuid] = dicUrlToTypeInfo;
+					dicOwnerKeyToTypeInfo = new Dictionary<string, TypeInformation>();
+					_typeGuidToTypeInfos[typeInfo.TypeGuid] = dicOwnerKeyToTypeInfo;
 				}
 				string key = ((OwningPlugInComponent)typeInfo.OwningComponent).GetKey();
-				dicUrlToTypeInfo[key] = typeInfo;
+				dicOwnerKeyToTypeInfo[key] = typeInfo;
 			}
 
 			#endregion refresh '_typeGuidToTypeInfos'
-			#region refresh '_itfTypeInfoToTypeInfos'
+			#region refresh '_itfTypeNameToTypeInfos'
 
 			foreach (TypeInformation typeInfo in plugInInfo.TypeInfosFast)
 			{
@@ -137,7 +137,7 @@ namespace TorlaRix
 				}
 			}
 
-			#endregion refresh '_itfTypeInfoToTypeInfos'
+			#endregion refresh '_itfTypeNameToTypeInfos'
 			#region extend '_itfTypeNameToAssemblyName'
 
 			foreach (KeyValuePair<string, string> interfaceAssemblyMapping in plugInInfo.InterfaceToAssemblyName)
@@ -172,19 +172,19 @@ namespace TorlaRix
 
 			#region refresh '_typeGuidToTypeInfos'
 
-			Dictionary<string, TypeInformation> dicUrlToTypeInfo;
-			_typeGuidToTypeInfos.TryGetValue(referencedTypeInfo.TypeGuid, out dicUrlToTypeInfo);
-			if (dicUrlToTypeInfo == null)
+			Dictionary<string, TypeInformation> dicOwnerKeyToTypeInfo;
+			_typeGuidToTypeInfos.TryGetValue(referencedTypeInfo.TypeGuid, out dicOwnerKeyToTypeInfo);
+			if (dicOwnerKeyToTypeInfo == null)
 			{
-				dicUrlToTypeInfo = new Dictionary<string, TypeInformation>();
-				_typeGuidToTypeInfos[referencedTypeInfo.TypeGuid] = dicUrlToTypeInfo;
+				dicOwnerKeyToTypeInfo = new Dictionary<string, TypeInformation>();
+				_typeGuidToTypeInfos[referencedTypeInfo.TypeGuid] = dicOwnerKeyToTypeInfo;
 			}
 
 			string key = referencedTypeInfo.OwningComponent.GetKey();
-			dicUrlToTypeInfo[key] = referencedTypeInfo;
+			dicOwnerKeyToTypeInfo[key] = referencedTypeInfo;
 
 			#endregion refresh '_typeGuidToTypeInfos'
-			#region refresh '_itfTypeInfoToTypeInfos'
+			#region refresh '_itfTypeNameToTypeInfos'
 
 			foreach (string stItfTypeName in referencedTypeInfo.ItfTypesFast)
 			{
@@ -198,7 +198,7 @@ namespace TorlaRix
 				typeInfos.Add(referencedTypeInfo);
 			}
 
-			#endregion refresh '_itfTypeInfoToTypeInfos'
+			#endregion refresh '_itfTypeNameToTypeInfos'
 		}
 
 		/// <summary>
@@ -240,13 +240,13 @@ namespace TorlaRix
 
 			foreach (TypeInformation typeInfo in plugInInfo.TypeInfosFast)
 			{
-				Dictionary<string, TypeInformation> dicUrlToTypeInfo;
-				_typeGuidToTypeInfos.TryGetValue(typeInfo.TypeGuid, out dicUrlToTypeInfo);
-				if (dicUrlToTypeInfo != null)
+				Dictionary<string, TypeInformation> dicOwnerKeyToTypeInfo;
+				_typeGuidToTypeInfos.TryGetValue(typeInfo.TypeGuid, out dicOwnerKeyToTypeInfo);
+				if (dicOwnerKeyToTypeInfo != null)
 				{
 					string key = typeInfo.OwningComponent.GetKey();
-					dicUrlToTypeInfo.Remove(key);
-					if (dicUrlToTypeInfo.Count == 0)
+					dicOwnerKeyToTypeInfo.Remove(key);
+					if (dicOwnerKeyToTypeInfo.Count == 0)
 					{
 						_typeGuidToTypeInfos.Remove(typeInfo.TypeGuid);
 					}
@@ -254,7 +254,7 @@ namespace TorlaRix
 			}
 
 			#endregion refresh '_typeGuidToTypeInfos'
-			#region refresh '_itfTypeInfoToTypeInfos'
+			#region refresh '_itfTypeNameToTypeInfos'
 
 			foreach (TypeInformation typeInfo in plugInInfo.TypeInfosFast)
 			{
@@ -273,7 +273,7 @@ namespace TorlaRix
 				}
 			}
 
-			#endregion refresh '_itfTypeInfoToTypeInfos'
+			#endregion refresh '_itfTypeNameToTypeInfos'
         }
 
         #endregion actions / properties

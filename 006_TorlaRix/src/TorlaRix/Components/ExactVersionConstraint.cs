@@ -46,8 +46,8 @@ public class ExactVersionConstraint : VersionConstraint
         // version.
         if (obj is null || this.GetType() != obj.GetType())
             return false;
-        ExactVersionConstraint release = (ExactVersionConstraint)obj;
-        return _version.Equals(release._version);
+        ExactVersionConstraint other = (ExactVersionConstraint)obj;
+        return _version.Equals(other._version);
     }
 
     public override int GetHashCode()

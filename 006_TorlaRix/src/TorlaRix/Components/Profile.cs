@@ -297,8 +297,7 @@ namespace TorlaRix.Components
             using (Stream s = LongPathFile.OpenRead(stPath))
             {
                 var fmt = new BinaryProfileFormatter();
-                object p = fmt.Deserialize(s);
-                return p as Profile;
+                return fmt.Deserialize(s) as Profile;
             }
         }
 

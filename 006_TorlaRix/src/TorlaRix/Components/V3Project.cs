@@ -110,7 +110,7 @@ namespace TorlaRix.Components
 
     #region internal members
 
-    private void LoadWithIntegrityCheck(Stream stream, string StreamName)
+    private void LoadWithIntegrityCheck(Stream stream, string streamName)
     {
       using (var unencryptedStream = new ChunkedMemoryStream())
       {
@@ -118,7 +118,7 @@ namespace TorlaRix.Components
           var checksum = securityManager.LoadChecksumStream(CHECKSUM_MAGIC, stream, unencryptedStream);
 
           unencryptedStream.Position = 0;
-          LoadWithoutEncryption(unencryptedStream, StreamName);
+          LoadWithoutEncryption(unencryptedStream, streamName);
 
           // -- Verify checksum
           using (var sha = SHA256.Create())
@@ -126,7 +126,7 @@ namespace TorlaRix.Components
               unencryptedStream.Position = 0;
               var hash = sha.ComputeHash(unencryptedStream);
               if (!ArrayHelper.Equals(checksum, hash))
-                  throw new ProjectIntegrityException(StreamName);
+                  throw new ProjectIntegrityException(streamName);
           }
       }
     }
@@ -190,8 +190,7 @@ namespace TorlaRix.Components
         using (var stream = entry.Open())
         {
           var xmlFormatter = new XmlSerializer(typeof(ProjectInspectionData));
-          var data = (ProjectInspectionData)xmlFormatter.Deserialize(stream);
-          return data;
+          return (ProjectInspectionData)xmlFormatter.Deserialize(stream);
         }
       }
       catch

@@ -70,8 +70,7 @@ internal static class LongPath
         if (startPos < 0 && workPath.Length >= 2 && workPath[1] == ':')
             startPos = 1;
 
-        var returnValue = workPath.Substring(startPos + 1);
-        return returnValue;
+        return workPath.Substring(startPos + 1);
     }
 
     internal static string GetDirectoryName(string stPath)
@@ -128,8 +127,7 @@ internal static class LongPath
 
         if (endPos <= -1) return "";
 
-        var returnValue = workPath.Substring(0, endPos);
-        return returnValue;
+        return workPath.Substring(0, endPos);
     }
 
     internal static string GetFileNameWithoutExtension(string path)
