@@ -13,13 +13,12 @@ namespace ELREVIA.Installer.Services
 {
     /// <summary>
     /// Hands out one cached HttpClient per base address and rebuilds it when the proxy settings no
-    /// longer match the last proxy used.
+    /// longer match the proxy it was built with.
     /// </summary>
     public sealed class ProductionEnvironment : IEnvironment, IDisposable
     {
         private readonly ISettingsProvider _settingsProvider;
         private readonly Dictionary<Uri, HttpClient> _clients = [];
-        private WebProxy? _proxy;
         private readonly Dictionary<Uri, WebProxy?> _proxies = [];
         private bool _useSystemProxy;
 
@@ -72,9 +71,6 @@ namespace ELREVIA.Installer.Services
                 if (!_clients.ContainsKey(baseAddress))
                 {
                     client = new(new HttpClientHandler { Proxy = proxy, UseProxy = proxy != null || _useSystemProxy }) { BaseAddress = baseAddress };
-                    // _proxy is shared by all base addresses, so it holds the proxy of whichever
-                    // client was built last.
-                    _proxy = proxy;
                     _proxies[baseAddress] = proxy;
                     _clients.Add(baseAddress, client);
                 }
@@ -97,7 +93,6 @@ namespace ELREVIA.Installer.Services
                     client.Dispose();
                     _clients.Remove(baseAddress);
                     client = new(new HttpClientHandler { Proxy = proxy, UseProxy = proxy != null || _useSystemProxy }) { BaseAddress = baseAddress };
-                    _proxy = proxy;
                     _proxies[baseAddress] = proxy;
                     _clients.Add(baseAddress, client);
                 }
