@@ -109,10 +109,6 @@ namespace ELREVIA.Installer.WPF.Services
                     // packages it shows 2 of 3.
                     progress?.OnProgress(i, addOns.Count);
                 }
-                catch (IOException ex)
-                {
-                    exceptions.Add(new Tuple<AddOn, Exception>(addOn, ex));
-                }
                 catch (Exception ex)
                 {
                     // A failure is recorded and the loop moves on, so one bad package does not
