@@ -48,13 +48,13 @@ namespace ELREVIA.Installer.WPF.ViewModels.AddOnTree.SimpleAddOnTree
             var missingInGroup1 = group2.Select(x => x.Key).Except(group1.Select(x => x.Key)).ToList();
             var missingInGroup2 = group1.Select(x => x.Key).Except(group2.Select(x => x.Key)).ToList();
 
-            // Placeholders for keys absent from one list are added before the coloured entries of
-            // the other list, in the same order in both trees, so the row positions of the two
-            // trees correspond.
-            AddMissingKeys(missingInGroup1, group2, result1);
+            // The first list's own keys and their placeholders in the second tree come first, then
+            // the second list's own keys and their placeholders in the first tree, so the row
+            // positions of the two trees correspond.
             AddMissingKeys(missingInGroup2, group1, result2);
 
             AddKeysThatOnlyExistInOneList(singleInGroup1, group1, result1, Brushes.Green);
+            AddMissingKeys(missingInGroup1, group2, result1);
             AddKeysThatOnlyExistInOneList(singleInGroup2, group2, result2, Brushes.Blue);
 
             AddVersionsThatAreExclusiveToOneList(matchingKeys, group1, group2, Brushes.Green, Brushes.Blue, result1, result2);
