@@ -142,10 +142,10 @@ public class PageAddOnConfigurationViewModel : ViewModelBase, IWizardPage
             }
         }
 
-        if (TreeViewModel != null)
+        // Only a tree built on this visit is subscribed; a revisit with an unchanged channel keeps
+        // the one handler its tree already has.
+        if (TreeViewModel != null && _addOnChannel != _configurationParameter?.AddOnChannel)
         {
-            // This subscription runs on every call to Execute, including revisits with an
-            // unchanged channel, so each visit attaches another handler to the same tree.
             TreeViewModel.AddOnCheckedUpdated += (_, args, status) =>
             {
                 switch (status)
@@ -220,9 +220,9 @@ public class PageAddOnConfigurationViewModel : ViewModelBase, IWizardPage
             // added references and leaves out the removed enabler versions.
             SetConfigurationParameterAddOns();
         }
-        // True is also returned when resolution fails, and in that case the configuration
-        // parameter is not updated.
-        return true;
+        // A failed resolution keeps the wizard on this page, since the configuration parameter
+        // was not updated.
+        return result;
     }
 
     private async Task<bool> ResolveDependencies(WizardTask? task = null) {
