@@ -160,9 +160,9 @@ internal static class LongPath
             if ((iPeriod = path.LastIndexOf('.')) == -1)
                 return string.Empty;
 
-            // The extension is returned without its leading dot, for example "a.txt" -> "txt". A
-            // name with no dot gives "".
-            return path[(iPeriod + 1)..];
+            // The extension is returned with its leading dot, as Path.GetExtension does, for
+            // example "a.txt" -> ".txt". A name with no dot gives "".
+            return path[iPeriod..];
         }
 
         return string.Empty;
