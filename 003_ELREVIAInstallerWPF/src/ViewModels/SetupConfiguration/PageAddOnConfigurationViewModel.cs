@@ -139,27 +139,23 @@ public class PageAddOnConfigurationViewModel : ViewModelBase, IWizardPage
                 SelectedAddOnsTreeViewModel.IsCheckboxVisible = false;
                 SelectedAddOnsTreeViewModel.IsRemoveButtonVisible = true;
                 SelectedAddOnsTreeViewModel.AddOnRemoved += (_, node) => TreeViewModel.UnselectAddOn(node);
+                // Attached once per built tree, so a revisit with an unchanged channel adds no second
+                // handler.
+                TreeViewModel.AddOnCheckedUpdated += (_, args, status) =>
+                {
+                    switch (status)
+                    {
+                        case AddOnTreeViewModel.AddOnTreeNodeStatus.Checked:
+                            SelectedAddOnsTreeViewModel!.Add(args);
+                            break;
+                        case AddOnTreeViewModel.AddOnTreeNodeStatus.Unchecked:
+                            SelectedAddOnsTreeViewModel!.Remove(args);
+                            break;
+                    }
+                };
             }
         }
 
-        // Only a tree built on this visit is subscribed; a revisit with an unchanged channel keeps
-        // the one handler its tree already has.
-        if (TreeViewModel != null && _addOnChannel != _configurationParameter?.AddOnChannel)
-        {
-            TreeViewModel.AddOnCheckedUpdated += (_, args, status) =>
-            {
-                switch (status)
-                {
-                    case AddOnTreeViewModel.AddOnTreeNodeStatus.Checked:
-                        SelectedAddOnsTreeViewModel!.Add(args);
-                        break;
-                    case AddOnTreeViewModel.AddOnTreeNodeStatus.Unchecked:
-                        SelectedAddOnsTreeViewModel!.Remove(args);
-                        break;
-                }
-            };
-        }
-        
         // The channel is remembered only after building succeeds, so a cancelled browse request
         // leaves the old value and the next visit tries again.
         _addOnChannel = _configurationParameter?.AddOnChannel;
